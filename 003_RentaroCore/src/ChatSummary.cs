@@ -1,0 +1,8 @@
+namespace Rentaro.Core;
+
+/// <summary>
+/// Chat-list row: id, title, kind, marker, preview, unread count.
+/// </summary>
+public record ChatSummary(Guid Id, string Title, bool Group, long LastMessageId,
+    string Preview, int Unread, bool CanSend,
+    long DeliveredThrough = 0, ReceiptPeer[]? Receipts = null, long ReadThrough = 0, long FirstUnreadId = 0,ChatImageView? PreviewImage=null,string? PreviewStickerUrl=null);

@@ -1,0 +1,22 @@
+namespace Rentaro.Core;
+
+public enum ConnectionQualityState { Rated, Unrated, Reconnecting }
+
+/// <summary>
+/// Callers release implementations with DisposeAsync, since the contract inherits IAsyncDisposable.
+/// </summary>
+public interface IVoiceTransport : IAsyncDisposable
+{
+    bool Muted { get; set; }
+    bool InputSuspended { get; set; }
+    event Action<string> Error;
+    event Action<Guid> Speaking;
+    bool NeedsReconnect { get; }
+    float MicrophoneLevel { get; }
+    bool Transmitting { get; }
+    ConnectionQuality Quality { get; }
+    void ApplyMicrophoneSettings();
+    void SetVolume(float value);
+    void SetParticipantAudio(Guid id, float gain, bool muted);
+    Task Start();
+}

@@ -1,0 +1,113 @@
+namespace Rentaro.Wpf
+{
+	public partial class MainWindow
+	{
+		private sealed class fg
+		{
+			public System.Guid id;
+
+			internal bool bmi(Rentaro.Core.ChatNotificationPreference p)
+			{
+				return p.ChatId == this.id;
+			}
+		}
+
+		private sealed class fk
+		{
+			public System.Threading.CancellationToken ct;
+			public MainWindow bmp;
+			public System.Threading.CancellationTokenSource operation;
+			public string token;
+			public System.Guid actor;
+			public Rentaro.Core.CallView call;
+
+			/// <summary>
+			/// The ring is still current only if all of these hold: it is not cancelled; the window
+			/// is not disposed, exiting or updating; the incoming session and API token are the
+			/// ones captured; the same user is signed in; and the call has the same id and is not
+			/// yet joined. Any change returns false, so a stale call is dropped.
+			/// </summary>
+			internal bool bmq()
+			{
+				if (this.ct.IsCancellationRequested || this.bmp.disposed || this.bmp.exiting || this.bmp.updating || this.bmp.incomingSession != this.operation || !(this.bmp.api.Token == this.token))
+				{
+					return false;
+				}
+				Rentaro.Core.StateView result = this.bmp.state;
+				bool result2;
+				if (result == null)
+				{
+					result2 = false;
+				}
+				else
+				{
+					result2 = (result.Me.Id == this.actor);
+				}
+				if (!result2)
+				{
+					return false;
+				}
+				Rentaro.Core.CallView call = this.bmp.state.Call;
+				if (call == null || call.Joined)
+				{
+					return false;
+				}
+				return call.Id == this.call.Id;
+			}
+
+			/// <summary>
+			/// Finds the chat whose id equals the call's id.
+			/// </summary>
+			internal bool bmr(Rentaro.Core.ChatSummary c)
+			{
+				return c.Id == this.call.Id;
+			}
+		}
+
+		private sealed class fr
+		{
+			public string directory;
+
+			internal void bne()
+			{
+				// Single throws unless exactly one open window has this exact title, so the match
+				// breaks if the dialog title text changes.
+				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == "Пригласить в разговор");
+				MainWindow.Capture(window, System.IO.Path.Combine(this.directory, "Rentaro-WPF-invite.png"));
+				// Setting DialogResult closes the modal dialog, so the ShowDialog waiting on it
+				// returns.
+				window.DialogResult = new bool?(false);
+			}
+
+			internal void bnf()
+			{
+				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == "Уведомления");
+				MainWindow.Capture(window, System.IO.Path.Combine(this.directory, "Rentaro-WPF-chat-notifications.png"));
+				// This assumes the dialog content is a Border around a StackPanel holding exactly
+				// one ComboBox. Any other layout throws.
+				System.Windows.Controls.ComboBox comboBox = System.Linq.Enumerable.Single<System.Windows.Controls.ComboBox>(System.Linq.Enumerable.OfType<System.Windows.Controls.ComboBox>(((System.Windows.Controls.StackPanel)((System.Windows.Controls.Border)window.Content).Child).Children));
+				comboBox.IsDropDownOpen = true;
+				// Waiting until ApplicationIdle lets the drop-down open and lay out before its
+				// popup is rendered.
+				window.Dispatcher.Invoke(delegate
+				{
+				}, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
+				System.Windows.Controls.Primitives.Popup child = (System.Windows.Controls.Primitives.Popup)comboBox.Template.FindName("PART_Popup", comboBox);
+				System.Windows.FrameworkElement child2 = (System.Windows.FrameworkElement)child.Child;
+				child2.UpdateLayout();
+				// The popup is rendered on its own, separate from the dialog capture. Its size is
+				// truncated to whole pixels at 96 DPI, so a width of 120.7 gives 120.
+				System.Windows.Media.Imaging.RenderTargetBitmap renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)child2.ActualWidth, (int)child2.ActualHeight, 96.0, 96.0, System.Windows.Media.PixelFormats.Pbgra32);
+				renderTargetBitmap.Render(child2);
+				System.Windows.Media.Imaging.PngBitmapEncoder pngBitmapEncoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
+				pngBitmapEncoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(renderTargetBitmap));
+				using (System.IO.FileStream fileStream = System.IO.File.Create(System.IO.Path.Combine(this.directory, "Rentaro-WPF-notification-options.png")))
+				{
+					pngBitmapEncoder.Save(fileStream);
+				}
+				comboBox.IsDropDownOpen = false;
+				window.DialogResult = new bool?(false);
+			}
+		}
+	}
+}
