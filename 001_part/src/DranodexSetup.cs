@@ -9,9 +9,8 @@ using System.Windows.Forms;
 using System.Xml;
 using System.Xml.Linq;
 
-internal static class InstallerBuild {
+internal static partial class InstallerBuild {
     internal const string Version = "0.70.5";
-    internal const string PayloadHash = "7A34A83FB2CEDD18334F5BF95EFBD4AA0E0D3833BBC2F9E655D6188908DAED59";
 }
 
 internal static class DranodexSetup {
