@@ -8,13 +8,8 @@ public sealed class InstallerTests : IDisposable
 {
     readonly string scratch = Directory.CreateTempSubdirectory("rentaro-setup-").FullName;
 
-    static string Installer()
-    {
-        var dir = new DirectoryInfo(AppContext.BaseDirectory);
-        while (!File.Exists(Path.Combine(dir.FullName, "Rentaro.sln"))) dir = dir.Parent!;
-        return Directory.GetFiles(Path.Combine(dir.FullName, "001_part", "bin"), "Dranodex-Setup.exe", SearchOption.AllDirectories)
-            .OrderByDescending(File.GetLastWriteTimeUtc).First();
-    }
+    static string Installer() => typeof(InstallerTests).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
+        .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Installer").Value!;
 
     (int Code, string Temp) Run(params string[] args)
     {
