@@ -20,6 +20,8 @@ public record LoginPoll(string Id, string Secret, string? BrowserCode = null);
 
 public record NameInput(string Username);
 
+public record FriendInput(Guid UserId);
+
 /// <summary>
 /// Chat history is shared only when a caller sets this explicitly.
 /// </summary>

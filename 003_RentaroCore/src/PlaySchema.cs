@@ -22,7 +22,11 @@ public record PlaySnapshot(
     int HeartbeatSeconds = 20,
     int PageLimit = 5,
     int IdleHeartbeatSeconds = 0,
-    [property: System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] string CatalogueVersion = null);
+    [property: System.Text.Json.Serialization.JsonIgnore(Condition=System.Text.Json.Serialization.JsonIgnoreCondition.WhenWritingNull)] string CatalogueVersion = null)
+{
+    /// <summary>Settable: the feed recomputes it for the page it shows.</summary>
+    public bool HasMore { get; set; } = HasMore;
+}
 
 /// <summary>A commit or a cancellable intent against the live room.</summary>
 public record PlayCommand(

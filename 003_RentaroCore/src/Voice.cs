@@ -1,6 +1,9 @@
 namespace Rentaro.Core;
 
-public enum ConnectionQualityState { Rated, Unrated, Reconnecting }
+public enum ConnectionQualityState { Rated, Unrated, Reconnecting, Disconnected }
+
+/// <summary>What an open incoming-call prompt does to the sound of the call already running.</summary>
+public enum IncomingCallEffect { Silence, Duck }
 
 /// <summary>
 /// Callers release implementations with DisposeAsync, since the contract inherits IAsyncDisposable.
@@ -19,4 +22,7 @@ public interface IVoiceTransport : IAsyncDisposable
     void SetVolume(float value);
     void SetParticipantAudio(Guid id, float gain, bool muted);
     Task Start();
+    /// <summary>Holds the playback down while an incoming call rings; Unmute restores it and may repeat.</summary>
+    void Mute(IncomingCallEffect effect);
+    void Unmute();
 }

@@ -10,6 +10,8 @@ public static class VoiceProtocol
     /// </summary>
     public const int Overhead = 45;
     public const int MaxDatagram = 1400;
+    /// <summary>The two packet kinds: an Opus frame, or a probe that the relay echoes.</summary>
+    public const byte Audio = 0, Heartbeat = 1;
     public static byte[] DirectionKey(byte[] master, bool upstream)
     {
         return HMACSHA256.HashData(master, Encoding.ASCII.GetBytes(upstream ? "rentaro-v1-up" : "rentaro-v1-down"));
@@ -33,6 +35,23 @@ public static class VoiceProtocol
         aes.Encrypt(nonce, payload, packet.AsSpan(HeaderSize, payload.Length),
             packet.AsSpan(packet.Length - 16), packet.AsSpan(0, HeaderSize));
         return packet;
+    }
+
+    /// <summary>
+    /// The inverse of Seal: the payload, or null when the header is malformed or the packet does
+    /// not authenticate under the key.
+    /// </summary>
+    public static byte[]? Open(byte[] packet, byte[] key)
+    {
+        if (!Header(packet, out _, out _)) return null;
+        Span<byte> nonce = stackalloc byte[12];
+        nonce.Clear();
+        packet.AsSpan(HeaderSize - 8, 8).CopyTo(nonce[4..]);
+        var payload = new byte[packet.Length - Overhead];
+        using var aes = new AesGcm(key, 16);
+        try { aes.Decrypt(nonce, packet.AsSpan(HeaderSize, payload.Length), packet.AsSpan(packet.Length - 16), payload, packet.AsSpan(0, HeaderSize)); }
+        catch (CryptographicException) { return null; }
+        return payload;
     }
 
     public static bool Header(ReadOnlySpan<byte> data, out Guid session, out ulong counter)

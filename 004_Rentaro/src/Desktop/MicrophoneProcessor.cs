@@ -17,6 +17,8 @@ public sealed record MicrophoneOptions(float Gain, VoiceInputMode Mode, float Th
         s.NoiseSuppressionMode == "deepfilter" ? "deepfilter" : "standard");
 }
 
+public enum NoiseFilterStatus { Off, Standard, PreparingEnhanced, Enhanced, EnhancedUnavailable }
+
 /// <summary>
 /// All mutable state is guarded by gate. Frames are 960 samples and are filtered as two 480-sample
 /// blocks.

@@ -19,3 +19,6 @@ public sealed class MicrophoneQualityEvaluator
         frames = 0; clipped = 0; loudestDb = -96;
     }
 }
+
+/// <summary>Listening is the state before the first 2 s judgement.</summary>
+public enum MicrophoneQuality { Listening, NoSignal, TooQuiet, LowVolume, Clipping, Good }

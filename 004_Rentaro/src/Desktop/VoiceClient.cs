@@ -58,7 +58,7 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
     {
         this.grant = grant; this.settings = settings; microphoneOptions = MicrophoneOptions.From(settings);
         cancel = CancellationTokenSource.CreateLinkedTokenSource(sessionToken);
-        volume = new VolumeSampleProvider(mixer) { Volume = settings.Volume };
+        volume = new VolumeSampleProvider(mixer) { Volume = level = settings.Volume };
         microphoneProcessor.EnhancedUnavailable += error => Report(error, "Усиленное шумоподавление недоступно. Используется обычное.");
     }
 
@@ -73,7 +73,11 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
         }
     }
 
-    public void SetVolume(float value) => volume.Volume = value;
+    float level = 1, duck = 1;
+    public void SetVolume(float value) { level = value; volume.Volume = level * duck; }
+    /// <summary>Ducks playback to a quarter, or silences it, until Unmute.</summary>
+    public void Mute(IncomingCallEffect effect) { duck = effect == IncomingCallEffect.Silence ? 0 : 0.25f; volume.Volume = level * duck; }
+    public void Unmute() { duck = 1; volume.Volume = level; }
 
     public async Task Start()
     {
@@ -151,7 +155,7 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
         capture.StartRecording();
     }
 
-    static MMDevice Find(MMDeviceEnumerator e, string? id, DataFlow flow)
+    internal static MMDevice Find(MMDeviceEnumerator e, string? id, DataFlow flow)
     { if (id is not null) try { return e.GetDevice(id); } catch (Exception) { } return e.GetDefaultAudioEndpoint(flow, Role.Communications); }
 
     async Task SendAudio()

@@ -488,7 +488,7 @@ internal sealed class ChatImageGallery : Window
                 ConfigureViewport(reset: false);
                 UpdateActions();
             }
-            Task<byte[]> download = cache.Download(chat, item, preload: false, ct, support);
+            Task<byte[]> download = cache.Download(chat, item, thumbnail: false, ct, support);
             // The delayed thumbnail is started only when no cached one is already showing.
             if (cached is null)
                 _ = ShowThumbnailWhileLoading(item, download, ct);
@@ -535,11 +535,11 @@ internal sealed class ChatImageGallery : Window
                 if (unavailable)
                 {
                     image.Source = null;
-                    if (!support) cache.Forget(chat, item.Id, delete: true);
+                    if (!support) cache.Forget(chat, item.Id, notify: true);
                 }
                 else if (!support && exception is FileFormatException or NotSupportedException)
                 {
-                    cache.Forget(chat, item.Id, delete: false);
+                    cache.Forget(chat, item.Id, notify: false);
                 }
                 status.Text = UiText.Translate("Не удалось загрузить изображение");
                 statusBadge.VerticalAlignment = VerticalAlignment.Center;

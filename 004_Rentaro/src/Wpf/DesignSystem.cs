@@ -33,6 +33,21 @@ internal static class RentaroDesign
     /// </summary>
     public static string Hex(string key) => ((SolidColorBrush)Brush(key)).Color.ToString();
     internal static readonly string[] ProfileAccents = ["#5865F2","#438BFF","#2FBDA5","#CC69B4","#C69B54"];
+    static string accentHex = "";
+    /// <summary>
+    /// Setting a colour such as "#2FBDA5" replaces the primary accent in every window; a blank or
+    /// unreadable value leaves the current one.
+    /// </summary>
+    public static string AccentHex
+    {
+        get => accentHex;
+        set
+        {
+            if (string.IsNullOrWhiteSpace(value) || value == accentHex) return;
+            try { var brush = new SolidColorBrush((System.Windows.Media.Color)ColorConverter.ConvertFromString(value)); brush.Freeze(); tokens["Accent.Primary"] = brush; accentHex = value; }
+            catch (FormatException) { }
+        }
+    }
     public static Color Color(string key) => (Color)tokens[key];
     public static Brush Brush(string key) => (Brush)tokens[key];
     /// <summary>

@@ -4,7 +4,7 @@ using Rentaro.Core;
 
 namespace Rentaro.Wpf;
 
-public sealed class PersonItem(Person person, string detail = "") : Bindable
+public class PersonItem(Person person, string detail = "") : Bindable
 {
     private bool isFavorite;
     private bool canJoinGameRoom;
@@ -48,6 +48,18 @@ public sealed class PersonItem(Person person, string detail = "") : Bindable
         "Join the game room");
 
     public string PrivateNote { get; init; } = "";
+
+    private string status = "";
+
+    /// <summary>
+    /// The answer given to a friend request shown by this item: "friend" once accepted, "none"
+    /// once declined, empty while open.
+    /// </summary>
+    public string Status
+    {
+        get => status;
+        set => Set(ref status, value);
+    }
 
     public string NoteHint => PrivateNote.Length == 0
         ? UiText.Translate("Личная заметка")
@@ -142,6 +154,42 @@ public sealed class PersonItem(Person person, string detail = "") : Bindable
             foreach (char value in Name) hash = (hash ^ value) * 16777619;
             return Palette[(uint)hash % Palette.Length];
         }
+    }
+}
+
+/// <summary>
+/// A missed call in the calls list: the caller, shown and called back like any person, with the
+/// call and the chat it can still be joined from.
+/// </summary>
+public sealed class MissedItem(Person caller, string detail, Guid callId, Guid chatId) : PersonItem(caller, detail)
+{
+    public Guid CallId => callId;
+    public Guid ChatId => chatId;
+}
+
+/// <summary>
+/// A group call still running that the user may join late. CanJoin and Status change while a join
+/// runs or after it fails.
+/// </summary>
+public sealed class JoinableCallItem(JoinableCall call) : Bindable
+{
+    private bool canJoin = call.CanJoin;
+    private string status = "";
+
+    public Guid Id => call.Id;
+    public string Title => string.Join(", ", call.Members.Select(member => member.Username));
+    public string Detail => $"{call.Members.Length + call.Reserved}/{call.Capacity}";
+
+    public bool CanJoin
+    {
+        get => canJoin;
+        set => Set(ref canJoin, value);
+    }
+
+    public string Status
+    {
+        get => status;
+        set => Set(ref status, value);
     }
 }
 
@@ -258,6 +306,9 @@ public sealed class ConversationItem(ChatSummary chat, bool online = false) : Bi
 
 public sealed class MessageItem : Bindable
 {
+    /// <summary>The most pinned messages one chat can hold.</summary>
+    public const int OrganisationLimit = 50;
+
     private ChatMessage message;
     private bool sameSender;
     private string day;
@@ -416,6 +467,7 @@ public sealed class MessageItem : Bindable
         : $"{UiText.Translate("Отправлено")} · {UiText.Translate("Доставлено")}: {delivered}/{recipients} · {UiText.Translate("Прочитано")}: {read}/{recipients}";
 
     public long Id => message.Id;
+    public Guid ChatId => message.ChatId;
     public Guid SenderId => message.SenderId;
     public DateTimeOffset At => message.At;
     public string Sender => message.Sender;

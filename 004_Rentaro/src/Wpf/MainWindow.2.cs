@@ -313,7 +313,7 @@ public partial class MainWindow
 			latestCurrentInvitations.Length + 1 > latestCapacity)
 			throw new InvalidOperationException(UiText.Translate("Число свободных мест изменилось. Откройте приглашения заново."));
 		await PlayScreen.SendRoomInvitation(new PlayCommand(Guid.NewGuid(), "invite",
-			latest.Version, latest.Id, Recipient: selected, Capacity: latestCapacity));
+			latest.Version, latest.Id, PeerId: selected, Capacity: latestCapacity));
 	}
 
 	private async void PlayNav_Click(object sender, RoutedEventArgs e)
@@ -399,7 +399,7 @@ public partial class MainWindow
 		catch (OperationCanceledException) when (ct.IsCancellationRequested) { }
 		catch (Exception ex)
 		{
-			AppDiagnostics.Record(ex); if (vm.ShowPlay) ShowNotice(UiText.Translate("Не удалось обновить комнаты"), UiText.Translate("Проверьте соединение и нажмите «Играть» для повтора."), error: false);
+			AppDiagnostics.Record(ex); if (vm.ShowPlay) ShowNotice(UiText.Translate("Не удалось обновить комнаты"), UiText.Translate("Проверьте соединение и нажмите «Играть» для повтора."));
 		}
 		finally { playGate.Release(); }
 	}

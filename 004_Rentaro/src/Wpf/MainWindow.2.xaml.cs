@@ -175,7 +175,7 @@ public partial class MainWindow
                     ? UiText.Translate("Откройте переписку, чтобы прочитать сообщение.")
                     : last.Text, text ? null : AvatarFor(last.SenderId),
                 text ? null : last.Sender,
-                () => OpenChat(summary.Id),
+                () => _ = Run(() => OpenChat(summary)),
                 UiText.Translate("Открыть переписку"),
                 UiText.Translate("СООБЩЕНИЯ"),
                 false);
@@ -223,7 +223,7 @@ public partial class MainWindow
             ct.ThrowIfCancellationRequested();
             foreach (var (id, newest) in await Task.WhenAll(group.Select(async chat =>
                      {
-                     var through = await api.Send<object, long>(
+                     var through = await api.Post<long>(
                          $"api/chats/{chat.Id}/delivered", new { through = chat.LastMessageId }, ct);
                      return (chat.Id, through);
                      })))

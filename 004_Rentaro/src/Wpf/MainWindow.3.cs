@@ -11,7 +11,7 @@ public partial class MainWindow : Window
         MessageLibraryWindow window = null!;
         // The loader takes a paging cursor (null for the first page) and returns entries with the
         // next cursor, where null means no further pages.
-        window = new MessageLibraryWindow(chatTitle, pinned, account, async before =>
+        window = new MessageLibraryWindow(pinned, async before =>
         {
             ThrowIfOrganisationChanged();
             if (preview)
@@ -31,14 +31,14 @@ public partial class MainWindow : Window
             var page = await account.Get<SavedMessagePage>("api/messages/saved?limit=30" + (before is null ? "" : "&before=" + before.Value));
             ThrowIfOrganisationChanged();
             return new MessageLibraryPage(page.Items.Select(x => new MessageLibraryEntry(x.Message, x.ChatTitle)).ToArray(), page.NextBefore);
-        }, async message =>
+        }, remove: async message =>
         {
             ThrowIfOrganisationChanged();
             // The second argument picks pin over save and false clears it, so removal undoes
             // whichever list this window shows.
             await SetMessageOrganisation(message, pinned, false, account);
             ThrowIfOrganisationChanged();
-        }, async message =>
+        }, open: async message =>
         {
             ThrowIfOrganisationChanged();
             var summary = vm.Conversations.FirstOrDefault(c => c.Id == message.ChatId)?.Chat;

@@ -186,15 +186,15 @@ public partial class MainWindow
 
     private async void FriendCall_Click(object sender, RoutedEventArgs e)
     {
-        if ((sender as FrameworkElement)?.DataContext is PersonItem person) await Dial(person.Id);
+        if ((sender as FrameworkElement)?.DataContext is PersonItem person) await StartCallAsync(person.Id);
     }
 
     private async Task Dial(Guid user)
     {
         await Run(async () =>
         {
-            state = await api.Send<StateView>($"api/calls/start?user={user}", null, false);
-            RefreshState(state, true);
+            state = await api.Post<StateView>($"api/calls/start?user={user}");
+            RefreshState(state);
         });
     }
 
@@ -270,17 +270,16 @@ public partial class MainWindow
         if (preview) { vm.Missed.Remove(item); return; }
         await Run(async () =>
         {
-            using var response = await api.Request(HttpMethod.Post, $"api/missed/{item.CallId}/join?chat={item.ChatId}", null);
             // 404, 409 and 403 mean the call can no longer be joined. The entry is removed with a
-            // message instead of an error. Other failures go through `Ensure`.
-            if (response.StatusCode is System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.Conflict
+            // message instead of an error. Other failures reach `Run`.
+            try { await api.Send($"api/missed/{item.CallId}/join?chat={item.ChatId}"); }
+            catch (ServiceException exception) when (exception.StatusCode is System.Net.HttpStatusCode.NotFound or System.Net.HttpStatusCode.Conflict
                 or System.Net.HttpStatusCode.Forbidden)
             {
                 vm.Missed.Remove(item);
                 AddError(UiText.Translate("Звонок уже завершён."));
                 return;
             }
-            await api.Ensure(response);
             await NavigateToChat(item.ChatId);
             // Every duplicate entry for the same call and chat is removed. `ToArray` avoids
             // changing the collection while enumerating it.
@@ -322,7 +321,7 @@ public partial class MainWindow
                 LoadPreview(true);
                 return;
             }
-            await Dial(target.Id);
+            await StartCallAsync(target.Id);
         });
     }
 
@@ -449,7 +448,7 @@ public partial class MainWindow
         {
             if (state?.Call is { Play: true })
             {
-                await InvitePlayFriends();
+                await InvitePlayFriends(null);
                 return;
             }
             // Without a server state, friends are built from the displayed list.
@@ -522,12 +521,12 @@ public partial class MainWindow
         var session = new CallSession();
         incomingSession = session;
         incomingCallId = call.Id;
-        var ringtone = incomingRingtone = new Ringtone(settings, new RingtoneState(!call.Joined, DateTime.Now, call.Invited.Count));
+        var ringtone = incomingRingtone = new Ringtone(settings, new RingtoneState(!call.Joined, DateTime.Now, call.Invited.Length));
         call = state?.Call ?? call;
         // The prompt is treated as a group prompt when the call is already joined or more than one
         // person is invited.
-        var incomingGroup = call.Joined || call.Invited.Count > 1;
-        var prompt = IncomingCallText.Prompt(call.Title, incomingGroup ? call.Invited.Select(person => person.Name) : [], incomingGroup);
+        var incomingGroup = call.Joined || call.Invited.Length > 1;
+        var prompt = IncomingCallText.Prompt(call.Title, incomingGroup ? call.Invited.Select(person => person.Username) : [], incomingGroup);
         // The token is cancelled either by the session (`CancelIncomingInvitation`) or by the
         // window lifetime.
         var tokenSource = CancellationTokenSource.CreateLinkedTokenSource(session.Token, lifetime.Token);
@@ -537,15 +536,15 @@ public partial class MainWindow
             // path.
             voice?.Mute(settings.IncomingEffect);
             var activateOnAccept = settings.ActivateOnCallAccepted;
-            DialogResult result = DialogResult.No;
+            DialogResult result = Rentaro.Wpf.DialogResult.No;
             var window = new CallAlertWindow(settings, IncomingCallText.CallType(call.Play), call.Title, prompt,
-                incomingGroup ? call.Invited.Select(person => person.Name) : [], tokenSource.Token, cancelIcon: "IPhoneEnd", startExpiry: false)
+                incomingGroup ? call.Invited.Select(person => person.Username) : [], tokenSource.Token, cancelIcon: "IPhoneEnd", startExpiry: false)
             {
                 AllowResponsesDuringAnimation = true,
                 FirstSecondaryText = UiText.Translate("Игра")
             };
             window.SetAlert(alarmState: settings.Alarm == Rentaro.Desktop.AlarmAction.DisplayFinalAnimationFrame);
-            incomingWindow = window;
+            incomingWindow = session.Window = window;
             if (manual)
             {
                 window.Prepare();
@@ -560,14 +559,14 @@ public partial class MainWindow
             }
             window.BeginCancellation();
             // "Yes" accepts, the secondary button accepts into play, and anything else rejects.
-            var response = call.Joined ? "accept" : result switch { DialogResult.Yes => "accept", DialogResult.Second => "accept-play", _ => "reject" };
+            var response = call.Joined ? "accept" : result switch { Rentaro.Wpf.DialogResult.Yes => "accept", Rentaro.Wpf.DialogResult.Second => "accept-play", _ => "reject" };
             StateView? accepted = null;
             if (response is "accept" or "accept-play")
             {
                 // The invitation is marked answered before the post, so it stops ringing even if
                 // the post fails.
                 answeredInvitation = call.Id;
-                var scrubbedState = await api.Post<StateView>($"api/calls/{response}?invitationAttempt={window.ReviewAttemptId}&callId={call.Id}", null, false, tokenSource.Token);
+                var scrubbedState = await api.Post<StateView>($"api/calls/{response}?invitationAttempt={window.ReviewAttemptId}&callId={call.Id}", null, tokenSource.Token);
                 // On a manual late join with microphone-mute mode, the new state is held back and
                 // the window stays open for `PresentAcceptanceReview`. Otherwise the state is
                 // applied and the window dismissed.
@@ -580,16 +579,12 @@ public partial class MainWindow
             {
                 try
                 {
-                    using var outcome = await api.Request(HttpMethod.Post, $"api/calls/{response}?invitationAttempt={window.ReviewAttemptId}&callId={call.Id}", null, tokenSource.Token);
-                    // 408 and 410 mean the invitation expired. This is recorded, not reported as
-                    // an error.
-                    if (outcome.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.Gone)
-                        expiredInvitation = call.Id;
-                    else
-                        await api.Ensure(outcome);
+                    await api.Send($"api/calls/{response}?invitationAttempt={window.ReviewAttemptId}&callId={call.Id}", null, false, tokenSource.Token);
                 }
                 catch (OperationCanceledException) when (!tokenSource.IsCancellationRequested) { }
-                catch (ApiException ex) when (ex.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.Gone or System.Net.HttpStatusCode.NotFound)
+                // 408, 410 and 404 mean the invitation expired. This is recorded, not reported
+                // as an error.
+                catch (ServiceException ex) when (ex.StatusCode is System.Net.HttpStatusCode.RequestTimeout or System.Net.HttpStatusCode.Gone or System.Net.HttpStatusCode.NotFound)
                 {
                     expiredInvitation = call.Id;
                 }
@@ -598,7 +593,7 @@ public partial class MainWindow
             }
             if (accepted is not null) await PresentAcceptanceReview(accepted, manual, tokenSource.Token);
         }
-        catch (OperationCanceledException) when (!tokenSource.IsCancellationRequested) { }
+        catch (OperationCanceledException) when (tokenSource.IsCancellationRequested) { }
         catch (Exception ex) { AppDiagnostics.Record(ex); AddError(UiText.Translate("Не удалось обработать входящий звонок.")); }
         finally
         {

@@ -44,7 +44,7 @@ public partial class MainWindow
         catch (Exception) when (!session.IsCurrent) { }
     }
 
-    private async Task SendPlayAsync(PlayCommand command)
+    private async Task ExecutePlay(PlayCommand command)
     {
         if (preview) throw new InvalidOperationException(UiText.Translate("Предпросмотр: серверные действия недоступны."));
         // A command retried with the same OperationId is resent as first prepared, keeping a

@@ -133,7 +133,7 @@ public partial class MainWindow
                 this.loginSession?.Cancel();
                 await this.StopVoice();
                 if (this.api.Token is not null)
-                        try { await api.Send("api/logout", authenticated: false); }
+                        try { await api.RevokeLoginToken(api.Token); }
                         catch (Exception) { }
                 this.api.SetToken(null);
                 this.settings.Token = null;
@@ -265,11 +265,11 @@ public partial class MainWindow
                         RefreshHistoryActions();
                         // These counts are raised by name because the collections behind them were
                         // cleared.
-                        this.vm.Changed(nameof(AppViewModel.FriendCount),
-                                nameof(AppViewModel.OnlineCount),
-                                nameof(AppViewModel.MemberCount),
-                                nameof(AppViewModel.MemberColumns),
-                                nameof(AppViewModel.MemberCardHeight));
+                        this.vm.Changed(nameof(MainViewModel.FriendCount),
+                                nameof(MainViewModel.OnlineCount),
+                                nameof(MainViewModel.MemberCount),
+                                nameof(MainViewModel.MemberColumns),
+                                nameof(MainViewModel.MemberCardHeight));
                 }
                 finally
                 {
@@ -304,7 +304,7 @@ public partial class MainWindow
                         PlayConversationsButton.Visibility = Visibility.Collapsed;
                 TopSearch.Visibility = PlayTopSearch.Visibility = Visibility.Collapsed;
                 ContextDivider.Visibility = TopContext.Visibility = Visibility.Visible;
-                TopContext.Text = Rentaro.Core.UiText.Translate("Добро пожаловать");
+                TopContext.Text = UiText.Translate("Добро пожаловать");
         }
 
         private async void Login_Click(object sender, RoutedEventArgs e)
@@ -338,7 +338,7 @@ public partial class MainWindow
                 if (this.preview)
                 {
                         this.ShowNotice("Предпросмотр экрана входа",
-                                Rentaro.Core.UiText.Translate("В приложении откроется официальный сайт Steam для подтверждения входа."));
+                                UiText.Translate("В приложении откроется официальный сайт Steam для подтверждения входа."));
                         return;
                 }
                 if (signingIn || this.disposed) return;
@@ -506,7 +506,7 @@ public partial class MainWindow
                 // Everything below runs at most once per 1000 ms.
                 if (now - this.lastQualityTick < 1000) return;
                 this.lastQualityTick = now;
-                RefreshVoiceQuality(now, launchAutomatic: true);
+                RefreshVoiceQuality(now, collectSample: true);
                 MarkRead();
         }
 
@@ -549,7 +549,7 @@ public partial class MainWindow
                 this.nextTypingPulse = now + 3000;
                 this.typingActive = true;
                 try { await api.Send($"api/chats/{id}/typing", new TypingInput(true),
-                        cancellationToken: this.chatSession?.Token ?? this.lifetime.Token); }
+                        ct: this.chatSession?.Token ?? this.lifetime.Token); }
                 catch (Exception) { }
                 finally { this.typingSending = false; }
         }
@@ -564,7 +564,7 @@ public partial class MainWindow
                 this.typingActive = false;
                 this.nextTypingPulse = 0;
                 try { await api.Send($"api/chats/{id}/typing", new TypingInput(false),
-                        cancellationToken: lifetime.Token); }
+                        ct: lifetime.Token); }
                 catch (Exception) { }
         }
 
@@ -658,8 +658,8 @@ public partial class MainWindow
 				&& this.NoticeCard.Visibility == Visibility.Visible
 				&& this.statusNotice is null && !this.persistentNotice) return;
                 bool success = status == "Заявка отправлена";
-                ShowNotice(connection ? UiText.Translate("Восстанавливаем связь") : success ? Rentaro.Core.UiText.Translate("Готово") : "Dranodex",
-                        Rentaro.Core.UiText.Translate(status), connection, success);
+                ShowNotice(connection ? UiText.Translate("Восстанавливаем связь") : success ? UiText.Translate("Готово") : "Dranodex",
+                        UiText.Translate(status), connection, success);
                 // Set after ShowNotice, because ShowNotice clears statusNotice.
                 if (connection || status == OutgoingCallStatus) this.statusNotice = status;
         }

@@ -15,7 +15,7 @@ public partial class MainWindow
     {
         if ((sender as System.Windows.FrameworkElement)?.DataContext is PersonItem person)
         {
-            await this.Run(() => this.Dial(person.Id));
+            await this.Run(() => this.StartCallAsync(person.Id));
         }
     }
 

@@ -14,19 +14,15 @@ using System.Windows.Media.Effects;
 using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Rentaro.Core;
-using Rentaro.Audio;
 using Rentaro.Desktop;
 using Rentaro.LiveKit;
 using Microsoft.AspNetCore.SignalR.Client;
 using NAudio.Wave;
-using Concentus.Oggfile;
 using Concentus.Structs;
-using Set = Rentaro.Core.TaggingSet;
 using Velopack;
 using Velopack.Sources;
 using WpfApp = System.Windows.Application;
 using WpfKeyEventArgs = System.Windows.Input.KeyEventArgs;
-using MessageBox = Rentaro.Desktop.AppMessageBox;
 using Button = System.Windows.Controls.Button;
 using FormsScreen = System.Windows.Forms.Screen;
 using Message = Rentaro.Core.ChatMessage;
@@ -40,7 +36,7 @@ public partial class MainWindow : Window
     /// given feedback is not prompted again.
     /// </summary>
     private bool LeaveCompletedFeedback(CallFeedbackPrompt prompt) => !completedFeedback.Contains(prompt.CallId);
-    internal static string Text(string ru, string uk, string en) => QuickSwitcherWindow.T(ru, uk, en);
+    internal static string Text(string ru, string uk, string en) => OrganisationText.T(ru, uk, en);
     private bool IsSelectedUser(Person p) => p.Username == chat!.Title;
     /// <summary>
     /// Only pending requests addressed to the current user count as incoming.

@@ -16,7 +16,7 @@ namespace Rentaro.Wpf
 		{
 			public System.Threading.CancellationToken ct;
 			public MainWindow bmp;
-			public System.Threading.CancellationTokenSource operation;
+			public CallSession operation;
 			public string token;
 			public System.Guid actor;
 			public Rentaro.Core.CallView call;

@@ -117,6 +117,7 @@ public partial class MainWindow {
         foreach (var item in vm.Messages) item.AvatarUrl = AvatarFor(item.SenderId);
         vm.Friends.Clear(); foreach (var person in next.Friends) vm.Friends.Add(new PersonItem(person, "") { PrivateNote = next.Preferences?.Notes.FirstOrDefault(n => n.FriendId == person.Id)?.Text ?? "" });
         SyncFriendRequests(next.Requests);
+        RefreshFriendGameActions();
         // ToDictionary throws if the server sends the same friend id twice.
         var peopleById = next.Friends.ToDictionary(person => person.Id);
         vm.JoinableCalls.Clear();
@@ -125,8 +126,10 @@ public partial class MainWindow {
         vm.Missed.Clear();
         foreach (var item in next.Missed) {
             // The friend-list record is used when there is one; otherwise the caller data from the
-            // missed-call entry itself.
-            vm.Missed.Add(new PersonItem(peopleById.GetValueOrDefault(item.From.Id, item.From), item.At.ToLocalTime().ToString("dd.MM · HH:mm")));
+            // missed-call entry itself. The call is joined from its own chat, else from the direct
+            // chat with the caller.
+            var callChat = next.Chats?.FirstOrDefault(c => c.CallId == item.Id) ?? next.Chats?.FirstOrDefault(c => c.UserId == item.From.Id);
+            vm.Missed.Add(new MissedItem(peopleById.GetValueOrDefault(item.From.Id, item.From), item.At.ToLocalTime().ToString("dd.MM · HH:mm"), item.Id, callChat?.Id ?? Guid.Empty));
         }
         // seenMissed.Add is evaluated first, so every id is recorded. On the first refresh
         // notificationBaseline is false: calls already missed are marked seen without alerts.

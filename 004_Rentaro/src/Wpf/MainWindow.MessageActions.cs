@@ -10,7 +10,6 @@ using Rentaro.Desktop;
 using Rentaro.LiveKit;
 using MessageBox = System.Windows.MessageBox;
 using System.Windows.Threading;
-using Rentaro.Wpf.Support;
 
 namespace Rentaro.Wpf;
 
@@ -65,6 +64,7 @@ public partial class MainWindow
         };
         // Passing true still delivers scroll events that inner controls mark handled.
         MessageList.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(MessagesScrolled), true);
+        ConversationList.ContextMenuOpening += ConversationContext_Opening;
     }
     private void MessagesScrolled(object sender, ScrollChangedEventArgs e)
     {

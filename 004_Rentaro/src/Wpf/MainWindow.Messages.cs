@@ -131,14 +131,16 @@ public partial class MainWindow
             // The relative menu would remain positioned against the old hidden layout.
             if (change.NewValue is false || menu.IsOpen) await Run(() => close(null, EventArgs.Empty));
         }
-        LocationChanged += close; StateChanged += close;
-        MessageList.LayoutUpdated += layoutChanged;
-        IsVisibleChanged += visibility;
-        MessageList.IsVisibleChanged += visibility;
-        row.Unloaded += rowUnloaded;
-        row.DataContextChanged += rowDataChanged;
-        SizeChanged += sizeChanged;
-        vm.Messages.CollectionChanged += itemsChanged;
+        // fs watches the menu: any change of the window, chat, account, row or list closes it.
+        var watch = new fs { bng = this, chatId = startedChat, owner = owner, row = row, message = message, menu = menu, rowBounds = rowBoundsSnapshot };
+        LocationChanged += watch.bnj; StateChanged += watch.bnj;
+        MessageList.LayoutUpdated += watch.bno;
+        IsVisibleChanged += watch.bnl;
+        MessageList.IsVisibleChanged += watch.bnl;
+        row.Unloaded += watch.bnn;
+        row.DataContextChanged += watch.bnm;
+        SizeChanged += watch.bnk;
+        vm.Messages.CollectionChanged += watch.bnp;
         void itemsChanged(object? _, NotifyCollectionChangedEventArgs change)
         {
             var changed = change.Action switch
@@ -164,23 +166,9 @@ public partial class MainWindow
             if (shouldClose) await Run(() => close(null, EventArgs.Empty));
         }
         // handledEventsToo is true so scroll events already handled inside the list still arrive.
-        MessageList.AddHandler(ScrollViewer.ScrollChangedEvent, (ScrollChangedEventHandler)scrolled, true);
+        MessageList.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(watch.bnq), true);
         // Every handler added above is removed here, whichever way the menu closed.
-        menu.Closed += (_, __) =>
-        {
-            LocationChanged -= close; StateChanged -= close;
-            MessageList.LayoutUpdated -= layoutChanged;
-            IsVisibleChanged -= visibility;
-            MessageList.IsVisibleChanged -= visibility;
-            row.Unloaded -= rowUnloaded;
-            row.DataContextChanged -= rowDataChanged;
-            SizeChanged -= sizeChanged;
-            vm.Messages.CollectionChanged -= itemsChanged;
-            MessageList.RemoveHandler(ScrollViewer.ScrollChangedEvent, (ScrollChangedEventHandler)scrolled);
-            // Another menu may already be visible (for example a viewport observer
-            // from the row being replaced). Never forget its owner in that case.
-            if (ReferenceEquals(evaluatedMenu, menu)) evaluatedMenu = null;
-        };
+        menu.Closed += watch.bnr;
         // Recorded before opening so the next menu can close this one.
         evaluatedMenu = menu; menu.IsOpen = true;
     }

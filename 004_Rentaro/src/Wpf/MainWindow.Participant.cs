@@ -6,7 +6,7 @@ public partial class MainWindow
 {
     private void SetParticipantAudio()
     {
-        if (!loadingParticipant || participantId is not { } id) return;
+        if (loadingParticipant || participantId is not { } id) return;
         // The slider is a percentage turned into a gain factor: 75 gives 0.75.
         var audio = new ParticipantAudio((float)ParticipantVolume.Value / 100F, ParticipantMuted.IsChecked == true);
         // A running voice session takes the change at once; otherwise it is stored in settings.

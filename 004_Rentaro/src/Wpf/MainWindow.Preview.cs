@@ -8,7 +8,7 @@ public partial class MainWindow
     /// The call flag switches the call indicator, title and subtitle between a group call and a
     /// direct chat.
     /// </summary>
-    private void LoadPreview(bool call)
+    private void LoadPreview(bool call = true)
     {
         // Keep the preview aligned with the production rail. In particular, a selected
         // conversation must be displayed without the Favorites track behind the chat.
@@ -41,8 +41,8 @@ public partial class MainWindow
         // Index 1 is the first friend, shown as speaking.
         if (vm.Members.Count > 1) vm.Members[1].IsSpeaking = true;
         vm.Missed.Clear();
-        vm.Missed.Add(new PersonItem(new Person(Guid.NewGuid(), "roxfix", false), "Сегодня · 14:32"));
-        vm.Missed.Add(new PersonItem(new Person(Guid.NewGuid(), "max", false), "Вчера · 21:15"));
+        vm.Missed.Add(new MissedItem(new Person(Guid.NewGuid(), "roxfix", false), "Сегодня · 14:32", Guid.NewGuid(), vm.Conversations[1].Id));
+        vm.Missed.Add(new MissedItem(new Person(Guid.NewGuid(), "max", false), "Вчера · 21:15", Guid.NewGuid(), vm.Conversations[3].Id));
         // The selection is made with loadingChat raised; chat and currentChat are then assigned
         // directly.
         loadingChat = true;
@@ -53,7 +53,7 @@ public partial class MainWindow
         vm.CanSend = true;
         LoadPreviewMessages("nikita");
         Navigate("chat");
-        vm.Changed(nameof(Model.FriendCount), nameof(Model.OnlineCount), nameof(Model.MemberCount), nameof(Model.MemberColumns), nameof(Model.MemberCardHeight));
+        vm.Changed(nameof(MainViewModel.FriendCount), nameof(MainViewModel.OnlineCount), nameof(MainViewModel.MemberCount), nameof(MainViewModel.MemberColumns), nameof(MainViewModel.MemberCardHeight));
     }
 
     private void LoadPreviewMessages(string name)

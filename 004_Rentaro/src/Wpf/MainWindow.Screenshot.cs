@@ -27,7 +27,7 @@ public partial class MainWindow
         {
             // One pass over a zeroed 960-sample buffer, with no microphone opened, makes
             // NoiseAllocated and the loaded module list reflect real processing.
-            processor.Process(new short[960], new MicrophoneOptions(), false, true);
+            processor.Process(new short[960], MicrophoneOptions.From(new Settings()), false, true);
             // Single throws if rnnoise.dll is not loaded, or is loaded more than once, so no
             // report gets written in either case.
             var rnnoise = Enumerable.Cast<System.Diagnostics.ProcessModule>(System.Diagnostics.Process.GetCurrentProcess().Modules).Single(m => Path.GetFileName(m.FileName).Equals("rnnoise.dll", StringComparison.OrdinalIgnoreCase));
@@ -121,7 +121,7 @@ public partial class MainWindow
         var onboarding = new ProfileWindow(this, api, new(Guid.Empty, "", true, new("", "", "unspecified", "#5865F2", "friends", "friends", true, true, true, null, null, false), null, null, true, false, null, true), true);
         onboarding.Show(); await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         Capture(onboarding, Path.Combine(directory, "Rentaro-WPF-onboarding.png")); onboarding.Close();
-        var settings = new SettingsWindow(new Settings(), showLibraryStatistics: true);
+        var settings = new SettingsWindow(new Settings(), preview: true, inCall: false);
         settings.Owner = this;
         settings.Show();
         await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);

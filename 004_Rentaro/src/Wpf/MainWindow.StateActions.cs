@@ -18,7 +18,7 @@ public partial class MainWindow
 			{
 				value = ThemedDialog.FriendNote(
 					this,
-					person.Name,
+					person.Username,
 					state?.Preferences?.Notes.FirstOrDefault(n => n.FriendId == person.Id)?.Text ?? "");
 			}
 			finally
@@ -45,7 +45,7 @@ public partial class MainWindow
         vm.PresenceMode = mode;
         settings.ServerPresence = body;
     }
-    async Task FriendOpen(Person? friend)
+    async Task OpenFriendOnline(Person? friend)
     {
         if (friend != null && state?.Friends.Any(p => p.Id == friend.Id) == true) await Run(() => DirectChat(friend.Id, friend.Username)); else
         {
@@ -54,7 +54,7 @@ public partial class MainWindow
             Navigate("friends");
         }
     }
-    async Task NavigateMessage(MessageRef? message)
+    async Task NavigateMessage(ReplyQuote? message)
     { if (message != null) await NavigateHistory(message.Id); }
 
     void AddImageDraftActions(Guid id, ImageDraftSet set, ImageDraft item, Panel actions)

@@ -18,6 +18,7 @@ namespace Rentaro.Wpf
                 SingleReader = true,
                 SingleWriter = false
             });
+            WatchSafeErrors(queue);
             void Offer(string code, string component)
             {
                 if (disposed || api.Token is null || state is null) return;

@@ -192,7 +192,7 @@ public partial class MainWindow
                 // PinnedAt or SavedAt in Unix milliseconds. A shorter page returns null and ends
                 // paging. For example, 50 saved messages give the 50th one's SavedAt as the
                 // cursor, while 37 give null.
-                return new MessageLibraryPage(messages, messages.Count == 50
+                return new MessageLibraryPage([.. messages.Select(m => new MessageLibraryEntry(m, vm.Conversations.FirstOrDefault(c => c.Id == m.ChatId)?.Name ?? chatTitle))], messages.Count == 50
                     ? pinned ? messages[^1].PinnedAt!.Value.ToUnixTimeMilliseconds() : messages[^1].SavedAt!.Value.ToUnixTimeMilliseconds()
                     : null);
             },
@@ -267,14 +267,14 @@ public partial class MainWindow
             }
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
-        catch (ApiException exception) when (exception.StatusCode is 401 or 403)
+        catch (Exception exception) when (exception is UnauthorizedAccessException or ServiceException { StatusCode: System.Net.HttpStatusCode.Forbidden })
         {
             // A 401 or 403 means the session is gone, so the whole application is reset instead of
             // showing a notice.
             BeginApplicationReset(OrganisationText.T("Сессия больше не действует",
                 "Сесію більше не діє", "This session is no longer active"));
         }
-        catch (ApiException exception) when (exception.Blurhash == "PINNED_MESSAGES_FULL")
+        catch (ServiceException exception) when (exception.Message == "PINNED_MESSAGES_FULL")
         {
             // The server reports the pin limit with this code. The notice gives the client-side
             // limit.
@@ -283,7 +283,7 @@ public partial class MainWindow
                     $"У чаті може бути до {MessageItem.OrganisationLimit} закріплених повідомлень.",
                     $"A chat can have up to {MessageItem.OrganisationLimit} pinned messages."));
         }
-        catch (ApiException exception)
+        catch (ServiceException exception)
         {
             // Any other API error is shown as a notice with its visible message.
             ThemedDialog.Notice(this, OrganisationText.T("Сохранённые сообщения",
@@ -382,7 +382,7 @@ public partial class MainWindow
         {
             var id = item.Id;
             yield return new QuickDestination("chat/" + id, "chat",
-                item.Name, T("Переписка", "Листування", "Conversation"), "message-square-text", () =>
+                item.Name, Text("Переписка", "Листування", "Conversation"), "message-square-text", () =>
                 {
                     Navigate("messages");
                     return OpenSidebarItem(item);
@@ -400,24 +400,24 @@ public partial class MainWindow
         }
         foreach (var (target, title, subtitle) in new[]
         {
-            ("audio", T("Микрофон и голос", "Мікрофон і голос", "Microphone and voice"), T("Звук, шумоподавление, громкость", "Звук, шумозаглушення, гучність", "Audio, noise reduction, volume")),
-            ("hotkeys", T("Горячие клавиши", "Гарячі клавіші", "Keybinds"), T("Клавиша для разговора и микрофона", "Клавіша для розмови й мікрофона", "Push to talk and mute")),
-            ("notifications", T("Уведомления", "Сповіщення", "Notifications"), T("Не беспокоить, друзья в сети", "Не турбувати, друзі в мережі", "Do not disturb, online friends")),
-            ("sounds", T("Звуки событий", "Звуки подій", "Event sounds"), T("Звонки и сообщения", "Дзвінки та повідомлення", "Calls and messages")),
-            ("app", T("Вид и язык приложения", "Вигляд і мова застосунку", "Appearance and language"), T("Размер текста, плотность, анимации", "Розмір тексту, щільність, анімації", "Text size, density, animations"))
+            ("audio", Text("Микрофон и голос", "Мікрофон і голос", "Microphone and voice"), Text("Звук, шумоподавление, громкость", "Звук, шумозаглушення, гучність", "Audio, noise reduction, volume")),
+            ("hotkeys", Text("Горячие клавиши", "Гарячі клавіші", "Keybinds"), Text("Клавиша для разговора и микрофона", "Клавіша для розмови й мікрофона", "Push to talk and mute")),
+            ("notifications", Text("Уведомления", "Сповіщення", "Notifications"), Text("Не беспокоить, друзья в сети", "Не турбувати, друзі в мережі", "Do not disturb, online friends")),
+            ("sounds", Text("Звуки событий", "Звуки подій", "Event sounds"), Text("Звонки и сообщения", "Дзвінки та повідомлення", "Calls and messages")),
+            ("app", Text("Вид и язык приложения", "Вигляд і мова застосунку", "Appearance and language"), Text("Размер текста, плотность, анимации", "Розмір тексту, щільність, анімації", "Text size, density, animations"))
         })
             yield return new QuickDestination("setting/" + target, "setting",
                 title, subtitle, "settings", () => { ShowSettings(target); return Task.CompletedTask; });
         yield return new QuickDestination("friends", "action", UiText.Translate("Друзья"),
-            T("Открыть список друзей", "Відкрити список друзів", "Open your friends"), "users", () => { Navigate("friends"); return Task.CompletedTask; });
-        yield return new QuickDestination("saved", "action", T("Сохранённые сообщения", "Збережені повідомлення", "Saved messages"),
-            T("Ваши сохранённые сообщения", "Ваші збережені повідомлення", "Your saved messages"), "bookmark", () =>
+            Text("Открыть список друзей", "Відкрити список друзів", "Open your friends"), "users", () => { Navigate("friends"); return Task.CompletedTask; });
+        yield return new QuickDestination("saved", "action", Text("Сохранённые сообщения", "Збережені повідомлення", "Saved messages"),
+            Text("Ваши сохранённые сообщения", "Ваші збережені повідомлення", "Your saved messages"), "bookmark", () =>
         {
             SavedMessages_Click(this, new RoutedEventArgs());
             return Task.CompletedTask;
         });
-        yield return new QuickDestination("keyboard", "action", T("Сочетания клавиш", "Сполучення клавіш", "Keyboard shortcuts"),
-            T("Быстрые действия Dranodex", "Швидкі дії Dranodex", "Dranodex shortcuts"), "keyboard", () =>
+        yield return new QuickDestination("keyboard", "action", Text("Сочетания клавиш", "Сполучення клавіш", "Keyboard shortcuts"),
+            Text("Быстрые действия Dranodex", "Швидкі дії Dranodex", "Dranodex shortcuts"), "keyboard", () =>
         {
             ShowKeyboardReference();
             return Task.CompletedTask;

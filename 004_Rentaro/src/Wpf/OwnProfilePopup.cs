@@ -1,3 +1,5 @@
+using System.Windows.Shapes;
+
 namespace Rentaro.Wpf;
 internal sealed class OwnProfilePopup : Popup
 {

@@ -6,7 +6,7 @@ using System.Runtime.InteropServices;
 using System.Threading;
 using System.Threading.Tasks;
 using Rentaro.Core;
-using Rentaro.Core.RunningGames;
+using static Rentaro.Core.RunningGames;
 
 namespace Rentaro.Wpf;
 

@@ -1075,7 +1075,7 @@ internal sealed class SupportPanel : Grid, IDisposable
         }
     }
 
-    private static BitmapSource Preview(byte[] bytes)
+    internal static BitmapSource Preview(byte[] bytes)
     {
         using MemoryStream stream = new(bytes);
         BitmapImage image = new();

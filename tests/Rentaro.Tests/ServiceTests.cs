@@ -1,0 +1,215 @@
+using System.Net;
+using System.Security.Cryptography;
+using System.Text.Json;
+using Rentaro.Core;
+using Rentaro.Desktop;
+using Rentaro.StubServer;
+using Velopack.Logging;
+using Xunit;
+
+namespace Rentaro.Tests;
+
+/// <summary>The stand-in service, hosted in-process, with its own catalogue file and update folder.</summary>
+public sealed class StandIn : IAsyncLifetime
+{
+    public string Folder { get; } = Directory.CreateTempSubdirectory("rentaro-service").FullName;
+    public string Games => Path.Combine(Folder, "games.json");
+    public string Updates => Path.Combine(Folder, "updates");
+    public ServiceHost Server { get; private set; } = null!;
+
+    public async Task InitializeAsync()
+    {
+        Directory.CreateDirectory(Updates);
+        WriteGames("v1", 2);
+        Server = await ServiceHost.Start("--Games=" + Games, "--Updates=" + Updates);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Server.DisposeAsync();
+        Directory.Delete(Folder, true);
+    }
+
+    public void WriteGames(string version, int count) => File.WriteAllText(Games, JsonSerializer.Serialize(new GameCatalogue(version,
+        Enumerable.Range(0, count).Select(i => new PlayGame("game" + i, "Game " + i, ["casual"], 4, ["pc"])).ToArray()), JsonSerializerOptions.Web));
+}
+
+public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
+{
+    readonly ServiceHost server = standIn.Server;
+
+    /// <summary>Trusts the stand-in's certificate, follows no redirect and records each answer.</summary>
+    sealed class Trusting(ServiceHost server) : DelegatingHandler(new HttpClientHandler
+    {
+        AllowAutoRedirect = false,
+        ServerCertificateCustomValidationCallback = (_, certificate, _, _) => certificate?.Thumbprint == server.Certificate.Thumbprint,
+    })
+    {
+        public List<string> Seen { get; } = [];
+
+        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            var response = await base.SendAsync(request, ct);
+            lock (Seen) Seen.Add(request.RequestUri!.PathAndQuery + " " + (int)response.StatusCode);
+            return response;
+        }
+    }
+
+    sealed class Reports : IProgress<double>
+    {
+        public List<double> Values { get; } = [];
+        public void Report(double value) => Values.Add(value);
+    }
+
+    /// <summary>Plays the browser: loads the sign-in page and follows its redirect back to the app.</summary>
+    async Task Browse(string url, bool wrongCodeFirst)
+    {
+        using var browser = new HttpClient(new Trusting(server));
+        var back = (await browser.GetAsync(url)).Headers.Location!;
+        if (wrongCodeFirst)
+            Assert.Equal(HttpStatusCode.NotFound, (await browser.GetAsync(back.GetLeftPart(UriPartial.Path) + "?code=not-a-code")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await browser.GetAsync(back)).StatusCode);
+    }
+
+    async Task<string> SignIn(ClientApi? api = null, bool wrongCodeFirst = false)
+    {
+        using var own = api == null ? new ClientApi(null, new Trusting(server), server.Https) : null;
+        var client = api ?? own!;
+        Task? browsing = null;
+        // As the program does, the adopted token is set on the same ClientApi.
+        await BrowserLogin.SignIn(client, url => browsing = Browse(url, wrongCodeFirst), client.SetToken, CancellationToken.None);
+        await browsing!;
+        return client.Token!;
+    }
+
+    async Task<ClientApi> SignedIn(Trusting? handler = null) => new(await SignIn(), handler ?? new Trusting(server), server.Http);
+
+    static async Task<Guid> Chat(ClientApi api) => (await api.Get<StateView>("api/state?version=-1")).Chats![0].Id;
+
+    [Fact]
+    public async Task SignInCompletesAfterAWrongCodeAndSignOutRevokesTheToken()
+    {
+        using var api = new ClientApi(null, new Trusting(server), server.Https);
+        await SignIn(api, wrongCodeFirst: true);
+        Assert.StartsWith("player", (await api.Get<StateView>("api/state?version=-1")).Me.Username);
+        await api.Send("api/logout");
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => api.Get<StateView>("api/state?version=-1"));
+    }
+
+    [Fact]
+    public async Task CancelledSignInRevokesTheIssuedToken()
+    {
+        using var api = new ClientApi(null, new Trusting(server), server.Https);
+        using var cancel = new CancellationTokenSource();
+        Task? browsing = null;
+        string? issued = null;
+        // As the program's adoptToken does, a token arriving for a cancelled attempt is refused.
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => BrowserLogin.SignIn(api, url => browsing = Browse(url, false), token =>
+        {
+            issued = token;
+            cancel.Cancel();
+            cancel.Token.ThrowIfCancellationRequested();
+        }, cancel.Token));
+        await browsing!;
+        using var revoked = new ClientApi(issued, new Trusting(server), server.Http);
+        await Assert.ThrowsAsync<UnauthorizedAccessException>(() => revoked.Get<StateView>("api/state?version=-1"));
+    }
+
+    [Theory]
+    [InlineData(true)]
+    [InlineData(false)]
+    public async Task PostedMessageComesBackAndWakesAWait(bool realtime)
+    {
+        var handler = new Trusting(server);
+        using var api = await SignedIn(handler);
+        if (realtime) api.EnableLiveKit();
+        var chat = await Chat(api);
+        var after = (await api.Get<ChatPage>($"api/chats/{chat}/messages")).Chat.LastMessageId;
+        var waiting = Next();
+        await Task.Delay(500);
+        var input = new MessageInput(Guid.NewGuid(), "привет");
+        var posted = await api.Post<ChatMessage>($"api/chats/{chat}/messages", input);
+        Assert.Equal(posted.Id, (await api.Post<ChatMessage>($"api/chats/{chat}/messages", input)).Id);
+        Assert.Equal(posted.Id, (await waiting.WaitAsync(TimeSpan.FromSeconds(5))).Id);
+        Assert.Equal([posted.Id], (await api.Get<ChatPage>($"api/chats/{chat}/messages?after={after}")).Messages.Select(m => m.Id));
+        // Over the hub no waiting GET goes through the HTTP handler.
+        Assert.Equal(realtime, !handler.Seen.Any(s => s.Contains("wait=true")));
+        await api.Post<LiveKitGrant>("api/media/livekit", null);
+
+        async Task<ChatMessage> Next()
+        {
+            while (true)
+                if ((await api.Get<ChatPage>($"api/chats/{chat}/messages?after={after}&wait=true")).Messages is [var first, ..]) return first;
+        }
+    }
+
+    [Fact]
+    public async Task PlayResolvesTheNamedCatalogueReusesItOn304AndRefusesAnInvalidOne()
+    {
+        var handler = new Trusting(server);
+        using var api = await SignedIn(handler);
+        standIn.WriteGames("v2", 3);
+        var snapshot = await api.GetPlay();
+        Assert.Equal(("v2", 3), (snapshot.CatalogueVersion, snapshot.Games.Length));
+        Assert.Same(snapshot.Games, (await api.GetGameCatalogue()).Games);
+        Assert.Contains("/api/games 304", handler.Seen);
+        standIn.WriteGames("", 3);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => api.GetPlay());
+    }
+
+    [Fact]
+    public async Task AnErrorBodyBecomesServiceExceptionWithRetryAfter()
+    {
+        using var api = await SignedIn();
+        var chat = await Chat(api);
+        for (var i = 0; i < 10; i++) await api.Post<ChatMessage>($"api/chats/{chat}/messages", new MessageInput(Guid.NewGuid(), "m" + i));
+        var error = await Assert.ThrowsAsync<ServiceException>(() => api.Post<ChatMessage>($"api/chats/{chat}/messages", new MessageInput(Guid.NewGuid(), "m")));
+        Assert.Equal(("Слишком много сообщений. Подождите немного.", HttpStatusCode.TooManyRequests), (error.Message, error.StatusCode));
+        Assert.InRange(error.RetryAfter!.Value.TotalSeconds, 1, 10);
+    }
+
+    [Fact]
+    public async Task SubmittedFeedbackIsNoLongerPending()
+    {
+        using var api = await SignedIn();
+        var prompt = Assert.Single(await api.GetPendingFeedback());
+        await api.SubmitFeedback(prompt.CallId, new FeedbackSubmission(QualityStars: 4));
+        Assert.Empty(await api.GetPendingFeedback());
+    }
+
+    [Fact]
+    public async Task ImageUploadReportsProgressAndReturnsTheImage()
+    {
+        using var api = await SignedIn();
+        var chat = await Chat(api);
+        var png = new byte[150_000];
+        byte[] header = [0x89, .. "PNG\r\n"u8, 0x1A, (byte)'\n', 0, 0, 0, 13, .. "IHDR"u8, 0, 0, 0x02, 0x80, 0, 0, 0x01, 0xE0];
+        header.CopyTo(png, 0);
+        var progress = new Reports();
+        var image = await api.UploadChatImage(chat, png, progress: progress);
+        Assert.Equal((640, 480), (image.Width, image.Height));
+        Assert.Equal([65536 / 150_000.0, 131072 / 150_000.0, 1], progress.Values);
+    }
+
+    [Fact]
+    public async Task UpdateFeedIsVerifiedAndAPackageDownloadsInRanges()
+    {
+        var package = RandomNumberGenerator.GetBytes(2_500_000);
+        File.WriteAllBytes(Path.Combine(standIn.Updates, "Rentaro.Voice-1.2.0-full.nupkg"), package);
+        var handler = new Trusting(server);
+        using var source = new SignedReleaseSource(new Uri(server.Https + "/updates/"), new ReleaseTrust(server.UpdatePublicKey), handler, Path.Combine(standIn.Folder, "cache"));
+        var asset = Assert.Single((await source.GetReleaseFeed(NullVelopackLogger.Instance, "Rentaro", "win")).Assets);
+        var file = Path.Combine(standIn.Folder, "download.nupkg");
+        await source.DownloadReleaseEntry(NullVelopackLogger.Instance, asset, file, _ => { });
+        Assert.Equal(package, File.ReadAllBytes(file));
+        Assert.Equal(3, handler.Seen.Count(s => s.EndsWith(" 206", StringComparison.Ordinal)));
+    }
+
+    [Fact]
+    public async Task AFeedWhoseSignatureDoesNotMatchIsRefused()
+    {
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        using var source = new SignedReleaseSource(new Uri(server.Https + "/updates/"), new ReleaseTrust(key.ExportSubjectPublicKeyInfoPem()), new Trusting(server));
+        await Assert.ThrowsAsync<CryptographicException>(() => source.GetReleaseFeed(NullVelopackLogger.Instance, "Rentaro", "win"));
+    }
+}
