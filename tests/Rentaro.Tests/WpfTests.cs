@@ -26,6 +26,17 @@ public sealed class WpfLogicTests
         finally { UiText.SetLanguage("ru"); }
     }
 
+    [Fact]
+    public void CallSoundsAreShortMonoWavesUnderTheNamesCallSoundsLoads()
+    {
+        foreach (var name in new[] { "incoming", "outgoing", "connected", "ended", "message" })
+        {
+            using var wave = new NAudio.Wave.WaveFileReader(typeof(UiText).Assembly.GetManifestResourceStream("Rentaro.Sound." + name + ".wav")!);
+            Assert.Equal(1, wave.WaveFormat.Channels);
+            Assert.InRange(wave.TotalTime, TimeSpan.FromMilliseconds(100), TimeSpan.FromSeconds(1));
+        }
+    }
+
     static readonly Guid Me = Guid.NewGuid();
     static PlaySessionView Room(Guid? leader = null, string game = "cs2", int capacity = 5, int confirmed = 1, bool recruiting = true, long until = 200, string[]? games = null) =>
         new(Guid.NewGuid(), 1, leader ?? Guid.NewGuid(), new PlayPreferences(game, SelectedGames: games ?? [game]), capacity, confirmed, 0, recruiting, until, [], "");

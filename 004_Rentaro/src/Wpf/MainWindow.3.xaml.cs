@@ -178,7 +178,7 @@ public partial class MainWindow
         await Run(async () =>
         {
             var chat = preview
-                ? new ChatSummary(Guid.NewGuid(), name, "", 0, 0, "direct")
+                ? new ChatSummary(friendId, name, false, 0, "", 0, true)
                 : await api.Post<ChatSummary>("api/chats/direct", new FriendInput(friendId));
             await NavigateToChat(chat.Id);
         });

@@ -112,7 +112,7 @@ public partial class MainWindow
                 // Runs after the finally, so the shade and shortcut are restored first.
                 // BeginInvoke queues the exit rather than running it inside this call.
                 if (changedLanguage && !this.preview)
-                        this.Dispatcher.BeginInvoke(new Action(async () => await this.Exit(update: true)));
+                        this.Dispatcher.BeginInvoke(new Action(async () => await this.Exit(restart: true)));
         }
 
         /// <summary>

@@ -90,8 +90,8 @@ public partial class MainWindow
         if (organisationOwner is not { } owner) return;
         organisationPreferences = preferences;
         if (!preview && !organisationStore.Save(owner, preferences))
-            ShowNotice(T("Не удалось сохранить", "Не вдалося зберегти", "Could not save"),
-                T("Порядок чатов не записан на диск.", "Порядок чатів не записано на диск.", "The chat order was not written to disk."));
+            ShowNotice(Text("Не удалось сохранить", "Не вдалося зберегти", "Could not save"),
+                Text("Порядок чатов не записан на диск.", "Порядок чатів не записано на диск.", "The chat order was not written to disk."));
         ApplyOrganisationState(owner);
     }
 
@@ -133,7 +133,7 @@ public partial class MainWindow
         e.Handled = true;
         var menu = new ContextMenu { PlacementTarget = row };
         AddOrganisationConversationActions(menu, item);
-        var remove = new MenuItem { Header = T("Удалить из списка", "Видалити зі списку", "Remove from the list") };
+        var remove = new MenuItem { Header = Text("Удалить из списка", "Видалити зі списку", "Remove from the list") };
         remove.Click += RemoveConversationHandler(item.Id, session?.Token ?? lifetime.Token);
         menu.Items.Add(remove);
         menu.IsOpen = true;
@@ -159,7 +159,7 @@ public partial class MainWindow
     /// <summary>Opens the message's chat at the message; a chat missing from the list is read around the message first.</summary>
     private async Task OpenLibraryMessage(string chatTitle, ChatMessage message)
     {
-        var gone = T("Сообщение больше недоступно", "Повідомлення більше недоступне", "This message is no longer available");
+        var gone = Text("Сообщение больше недоступно", "Повідомлення більше недоступне", "This message is no longer available");
         var summary = vm.Conversations.FirstOrDefault(c => c.Id == message.ChatId)?.Chat;
         if (summary is null)
         {
@@ -340,7 +340,7 @@ public partial class MainWindow
     private async Task AddImages(Guid id, ImageDraft? replaced, Func<Task<ImageDraft[]>> prepare)
     {
         if (!imageDrafts.TryGetValue(id, out var set)) imageDrafts[id] = set = new ImageDraftSet();
-        if (set.Preparing || set.PostAttempted) return;
+        if (set.Preparing || set.PostAttempted || set.UploadCancel is not null) return;
         set.Preparing = true;
         RefreshImageDrafts();
         try
@@ -461,11 +461,11 @@ public partial class MainWindow
         ImageDraftPanel.Children.Clear();
         var id = currentChat ?? Guid.Empty;
         var set = imageDrafts.GetValueOrDefault(id);
-        AttachImageButton.IsEnabled = vm.CanSend && set is not { Preparing: true } and not { PostAttempted: true } && (set?.Items.Count ?? 0) < ImageLimit;
+        AttachImageButton.IsEnabled = set is null || !set.Preparing && !set.PostAttempted && set.UploadCancel is null && set.Items.Count < ImageLimit;
         ImageDraftContainer.Visibility = set is null ? Visibility.Collapsed : Visibility.Visible;
         if (set is null) return;
         ImageDraftHeading.Text = set.Preparing ? UiText.Translate("Загрузка") + "…"
-            : set.Failed ? T("Изображения не отправлены", "Зображення не надіслано", "The images were not sent")
+            : set.Failed ? Text("Изображения не отправлены", "Зображення не надіслано", "The images were not sent")
             : UiText.Translate("Изображения") + $" · {set.Items.Count}/{ImageLimit}";
         ImageRetryButton.Visibility = set.Failed ? Visibility.Visible : Visibility.Collapsed;
         ImageCancelButton.IsEnabled = !set.Preparing;

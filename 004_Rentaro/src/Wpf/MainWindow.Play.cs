@@ -42,11 +42,12 @@ public partial class MainWindow
         if (preview || api.Token is null || state is not { PlayEnabled: true, NeedsOnboarding: false } current) return;
         EnsurePlayOwner(current.Me.Id);
         var client = playClient; var owner = current.Me.Id; var token = api.Token;
+        // Read before waiting, so a refresh that finishes first does not drop the page asked for.
+        var offset = PlayScreen.PageOffset;
+        var limit = PlayScreen.LegacyPagination ? 5 : PlayScreen.FeedLimit;
         await playGate.WaitAsync(lifetime.Token);
         try
         {
-            var offset = PlayScreen.PageOffset;
-            var limit = PlayScreen.LegacyPagination ? 5 : PlayScreen.FeedLimit;
             var snapshot = await api.GetPlay(offset, limit, lifetime.Token, PlayScreen.LanguageFilter, PlayScreen.GameFilter, true);
             if (client != playClient || owner != state?.Me.Id || token != api.Token || state?.PlayEnabled != true) return;
             ApplyFetchedPlay(snapshot, limit, offset);
@@ -84,10 +85,9 @@ public partial class MainWindow
         PlayScreen.Show(shown, me, shown.Lobby?.Members.Any(new gf { owner = me }.bou) == true);
         RefreshFriendGameActions();
         if (!notify || preview) return;
-        // Outside the play screen, a new invitation or a request to the room one leads is announced once.
+        // Outside the play screen, each invitation or join request addressed to the user is announced once.
         var quiet = NotificationPolicy.Quiet(settings, DateTime.Now);
-        foreach (var request in shown.Requests.Where(r => r.Status == "pending" && (r.Kind == "invite" && r.Recipient == me
-            || r.Kind == "join" && shown.Lobby is { } room && r.SessionId == room.Id && room.Leader == me)))
+        foreach (var request in shown.Requests.Where(IncomingPlayRequest))
             if (playNotices.Add(request.Id) && !quiet)
                 ShowAppNotification(UiText.Translate("Игры"), request.Name + (request.Kind == "invite"
                     ? Text(" зовёт в свою комнату", " кличе до своєї кімнати", " invites you to a room")

@@ -87,7 +87,7 @@ public sealed class PlayPanel : UserControl
         });
         body.Children.Add(more);
         // A new filter starts the feed again from its first page.
-        filterGame.SelectionChanged += (_, _) => { if (filterGame.SelectedGameId != filteredGame) { filteredGame = filterGame.SelectedGameId; FilterChanged(); } };
+        filterGame.SelectionChanged += (_, _) => { if (!resetting && filterGame.SelectedGameId != filteredGame) { filteredGame = filterGame.SelectedGameId; FilterChanged(); } };
         filterLanguage.SelectionChanged += (_, _) => FilterChanged();
         Content = new ScrollViewer { Content = body, VerticalScrollBarVisibility = ScrollBarVisibility.Auto };
         AutomationProperties.SetName(this, T("Играть", "Грати", "Play"));
@@ -191,9 +191,11 @@ public sealed class PlayPanel : UserControl
         FeedLimit = Feed.Limit;
         PageOffset = 0;
         PlayGame[] enabled = [.. snapshot.Games.Where(g => g.Enabled)];
-        if (!enabled.Select(g => g.Id).SequenceEqual(games.Select(g => g.Id)))
+        // The pickers are filled again only when the games change, so an open list stays open.
+        var changed = !enabled.Select(g => g.Id).SequenceEqual(games.Select(g => g.Id));
+        games = enabled;
+        if (changed)
         {
-            games = enabled;
             resetting = true;
             try
             {
@@ -288,9 +290,8 @@ public sealed class PlayPanel : UserControl
             rooms.Children.Add(ProfileVisuals.Text(T("Игры сейчас недоступны.", "Ігри зараз недоступні.", "Play is not available right now."), 13, "Text.Muted"));
             return;
         }
-        // Invitations to the user, and requests to join the room the user leads.
-        foreach (var request in shown.Requests.Where(r => r.Status == "pending"
-            && (r.Kind == "invite" && r.Recipient == me || r.Kind == "join" && lobby is not null && r.SessionId == lobby.Id && lobby.Leader == me)))
+        // Invitations to the user, and requests to join the user's room.
+        foreach (var request in shown.Requests.Where(r => r.Status == "pending" && r.Recipient == me))
         {
             var text = request.Kind == "invite"
                 ? request.Name + T(" зовёт в ", " кличе до ", " invites you to ") + GameName(request.Preferences?.Game ?? "")
