@@ -18,7 +18,7 @@ public sealed class MainViewModel : Bindable
     public ObservableCollection<MissedItem> Missed { get; } = [];
     public ObservableCollection<JoinableCallItem> JoinableCalls { get; } = [];
 
-    private bool canSend, deafened, muted, hasCall, outgoingCall, signedIn, playEnabled, onlineOnly;
+    private bool canSend, deafened, muted, hasCall, outgoingCall, signedIn, playEnabled;
     public bool CanSend { get => canSend; set => Set(ref canSend, value); }
     public bool Deafened { get => deafened; set => Set(ref deafened, value); }
     public bool Muted { get => muted; set => Set(ref muted, value); }
@@ -26,7 +26,8 @@ public sealed class MainViewModel : Bindable
     public bool OutgoingCall { get => outgoingCall; set => Set(ref outgoingCall, value); }
     public bool SignedIn { get => signedIn; set => Set(ref signedIn, value); }
     public bool PlayEnabled { get => playEnabled; set => Set(ref playEnabled, value); }
-    public bool OnlineOnly { get => onlineOnly; set => Set(ref onlineOnly, value); }
+    /// <summary>The online filter of the friends page.</summary>
+    public bool OnlineOnly { get => FriendFilter == FriendsFilter.Online; set => FriendFilter = value ? FriendsFilter.Online : FriendsFilter.All; }
 
     private string draft = "", status = "", username = "", title = "", subtitle = "", quality = "", qualityColor = "", outgoingCallTargets = "", friendsSearch = "", search = "";
     public string Draft { get => draft; set => Set(ref draft, value); }

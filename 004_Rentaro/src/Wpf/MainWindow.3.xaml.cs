@@ -213,7 +213,7 @@ public partial class MainWindow
             menu.Items.Add(play);
         }
         var note = new MenuItem { Header = UiText.Translate("Личная заметка") };
-        note.Click += async (_, _) => await Run(() => EditFriendNote(person.Id, person.Name));
+        note.Click += async (_, _) => await Run(() => EditFriendNote(person));
         menu.Items.Add(note);
         menu.Items.Add(new Separator());
         var delete = new MenuItem { Header = UiText.Translate("Удалить из друзей") };

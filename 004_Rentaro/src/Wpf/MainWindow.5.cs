@@ -246,7 +246,7 @@ public partial class MainWindow
     {
         if ((sender as System.Windows.FrameworkElement)?.DataContext is PersonItem person)
         {
-            await this.RespondToFriend(person, false);
+            await this.RespondToFriend(person, true);
         }
     }
 }
