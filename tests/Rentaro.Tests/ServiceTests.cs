@@ -4,6 +4,8 @@ using System.Text.Json;
 using Rentaro.Core;
 using Rentaro.Desktop;
 using Rentaro.StubServer;
+using Velopack;
+using Velopack.Locators;
 using Velopack.Logging;
 using Xunit;
 
@@ -211,5 +213,35 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
         using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
         using var source = new SignedReleaseSource(new Uri(server.Https + "/updates/"), new ReleaseTrust(key.ExportSubjectPublicKeyInfoPem()), new Trusting(server));
         await Assert.ThrowsAsync<CryptographicException>(() => source.GetReleaseFeed(NullVelopackLogger.Instance, "Rentaro", "win"));
+    }
+
+    [Fact]
+    public async Task UpdaterDownloadsTheNewerReleaseAndOffersItButWaitsOutACall()
+    {
+        var package = Path.Combine(standIn.Updates, "Rentaro.Voice-1.3.0-full.nupkg");
+        File.WriteAllBytes(package, RandomNumberGenerator.GetBytes(4096));
+        try { await UpdaterRuns(); }
+        finally { File.Delete(package); }
+    }
+
+    async Task UpdaterRuns()
+    {
+        UpdateManager Manager(string name) => new(
+            new SignedReleaseSource(new Uri(server.Https + "/updates/"), new ReleaseTrust(server.UpdatePublicKey), new Trusting(server), Path.Combine(standIn.Folder, name, "cache")),
+            new UpdateOptions { ExplicitChannel = "win" },
+            new TestVelopackLocator("Rentaro.Voice", "1.0.0", Directory.CreateDirectory(Path.Combine(standIn.Folder, name)).FullName, NullVelopackLogger.Instance));
+        var offered = new TaskCompletionSource<VelopackAsset>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var phases = new List<string>();
+        using var updater = new Updater(Manager("free"), (_, asset) => { offered.TrySetResult(asset); return Task.FromResult(true); },
+            status => { lock (phases) phases.Add(status.Phase); }, () => CancellationToken.None);
+        Assert.Equal("1.3.0", (await offered.Task.WaitAsync(TimeSpan.FromSeconds(20))).Version.ToString());
+        Assert.Equal(["downloading", "ready"], phases.Distinct());
+
+        var paused = new TaskCompletionSource<UpdateStatus>(TaskCreationOptions.RunContinuationsAsynchronously);
+        using var call = new CancellationTokenSource();
+        call.Cancel();
+        using var held = new Updater(Manager("call"), (_, _) => throw new InvalidOperationException("offered during a call"),
+            status => paused.TrySetResult(status), () => call.Token);
+        Assert.Equal(new UpdateStatus("paused", 0, "1.3.0"), await paused.Task.WaitAsync(TimeSpan.FromSeconds(20)));
     }
 }

@@ -8,7 +8,7 @@ public partial class MainWindow
     /// <summary>Sends a friend request to a username.</summary>
     private Task AddFriend() => Run(async () =>
     {
-        if (ThemedDialog.Input(this, Text("Добавить друга", "Додати друга", "Add a friend"), Text("Ник пользователя", "Нік користувача", "Username"), "", false) is not { } input) return;
+        if (ShowInput(Text("Добавить друга", "Додати друга", "Add a friend"), Text("Ник пользователя", "Нік користувача", "Username")) is not { } input) return;
         var username = IdentityRules.Normalize(input.Title.TrimStart('@'));
         if (!IdentityRules.ValidUsername(username)) throw new InvalidOperationException("Ник: от 3 до 24 латинских букв, цифр или _.");
         if (!preview) await api.Send("api/requests", new NameInput(username), false);
