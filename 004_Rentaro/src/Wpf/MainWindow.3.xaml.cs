@@ -204,7 +204,7 @@ public partial class MainWindow
         var menu = new ContextMenu();
         AddOrganisationFriendActions(menu, person);
         var chat = new MenuItem { Header = UiText.Translate("Открыть профиль") };
-        chat.Click += async (_, _) => await DirectChat(person.Id, person.Name);
+        chat.Click += async (_, _) => await Run(() => OpenUserProfile(person.Id, person.Name));
         menu.Items.Add(chat);
         if (vm.PlayEnabled)
         {
@@ -241,27 +241,13 @@ public partial class MainWindow
     private async void AcceptFriend_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is not PersonItem person) return;
-        await Run(async () =>
-        {
-            // In preview mode only the local status changes. The chip styles are refreshed to
-            // match.
-            if (preview) { person.Status = "friend"; vm.RefreshChipStyles(); return; }
-            await api.Send("api/requests/accept", new FriendInput(person.Id), false);
-            state = await api.Get<StateView>("api/state");
-            RefreshState(state);
-        });
+        await RespondToFriend(person, true);
     }
 
     private async void RejectFriend_Click(object sender, RoutedEventArgs e)
     {
         if ((sender as FrameworkElement)?.DataContext is not PersonItem person) return;
-        await Run(async () =>
-        {
-            if (preview) { person.Status = "none"; vm.RefreshChipStyles(); return; }
-            await api.Send("api/requests/reject", new FriendInput(person.Id), false);
-            state = await api.Get<StateView>("api/state");
-            RefreshState(state);
-        });
+        await RespondToFriend(person, false);
     }
 
     private async void JoinLate_Click(object sender, RoutedEventArgs e)
@@ -399,7 +385,7 @@ public partial class MainWindow
     /// stored muted chats.
     /// </summary>
     private ChatNotificationPreference ChatPreference(Guid id) =>
-        state?.Preferences?.Notifications.FirstOrDefault(p => p.ChatId == id) ??
+        state?.Preferences?.Notifications.FirstOrDefault(new fg { id = id }.bmi) ??
         new ChatNotificationPreference(id, true, true, false, settings.MutedChats.Contains(id), 0);
 
     private async void ChatNotify_Click(object sender, RoutedEventArgs e)

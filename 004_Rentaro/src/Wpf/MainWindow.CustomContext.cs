@@ -70,9 +70,9 @@ namespace Rentaro.Wpf
 
 			internal void bne()
 			{
-				// Single throws unless exactly one open window has this exact title, so the match
-				// breaks if the dialog title text changes.
-				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == "Пригласить в разговор");
+				// Single throws unless exactly one open window has the dialog's title in the
+				// interface language, so the match breaks if the dialog title text changes.
+				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == Text("Пригласить в разговор", "Запросити до розмови", "Invite to the call"));
 				MainWindow.Capture(window, System.IO.Path.Combine(this.directory, "Rentaro-WPF-invite.png"));
 				// Setting DialogResult closes the modal dialog, so the ShowDialog waiting on it
 				// returns.
@@ -81,11 +81,11 @@ namespace Rentaro.Wpf
 
 			internal void bnf()
 			{
-				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == "Уведомления");
+				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == Text("Уведомления чата", "Сповіщення чату", "Chat notifications"));
 				MainWindow.Capture(window, System.IO.Path.Combine(this.directory, "Rentaro-WPF-chat-notifications.png"));
-				// This assumes the dialog content is a Border around a StackPanel holding exactly
-				// one ComboBox. Any other layout throws.
-				System.Windows.Controls.ComboBox comboBox = System.Linq.Enumerable.Single<System.Windows.Controls.ComboBox>(System.Linq.Enumerable.OfType<System.Windows.Controls.ComboBox>(((System.Windows.Controls.StackPanel)((System.Windows.Controls.Border)window.Content).Child).Children));
+				// This assumes the dialog content is a panel holding exactly one ComboBox. Any
+				// other layout throws.
+				System.Windows.Controls.ComboBox comboBox = System.Linq.Enumerable.Single<System.Windows.Controls.ComboBox>(System.Linq.Enumerable.OfType<System.Windows.Controls.ComboBox>(((System.Windows.Controls.Panel)window.Content).Children));
 				comboBox.IsDropDownOpen = true;
 				// Waiting until ApplicationIdle lets the drop-down open and lay out before its
 				// popup is rendered.

@@ -100,9 +100,17 @@ public partial class MainWindow
             && (vm.FriendFilter != FriendsFilter.Online || person.Online)
             && (vm.FriendFilter != FriendsFilter.Offline || !person.Online)
             && person.Name.Contains(vm.FriendsSearch.Trim(), StringComparison.CurrentCultureIgnoreCase);
+        // The chip of the chosen filter is marked, as the profile window marks its tab.
+        void MarkFilter()
+        {
+            foreach (var (chip, filter) in new[] { (AllFriendsButton, FriendsFilter.All), (OnlineFriendsButton, FriendsFilter.Online), (OfflineFriendsButton, FriendsFilter.Offline), (RequestsFriendsButton, FriendsFilter.Requests) })
+                if (vm.FriendFilter == filter) chip.SetResourceReference(BackgroundProperty, "Accent.Selected"); else chip.ClearValue(BackgroundProperty);
+        }
+        MarkFilter();
         vm.PropertyChanged += (_, e) =>
         {
             if (e.PropertyName is nameof(MainViewModel.FriendFilter) or nameof(MainViewModel.FriendsSearch)) view.Refresh();
+            if (e.PropertyName is nameof(MainViewModel.FriendFilter)) MarkFilter();
         };
     }
 

@@ -33,7 +33,6 @@ public partial class MainWindow
         Grid.SetColumnSpan(supportPanel, 2);
         if (supportPanel.Parent is null) ((Panel)ConversationsSidebar.Parent).Children.Add(supportPanel);
         Navigate("support");
-        TopContext.Text = Text("Поддержка", "Підтримка", "Support");
     }
 
     /// <summary>

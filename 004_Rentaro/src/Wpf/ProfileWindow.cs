@@ -111,7 +111,8 @@ internal sealed class ProfileWindow : Window
         // Profile and privacy both edit the profile and share the save button.
         save.Visibility = index < 2 ? Visibility.Visible : Visibility.Collapsed;
         status.Text = "";
-        if (loaded[index] || preview) return;
+        // While another action runs the section stays unloaded, so showing it again loads it.
+        if (loaded[index] || preview || busy) return;
         loaded[index] = true;
         _ = index switch { 1 => Attempt(LoadBlocked), 2 => Attempt(LoadSecurity), _ => Task.CompletedTask };
     }
