@@ -535,7 +535,7 @@ internal sealed class ChatImageGallery : Window
                 if (unavailable)
                 {
                     image.Source = null;
-                    if (!support) cache.Forget(chat, item.Id, notify: true);
+                    if (!support) cache.Forget(chat, item.Id, notify: false);
                 }
                 else if (!support && exception is FileFormatException or NotSupportedException)
                 {

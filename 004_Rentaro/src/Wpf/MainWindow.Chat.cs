@@ -8,6 +8,10 @@ public partial class MainWindow {
     /// <summary>Opens a conversation, loads its timeline and starts its polling.</summary>
     async Task OpenChat(ChatSummary value) {
         Navigate("chat");
+        // The list marks the chat that opens, so the one marked before can be picked again.
+        var listing = loadingChat; loadingChat = true;
+        ConversationList.SelectedItem = vm.Conversations.FirstOrDefault(c => c.Id == value.Id);
+        loadingChat = listing;
         // Selecting the already-loaded chat from the conversation list should focus the composer,
         // but must not cancel and recreate polling/typing tasks and reload the timeline.
         if (currentChat == value.Id && (chatLoaded || chatLoading)) { Composer.Focus(); return; }

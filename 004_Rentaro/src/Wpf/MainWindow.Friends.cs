@@ -12,7 +12,8 @@ public partial class MainWindow
         var username = IdentityRules.Normalize(input.Title.TrimStart('@'));
         if (!IdentityRules.ValidUsername(username)) throw new InvalidOperationException("Ник: от 3 до 24 латинских букв, цифр или _.");
         if (!preview) await api.Send("api/requests", new NameInput(username), false);
-        ShowNotice(Text("Заявка отправлена", "Заявку надіслано", "Request sent"), "@" + username, false, true);
+        // StatusChanged shows this status as a success notice.
+        vm.Status = "Заявка отправлена";
     });
 
     /// <summary>Accepts or declines a friend request; the item is busy while the answer is sent.</summary>

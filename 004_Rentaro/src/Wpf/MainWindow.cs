@@ -37,7 +37,7 @@ public partial class MainWindow : Window
         // The action runs only if Operational still holds for the token and user captured when the
         // pop-up was shown. A non-null activate also brings this window forward.
         var popup = new AppNotificationWindow(this, title, message, avatarUrl, initial,
-            activate == null ? null : () => { if (Operational(token, actor)) { Activate(); activate(); } },
+            activate == null ? null : () => { if (Operational(token, actor)) { Restore(); activate(); } },
             actionLabel ?? UiText.Translate("Открыть"), context ?? UiText.Translate("УВЕДОМЛЕНИЕ"), clickableCard);
         appNotification = popup;
         // Clear the field only if it still points at this pop-up. A newer pop-up may have replaced

@@ -184,7 +184,10 @@ public partial class MainWindow
                 var activeAccount = OrganisationAccountCurrent(actor)
                     ? account ?? new AccountSessionApi(api, session?.Token ?? lifetime.Token)
                     : throw new StaleSessionException();
-                var messages = pinned
+                // The preview lists its local copies, newest first, as the service would.
+                IReadOnlyList<ChatMessage> messages = preview
+                    ? [.. (pinned ? vm.Messages.Select(m => m.Value).Where(m => m.ChatId == chatId && m.Pinned) : previewSavedMessages.Values).OrderByDescending(m => m.Id)]
+                    : pinned
                     ? await activeAccount.Pinned(chatId!.Value, offset)
                     : await activeAccount.Saved(offset);
                 ObserveSavedAliases(messages);
@@ -264,6 +267,11 @@ public partial class MainWindow
             if (updated is not null)
             {
                 ObserveOrganisationMessage(updated);
+                // The loaded timeline takes the new marks, and an open list the message now joins reloads.
+                ObserveSavedAliases([updated]);
+                if (active)
+                    foreach (var window in organisationLibraries.Where(window => Equals(window.Tag, (pinned, pinned ? updated.ChatId : (Guid?)null))).ToArray())
+                        window.Invalidate();
             }
         }
         catch (OperationCanceledException) when (lifetime.IsCancellationRequested) { }
