@@ -1,12 +1,16 @@
 // Stand-in for LiveKit's native FFI library and the LiveKit room server behind it, neither of
 // which can be had here. livekit_ffi.c exports the library's entry points and forwards them to
-// this class, which keeps rooms in this process: rooms by URL and granted token, participants,
+// this class, which keeps rooms in this process: rooms by URL and the room an access token names
+// (checked as LiveKit checks it, with the secret the service stand-in signs with), participants,
 // microphone publications and subscriptions, 20 ms audio streams fed by captured frames, session
-// statistics of a loss-free link with a set round trip, and the handles it hands out.
+// statistics of a loss-free link with a 1 ms round trip, and the handles it hands out.
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
 using System.Runtime.InteropServices;
+using System.Buffers.Text;
 using System.Security.Cryptography;
+using System.Text;
+using System.Text.Json;
 using Google.Protobuf;
 using LiveKit.Proto;
 
@@ -42,27 +46,21 @@ public static unsafe class LiveKitStandIn
 
     static readonly object gate = new();
     static readonly Dictionary<ulong, object> handles = [];
-    static readonly Dictionary<string, (string Url, string Room, string Identity)> grants = [];
+    // The API secret that access tokens are signed with: the setting LiveKit__Secret, which the
+    // service stand-in reads as LiveKit:Secret, with the same default.
+    static readonly string secret = Environment.GetEnvironmentVariable("LiveKit__Secret") ?? "secret";
     static readonly Dictionary<string, List<Participant>> rooms = [];
     static readonly List<Stream> streams = [];
     static readonly BlockingCollection<byte[]> events = new();
     static delegate* unmanaged[Cdecl]<byte*, nuint, void> callback;
     static ulong nextHandle, nextSid;
 
-    /// <summary>The round trip of the simulated link, reported in the session statistics.</summary>
-    public static TimeSpan RoundTrip { get; set; } = TimeSpan.FromMilliseconds(1);
+    // The round trip of the simulated link, reported in the session statistics.
+    static readonly TimeSpan RoundTrip = TimeSpan.FromMilliseconds(1);
     /// <summary>Handles handed out and not yet dropped.</summary>
     public static int Handles { get { lock (gate) return handles.Count; } }
     /// <summary>Path of the native library to give AudioRoom; the server is attached to it.</summary>
     public static string Library { get; } = Attach();
-
-    /// <summary>Issues a token that joins <paramref name="room"/> on the server at <paramref name="url"/>.</summary>
-    public static string Grant(string url, string room, string identity)
-    {
-        var token = Convert.ToHexString(RandomNumberGenerator.GetBytes(16));
-        lock (gate) grants[token] = (url, room, identity);
-        return token;
-    }
 
     static string Attach()
     {
@@ -201,13 +199,13 @@ public static unsafe class LiveKitStandIn
 
     static ConnectCallback Connect(ConnectRequest request)
     {
-        if (!grants.TryGetValue(request.Token, out var grant) || grant.Url != request.Url)
+        if (Admit(request.Token) is not (var name, var identity))
         {
             return new() { AsyncId = request.RequestAsyncId, Error = "invalid token" };
         }
-        var key = grant.Url + "#" + grant.Room;
+        var key = request.Url + "#" + name;
         var room = rooms.TryGetValue(key, out var existing) ? existing : rooms[key] = [];
-        var self = new Participant(grant.Identity, room);
+        var self = new Participant(identity, room);
         var result = new ConnectCallback.Types.Result { Room = new() { Handle = Owned(self) }, LocalParticipant = Seen(self) };
         self.RoomHandle = result.Room.Handle.Id;
         foreach (var other in room)
@@ -217,6 +215,32 @@ public static unsafe class LiveKitStandIn
         }
         room.Add(self);
         return new() { AsyncId = request.RequestAsyncId, Result = result };
+    }
+
+    // An access token as a LiveKit server checks it: HS256 signed with the API secret, within its
+    // validity and allowed to join a room; the room is video.room and the identity the subject.
+    static (string Room, string Identity)? Admit(string token)
+    {
+        var parts = token.Split('.');
+        try
+        {
+            if (parts.Length != 3 || !CryptographicOperations.FixedTimeEquals(Base64Url.DecodeFromChars(parts[2]),
+                    HMACSHA256.HashData(Encoding.UTF8.GetBytes(secret), Encoding.ASCII.GetBytes(parts[0] + "." + parts[1]))))
+                return null;
+            using var header = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[0]));
+            using var claims = JsonDocument.Parse(Base64Url.DecodeFromChars(parts[1]));
+            var (now, body) = (DateTimeOffset.UtcNow.ToUnixTimeSeconds(), claims.RootElement);
+            var video = body.GetProperty("video");
+            if (header.RootElement.GetProperty("alg").GetString() != "HS256" || body.GetProperty("exp").GetInt64() <= now ||
+                body.TryGetProperty("nbf", out var notBefore) && notBefore.GetInt64() > now ||
+                !video.TryGetProperty("roomJoin", out var join) || !join.GetBoolean())
+                return null;
+            return (video.GetProperty("room").GetString()!, body.GetProperty("sub").GetString()!);
+        }
+        catch (Exception ex) when (ex is FormatException or JsonException or KeyNotFoundException or InvalidOperationException)
+        {
+            return null;
+        }
     }
 
     static void Capture(CaptureAudioFrameRequest request)

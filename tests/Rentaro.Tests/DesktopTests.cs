@@ -91,6 +91,29 @@ public sealed class DesktopMicrophoneTests
         Assert.False(processor.Process(Frame(10), activation, false, false));
     }
 
+    [Fact]
+    public void DefaultSettingsRunTheStandardFilterThatKeepsAToneAndQuietsSteadyNoise()
+    {
+        using var processor = new MicrophoneProcessor();
+        var options = MicrophoneOptions.From(new Settings());
+        static double Energy(short[] pcm) => pcm.Sum(s => (double)s * s);
+        var tone = Enumerable.Range(0, 960).Select(i => (short)(12000 * Math.Sin(i * 2 * Math.PI * 440 / 48000))).ToArray();
+        var sent = (short[])tone.Clone();
+        Assert.True(processor.Process(sent, options, false, false));
+        Assert.True(processor.NoiseAllocated);
+        Assert.Equal(NoiseFilterStatus.Standard, processor.NoiseStatus);
+        Assert.InRange(Energy(sent) / Energy(tone), 0.9, 1.0);
+        var random = new Random(7);
+        short[] noise = [], filtered = [];
+        for (var i = 0; i < 150; i++)
+        {
+            noise = Enumerable.Range(0, 960).Select(_ => (short)random.Next(-700, 701)).ToArray();
+            filtered = (short[])noise.Clone();
+            processor.Process(filtered, options, false, false);
+        }
+        Assert.True(Energy(filtered) < Energy(noise) / 4);
+    }
+
     [Theory]
     [InlineData(0.5f, -20f, 0, MicrophoneQuality.Good)]
     [InlineData(0.01f, -50f, 0, MicrophoneQuality.LowVolume)]

@@ -1,9 +1,14 @@
+using System.Buffers.Text;
 using System.Net;
+using System.Runtime.InteropServices;
 using System.Security.Cryptography;
+using System.Text;
 using System.Text.Json;
 using Rentaro.Core;
 using Rentaro.Desktop;
+using Rentaro.LiveKit;
 using Rentaro.StubServer;
+using Rentaro.Stubs;
 using Velopack;
 using Velopack.Locators;
 using Velopack.Logging;
@@ -143,6 +148,54 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
             while (true)
                 if ((await api.Get<ChatPage>($"api/chats/{chat}/messages?after={after}&wait=true")).Messages is [var first, ..]) return first;
         }
+    }
+
+    // 20 ms of mono audio whose halves are equal, so any two 10 ms captures in a row make the same frame.
+    static readonly short[] Speech = Enumerable.Range(0, 960).Select(i => (short)(i % 480 * 13 - 3000)).ToArray();
+
+    static async Task<byte[]> Hear(AudioRoom speaker, AudioRoom listener, string identity)
+    {
+        var heard = new TaskCompletionSource<byte[]>(TaskCreationOptions.RunContinuationsAsynchronously);
+        listener.Audio += (who, data) => { if (who == identity) heard.TrySetResult(data); };
+        // The listener subscribes on its own event loop, so the speaker talks until a frame arrives.
+        for (var i = 0; i < 200 && !heard.Task.IsCompleted; i++)
+        {
+            await speaker.Send(Speech);
+            await Task.Delay(20);
+        }
+        return await heard.Task.WaitAsync(TimeSpan.FromSeconds(5));
+    }
+
+    [Fact]
+    public async Task CallMembersJoinTheLiveKitRoomTheirGrantNamesAndHearEachOther()
+    {
+        using var alice = await SignedIn();
+        using var bob = await SignedIn();
+        // As a LiveKit call starts (MainWindow.Lifecycle): the grant's URL and token open the room.
+        async Task<(AudioRoom Room, string Identity, LiveKitGrant Grant)> Join(ClientApi api)
+        {
+            var grant = await api.Post<LiveKitGrant>("api/media/livekit", null);
+            var room = new AudioRoom(LiveKitStandIn.Library);
+            await room.Connect(grant.Url, grant.Token);
+            return (room, (await api.Get<StateView>("api/state?version=-1")).Me.Id.ToString(), grant);
+        }
+        var (aliceRoom, aliceId, grant) = await Join(alice);
+        var (bobRoom, bobId, _) = await Join(bob);
+        var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+        aliceRoom.AudioEnded += identity => ended.TrySetResult(identity);
+
+        var speech = MemoryMarshal.AsBytes(Speech.AsSpan()).ToArray();
+        Assert.Equal(speech, await Hear(aliceRoom, bobRoom, aliceId));
+        Assert.Equal(speech, await Hear(bobRoom, aliceRoom, bobId));
+        await bobRoom.DisposeAsync();
+        Assert.Equal(bobId, await ended.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        await aliceRoom.DisposeAsync();
+        Assert.Equal(0, LiveKitStandIn.Handles);
+
+        var body = grant.Token[..grant.Token.LastIndexOf('.')];
+        await using var forged = new AudioRoom(LiveKitStandIn.Library);
+        await Assert.ThrowsAsync<IOException>(() => forged.Connect(grant.Url,
+            body + "." + Base64Url.EncodeToString(HMACSHA256.HashData("another secret"u8, Encoding.ASCII.GetBytes(body)))));
     }
 
     [Fact]
