@@ -172,7 +172,7 @@ public sealed class DesktopAccountSessionTests
         var paths = new List<string>();
         api = new ClientApi("one", new Answer(request => { paths.Add(request.RequestUri!.PathAndQuery); if (paths.Count > 1) api!.SetToken("two"); return page; }), "http://127.0.0.1:9");
         using var account = new AccountSessionApi(api);
-        Assert.Equal(saved, (await account.Saved(1)).Single().SavedAt);
+        Assert.Equal(saved, (await account.Saved(1)).Single().Message.SavedAt);
         await Assert.ThrowsAsync<StaleSessionException>(() => account.Saved(null));
         Assert.False(account.IsCurrent);
         await Assert.ThrowsAsync<StaleSessionException>(() => account.Send("api/missed"));

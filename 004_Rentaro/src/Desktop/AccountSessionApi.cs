@@ -44,10 +44,10 @@ public sealed class AccountSessionApi : IDisposable
     public async Task<IReadOnlyList<ChatMessage>> Pinned(Guid chat, long? before) =>
         await Get<ChatMessage[]>($"api/chats/{chat}/pins?limit=50" + (before is null ? "" : "&before=" + before));
 
-    /// <summary>Each message carries the time it was saved, which the next page's cursor is taken from.</summary>
-    public async Task<IReadOnlyList<ChatMessage>> Saved(long? before) =>
+    /// <summary>Each entry keeps its chat's title, and its message carries the time it was saved, which the next page's cursor is taken from.</summary>
+    public async Task<IReadOnlyList<SavedMessageEntry>> Saved(long? before) =>
         (await Get<SavedMessagePage>("api/messages/saved?limit=50" + (before is null ? "" : "&before=" + before)))
-            .Items.Select(item => item.Message with { SavedAt = item.SavedAt }).ToArray();
+            .Items.Select(item => item with { Message = item.Message with { SavedAt = item.SavedAt } }).ToArray();
 
     private async Task<T> Run<T>(Func<CancellationToken, Task<T>> call, CancellationToken ct = default)
     {

@@ -524,7 +524,7 @@ public partial class MainWindow
             var activateOnAccept = settings.ActivateOnCallAccepted;
             DialogResult result = Rentaro.Wpf.DialogResult.No;
             var window = new CallAlertWindow(settings, IncomingCallText.CallType(call.Play), call.Title, prompt,
-                incomingGroup ? call.Invited.Select(person => person.Username) : [], tokenSource.Token, cancelIcon: "IPhoneEnd", startExpiry: false)
+                incomingGroup ? call.Invited.Select(person => person.Username) : [], tokenSource.Token, cancelIcon: "IPhoneEnd")
             {
                 AllowResponsesDuringAnimation = true,
                 FirstSecondaryText = UiText.Translate("Игра")

@@ -118,7 +118,9 @@ public partial class MainWindow
     /// <summary>A narrow page puts the search under the filters.</summary>
     private void FriendsToolbar_SizeChanged(object sender, SizeChangedEventArgs e)
     {
-        var narrow = e.NewSize.Width < FriendsFilters.DesiredSize.Width + 240;
+        // The star column caps the filters' own desired width; their buttons, stacked, are
+        // measured without a limit, so their sum is the width the filters need.
+        var narrow = e.NewSize.Width < FriendsFilters.Children.Cast<UIElement>().Sum(button => button.DesiredSize.Width) + 240;
         FriendsToolbar.ColumnDefinitions[1].Width = new GridLength(narrow ? 0 : 240);
         Grid.SetRow(FriendsSearchHost, narrow ? 1 : 0);
         Grid.SetColumn(FriendsSearchHost, narrow ? 0 : 1);

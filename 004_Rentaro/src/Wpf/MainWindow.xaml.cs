@@ -184,18 +184,20 @@ public partial class MainWindow
                 var activeAccount = OrganisationAccountCurrent(actor)
                     ? account ?? new AccountSessionApi(api, session?.Token ?? lifetime.Token)
                     : throw new StaleSessionException();
+                var saved = preview || pinned ? null : await activeAccount.Saved(offset);
                 // The preview lists its local copies, newest first, as the service would.
                 IReadOnlyList<ChatMessage> messages = preview
                     ? [.. (pinned ? vm.Messages.Select(m => m.Value).Where(m => m.ChatId == chatId && m.Pinned) : previewSavedMessages.Values).OrderByDescending(m => m.Id)]
                     : pinned
                     ? await activeAccount.Pinned(chatId!.Value, offset)
-                    : await activeAccount.Saved(offset);
+                    : [.. saved!.Select(entry => entry.Message)];
                 ObserveSavedAliases(messages);
                 // A full page of 50 means more may follow. The next offset is the last message's
                 // PinnedAt or SavedAt in Unix milliseconds. A shorter page returns null and ends
                 // paging. For example, 50 saved messages give the 50th one's SavedAt as the
                 // cursor, while 37 give null.
-                return new MessageLibraryPage([.. messages.Select(m => new MessageLibraryEntry(m, vm.Conversations.FirstOrDefault(c => c.Id == m.ChatId)?.Name ?? chatTitle))], messages.Count == 50
+                // A saved message keeps the title the service gave its chat.
+                return new MessageLibraryPage([.. messages.Select((m, i) => new MessageLibraryEntry(m, saved?[i].ChatTitle ?? vm.Conversations.FirstOrDefault(c => c.Id == m.ChatId)?.Name ?? chatTitle))], messages.Count == 50
                     ? pinned ? messages[^1].PinnedAt!.Value.ToUnixTimeMilliseconds() : messages[^1].SavedAt!.Value.ToUnixTimeMilliseconds()
                     : null);
             },

@@ -27,8 +27,8 @@ internal sealed class MicrophoneMonitor : IDisposable
     {
         this.options = options;
         using var devices = new MMDeviceEnumerator();
-        inputDevice = Find(devices, microphoneId, DataFlow.Capture);
-        outputDevice = Find(devices, speakerId, DataFlow.Render);
+        inputDevice = VoiceClient.Find(devices, microphoneId, DataFlow.Capture);
+        outputDevice = VoiceClient.Find(devices, speakerId, DataFlow.Render);
         capture = new WasapiCapture(inputDevice);
         output = new WasapiOut(outputDevice, AudioClientShareMode.Shared, true, 60);
         output.Init(playback);
@@ -109,11 +109,5 @@ internal sealed class MicrophoneMonitor : IDisposable
         processor.Dispose();
         inputDevice.Dispose();
         outputDevice.Dispose();
-    }
-
-    private static MMDevice Find(MMDeviceEnumerator devices, string? id, DataFlow flow)
-    {
-        if (id is not null) try { return devices.GetDevice(id); } catch (Exception) { }
-        return devices.GetDefaultAudioEndpoint(flow, Role.Communications);
     }
 }
