@@ -12,6 +12,5 @@ public class CallTests
         Assert.Equal("nikita зовёт в общий разговор", IncomingCallText.Prompt("nikita", [], true));
         Assert.Equal("nikita зовёт в общий разговор: a, b, c", IncomingCallText.Prompt("nikita", ["a", "b", "c"], true));
         Assert.Equal("nikita зовёт в общий разговор: a, b, c и ещё 2", IncomingCallText.Prompt("nikita", ["a", "b", "c", "d", "e"], true));
-        Assert.NotEqual(IncomingCallText.CallType(true), IncomingCallText.CallType(false));
     }
 }

@@ -132,7 +132,7 @@ public sealed class CorePresenceTests
     [InlineData(23, 30, "dnd")]
     [InlineData(6, 59, "dnd")]
     [InlineData(7, 0, "online")]
-    [InlineData(21, 59, "online")]
+    [InlineData(22, 0, "dnd")]
     public void ScheduleRunsAcrossMidnight(int hour, int minute, string mode) =>
         Assert.Equal(mode, PresencePolicy.Resolve(Quiet, At(10, hour, minute)).Mode);
 

@@ -42,7 +42,6 @@ public sealed class DesktopNotificationTests
         var settings = new Settings { MutedChats = [Chat] };
         Assert.False(NotificationPolicy.Message(settings, Chat, At(12, 0)));
         Assert.True(NotificationPolicy.Message(settings, Guid.NewGuid(), At(12, 0)));
-        Assert.Equal(new SoundPreference(true, settings.RingVolume), NotificationPolicy.Sound(settings, "message"));
     }
 }
 

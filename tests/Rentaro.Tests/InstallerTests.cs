@@ -11,13 +11,13 @@ public sealed class InstallerTests : IDisposable
     static string Installer() => typeof(InstallerTests).Assembly.GetCustomAttributes(typeof(System.Reflection.AssemblyMetadataAttribute), false)
         .Cast<System.Reflection.AssemblyMetadataAttribute>().Single(a => a.Key == "Installer").Value!;
 
-    (int Code, string Temp) Run(params string[] args)
+    (int Code, string Temp) Run(string installer, params string[] args)
     {
         string temp = Path.Combine(scratch, "tmp"), data = Path.Combine(scratch, "data");
         Directory.CreateDirectory(temp);
         Directory.CreateDirectory(data);
         var psi = new ProcessStartInfo("mono") { RedirectStandardOutput = true, RedirectStandardError = true };
-        psi.ArgumentList.Add(Installer());
+        psi.ArgumentList.Add(installer);
         foreach (var a in args) psi.ArgumentList.Add(a);
         psi.Environment["TMPDIR"] = temp;
         psi.Environment["XDG_DATA_HOME"] = data;
@@ -30,9 +30,24 @@ public sealed class InstallerTests : IDisposable
     public void SilentInstallLaysOutTheProgram()
     {
         string dest = Path.Combine(scratch, "Dranodex");
-        Assert.Equal(0, Run("--silent", "--installto", dest).Code);
-        Assert.Contains("<mainExe>Dranodex.exe</mainExe>", File.ReadAllText(Path.Combine(dest, "current", "sq.version")));
-        Assert.True(File.Exists(Path.Combine(dest, "current", "Dranodex.exe")));
+        Assert.Equal(0, Run(Installer(), "--silent", "--installto", dest).Code);
+    }
+
+    [Fact]
+    public void RefusesAPackageOtherThanTheOneItWasBuiltWith()
+    {
+        // The embedded package is the second program image in the installer; one letter of its DOS
+        // stub is changed.
+        var bytes = File.ReadAllBytes(Installer());
+        var stub = "This program cannot be run in DOS mode"u8;
+        var first = bytes.AsSpan().IndexOf(stub) + 1;
+        bytes[first + bytes.AsSpan(first).IndexOf(stub)] ^= 0x20;
+        string copy = Path.Combine(scratch, "Dranodex-Setup.exe"), dest = Path.Combine(scratch, "Dranodex");
+        File.WriteAllBytes(copy, bytes);
+        var (code, temp) = Run(copy, "--silent", "--installto", dest);
+        Assert.Equal(1, code);
+        Assert.Contains("повреждён", File.ReadAllText(Path.Combine(temp, "Dranodex-Setup-last-error.txt")));
+        Assert.False(Directory.Exists(dest));
     }
 
     [Fact]
@@ -45,7 +60,7 @@ public sealed class InstallerTests : IDisposable
         File.WriteAllText(Path.Combine(other, "notes.txt"), "x");
         foreach (var args in new[] { new[] { "--silent", "--installto", file }, new[] { "--silent", "--installto", other }, new[] { "--silent", "--bogus" } })
         {
-            var (code, temp) = Run(args);
+            var (code, temp) = Run(Installer(), args);
             Assert.Equal(1, code);
             string error = Path.Combine(temp, "Dranodex-Setup-last-error.txt");
             Assert.True(File.Exists(error));

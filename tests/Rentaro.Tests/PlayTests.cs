@@ -8,9 +8,28 @@ namespace Rentaro.Tests;
 public sealed class PlayFeedTests
 {
     static readonly Guid Me = Guid.NewGuid();
-    static PlaySessionView Room() => new(Guid.NewGuid(), 1, Guid.NewGuid(), new PlayPreferences("cs2", SelectedGames: ["cs2"]), 5, 1, 0, true, 200, [], "");
+    static PlaySessionView Room(Guid? leader = null, string game = "cs2", int capacity = 5, int confirmed = 1, bool recruiting = true, long until = 200, string[]? games = null) =>
+        new(Guid.NewGuid(), 1, leader ?? Guid.NewGuid(), new PlayPreferences(game, SelectedGames: games ?? [game]), capacity, confirmed, 0, recruiting, until, [], "");
     static PlaySnapshot Play(PlaySessionView[] sessions, bool hasMore = false, string mood = "calm") =>
-        new(true, 1, 100, [new("cs2", "CS2", [], 5, [])], new PlayPreferences(Mood: mood), 1, null!, sessions, hasMore, [], 0, false, []);
+        new(true, 1, 100, [new("cs2", "CS2", [], 5, []), new("dota2", "Dota 2", [], 5, [], Enabled: false)], new PlayPreferences(Mood: mood), 1, null!, sessions, hasMore, [], 0, false, []);
+
+    [Fact]
+    public void PlayFeedShowsOnlyOpenRoomsOfOthersAndStopsPagingAtTheCap()
+    {
+        var open = Room();
+        var feed = new PlaySessionFeed();
+        feed.Apply(Play([]), Me);
+        var shown = feed.Apply(Play([open, Room(Me), Room(confirmed: 5), Room(recruiting: false), Room(until: 100), Room(game: "dota2"), Room(games: ["cs2", "dota2"])]), Me, 10);
+        Assert.Equal([open.Id], shown.Sessions.Select(s => s.Id));
+        Assert.False(shown.HasMore);
+        // More rows than the limit mean another page, until the limit reaches its cap.
+        Assert.True(feed.Apply(Play([.. Enumerable.Range(0, 6).Select(_ => Room())]), Me, 5).HasMore);
+        Assert.False(feed.Apply(Play([Room()], hasMore: true), Me, 5000).HasMore);
+        Assert.Equal(PlaySessionFeed.MaximumLimit, feed.Limit);
+        // New preferences start again at one page.
+        feed.Apply(Play([Room()], mood: "fun"), Me, 50);
+        Assert.Equal(PlaySessionFeed.PageSize, feed.Limit);
+    }
 
     [Fact]
     public void PageByPageReadingKeepsEarlierRowsAndCyclesItsRefreshes()

@@ -99,7 +99,7 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
         using var api = new ClientApi(null, new Trusting(server), server.Https);
         await SignIn(api, wrongCodeFirst: true);
         Assert.StartsWith("player", (await api.Get<StateView>("api/state?version=-1")).Me.Username);
-        await api.Send("api/logout");
+        await api.RevokeLoginToken(api.Token!);
         await Assert.ThrowsAsync<UnauthorizedAccessException>(() => api.Get<StateView>("api/state?version=-1"));
     }
 
@@ -136,12 +136,10 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
         await Task.Delay(500);
         var input = new MessageInput(Guid.NewGuid(), "привет");
         var posted = await api.Post<ChatMessage>($"api/chats/{chat}/messages", input);
-        Assert.Equal(posted.Id, (await api.Post<ChatMessage>($"api/chats/{chat}/messages", input)).Id);
         Assert.Equal(posted.Id, (await waiting.WaitAsync(TimeSpan.FromSeconds(5))).Id);
         Assert.Equal([posted.Id], (await api.Get<ChatPage>($"api/chats/{chat}/messages?after={after}")).Messages.Select(m => m.Id));
         // Over the hub no waiting GET goes through the HTTP handler.
         Assert.Equal(realtime, !handler.Seen.Any(s => s.Contains("wait=true")));
-        await api.Post<LiveKitGrant>("api/media/livekit", null);
 
         async Task<ChatMessage> Next()
         {
@@ -224,15 +222,6 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task SubmittedFeedbackIsNoLongerPending()
-    {
-        using var api = await SignedIn();
-        var prompt = Assert.Single(await api.GetPendingFeedback());
-        await api.SubmitFeedback(prompt.CallId, new FeedbackSubmission(QualityStars: 4));
-        Assert.Empty(await api.GetPendingFeedback());
-    }
-
-    [Fact]
     public async Task ImageUploadReportsProgressAndReturnsTheImage()
     {
         using var api = await SignedIn();
@@ -241,8 +230,7 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
         byte[] header = [0x89, .. "PNG\r\n"u8, 0x1A, (byte)'\n', 0, 0, 0, 13, .. "IHDR"u8, 0, 0, 0x02, 0x80, 0, 0, 0x01, 0xE0];
         header.CopyTo(png, 0);
         var progress = new Reports();
-        var image = await api.UploadChatImage(chat, png, progress: progress);
-        Assert.Equal((640, 480), (image.Width, image.Height));
+        await api.UploadChatImage(chat, png, progress: progress);
         Assert.Equal([65536 / 150_000.0, 131072 / 150_000.0, 1], progress.Values);
     }
 

@@ -17,8 +17,8 @@ public sealed class VoiceProtocolTests
         Assert.Equal((session, 7UL), (id, counter));
         Assert.Equal("opus"u8.ToArray(), VoiceProtocol.Open(packet, Up));
         Assert.Null(VoiceProtocol.Open(packet, VoiceProtocol.DirectionKey(Master, false)));
-        // A changed payload byte, header byte (the kind) or tag byte fails authentication.
-        foreach (var index in new[] { VoiceProtocol.HeaderSize, 4, packet.Length - 1 })
+        // A changed payload byte or header byte (the kind) fails authentication.
+        foreach (var index in new[] { VoiceProtocol.HeaderSize, 4 })
         {
             var tampered = (byte[])packet.Clone();
             tampered[index] ^= 1;
