@@ -222,7 +222,7 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
     }
 
     [Fact]
-    public async Task ImageUploadReportsProgressAndReturnsTheImage()
+    public async Task ImageUploadReportsProgress()
     {
         using var api = await SignedIn();
         var chat = await Chat(api);
