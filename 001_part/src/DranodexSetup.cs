@@ -40,7 +40,8 @@ internal static class DranodexSetup {
             using (SHA256 sha = SHA256.Create())
             using (var file = File.OpenRead(package))
                 if (BitConverter.ToString(sha.ComputeHash(file)).Replace("-", "") != InstallerBuild.PayloadHash) throw new InvalidDataException("Установочный файл повреждён. Скачайте его заново с downloads.example.");
-            var psi = new ProcessStartInfo(package, "--installto \"" + destination + "\"" + (silent ? " --silent" : "")) { UseShellExecute = false, CreateNoWindow = true };
+            // Trailing backslashes are doubled so that they do not escape the closing quote.
+            var psi = new ProcessStartInfo(package, "--installto \"" + destination + new string('\\', destination.Length - destination.TrimEnd('\\').Length) + "\"" + (silent ? " --silent" : "")) { UseShellExecute = false, CreateNoWindow = true };
             using (var p = Process.Start(psi)) {
                 p.WaitForExit();
                 // A nonzero exit code from the package becomes the installer's own exit code, with

@@ -31,6 +31,11 @@ public sealed class InstallerTests : IDisposable
     {
         string dest = Path.Combine(scratch, "Dranodex");
         Assert.Equal(0, Run(Installer(), "--silent", "--installto", dest).Code);
+        // A folder given with a trailing backslash reaches the package whole. Here the backslash is
+        // part of the name, which the installer's manifest read takes as a separator, so only the
+        // package's layout is checked.
+        Run(Installer(), "--silent", "--installto", dest + "\\");
+        Assert.True(File.Exists(Path.Combine(dest + "\\", "current", "Dranodex.exe")));
     }
 
     [Fact]
