@@ -188,11 +188,15 @@ public sealed class GamePicker : UserControl
                 Commit();
             }
         };
+        // While the menu is open a press on the trigger only closes it: the trigger takes no
+        // click, which would open the menu again.
+        popup.Opened += (_, _) => trigger.IsHitTestVisible = false;
         popup.Closed += (_, _) =>
         {
             // Clearing the text on every close means the next open starts unfiltered. The
             // TextChanged handler also refilters the list and shows the hint again.
             search.Text = "";
+            trigger.IsHitTestVisible = true;
         };
         Unloaded += (_, _) =>
         {

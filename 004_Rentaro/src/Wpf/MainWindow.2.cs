@@ -249,7 +249,8 @@ public partial class MainWindow
 		PlayScreen.LeaveVoice = async () =>
 		{
 			if (state?.Call is not { Joined: true, Play: true } || !ThemedDialog.Confirm(this, UiText.Translate("Выйти из комнаты?"), UiText.Translate("Голосовой вызов и активная игра будут завершены у всех участников."), UiText.Translate("Выйти"), UiText.Translate("Остаться"))) return;
-			await ExecutePlay(new PlayCommand(Guid.NewGuid(), "cancel", state.Call.PlayStateVersion));
+			// The call can end while the dialog is open.
+			if (state?.Call is { } call) await ExecutePlay(new PlayCommand(Guid.NewGuid(), "cancel", call.PlayStateVersion));
 		};
 		PlayScreen.BlockPerson = async id =>
 		{
@@ -347,6 +348,8 @@ public partial class MainWindow
 					catch (OperationCanceledException) when (ct.IsCancellationRequested) { break; }
 					catch (Exception ex) { AppDiagnostics.Record(ex); }
 				}
+				// A sign-out during the catalogue request leaves no state.
+				if (state is null) continue;
 				if (!state.PlayEnabled)
 				{ PlayScreen.ResetFeed(); playSnapshot = null; await Task.Delay(5000, ct); continue; }
 				await RefreshPlay(state, ct);

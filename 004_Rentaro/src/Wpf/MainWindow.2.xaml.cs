@@ -198,7 +198,10 @@ public partial class MainWindow
                                  newest > c.DeliveredThrough
                         ? c with { DeliveredThrough = newest } : c)
                     .ToArray();
-                var received = await ReceiveChats(pending, ct);
+                Dictionary<Guid, long> received;
+                // A failed batch is recorded and skipped; the next batch asks again.
+                try { received = await ReceiveChats(pending, ct); }
+                catch (Exception ex) when (!ct.IsCancellationRequested) { AppDiagnostics.Record(ex); continue; }
                 foreach (var summary in pending)
                     if (confirmed.TryGetValue(summary.Id, out var newest) &&
                         newest == summary.DeliveredThrough)

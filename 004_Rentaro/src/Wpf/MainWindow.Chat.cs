@@ -50,7 +50,7 @@ public partial class MainWindow {
                 // The retention window moved while the client was offline; fall back to the
                 // latest history rather than leaving the timeline empty.
                 page = await api.Get<ChatPage>($"api/chats/{value.Id}/messages", ct);
-                firstUnread = 0; historyMode = false;
+                firstUnread = 0; historyMode = false; followLatest = true; RefreshHistoryActions();
             }
             // A newer OpenChat has taken over; its result must not be overwritten.
             if (ct.IsCancellationRequested) return;

@@ -104,7 +104,7 @@ public partial class MainWindow
         {
             LocationChanged -= close; StateChanged -= close;
             MessageList.LayoutUpdated -= layoutChanged;
-            if (menu.IsOpen && row.IsVisible) menu.IsOpen = false;
+            if (menu.IsOpen) menu.IsOpen = false;
         }
         // The row can keep its virtualization container while its stable message Id is
         // moved to another item. Close when that item leaves this exact container.

@@ -258,10 +258,10 @@ public partial class MainWindow
                 ? MessagePreview(message with
                 {
                     Saved = pinned ? message.Saved : active,
-                    SavedAt = pinned || !active ? null : DateTimeOffset.UtcNow,
+                    SavedAt = pinned ? message.SavedAt : active ? DateTimeOffset.UtcNow : null,
                     Pinned = pinned ? active : message.Pinned,
-                    PinnedAt = pinned && active ? DateTimeOffset.UtcNow : null,
-                    PinnedBy = pinned && active ? actorId : null
+                    PinnedAt = !pinned ? message.PinnedAt : active ? DateTimeOffset.UtcNow : null,
+                    PinnedBy = !pinned ? message.PinnedBy : active ? actorId : null
                 })
                 : account is null ? throw new StaleSessionException()
                 : await account.SetMessageOrganisation(message.ChatId,

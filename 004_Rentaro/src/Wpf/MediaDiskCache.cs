@@ -133,6 +133,9 @@ internal sealed class MediaDiskCache : IDisposable
         var used = cache.Values.Sum(Size);
         // Evicts until the new image fits and fewer than 128 entries remain.
         while (cache.Count > 0 && (used + size > budget || cache.Count >= 128)) { var first = cache.First(); used -= Size(first.Value); cache.Remove(first.Key); }
+        // A removed entry's slot would take the new image ahead of the older ones, so the rest is
+        // added again in its order and the new image goes last.
+        var kept = cache.ToArray(); cache.Clear(); foreach (var (k, v) in kept) cache.Add(k, v);
         cache[key] = image;
     }
 }

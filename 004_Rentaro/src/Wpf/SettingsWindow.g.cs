@@ -230,6 +230,7 @@ namespace Rentaro.Wpf {
                 UpdateAudioOptions();
                 RefreshDraftState();
             }
+            if (inCall && AudioSection.Visibility == Visibility.Visible) meter.Start();
             DraftHint.Text = SettingsStrings.Get("resetDone");
         }
 
@@ -702,6 +703,9 @@ namespace Rentaro.Wpf {
         private void RecordMouseUp(object sender, MouseButtonEventArgs e) {
             if (recordingMouseButton != e.ChangedButton) return;
             e.Handled = true;
+            // The button is released first, so a rejected one leaves recording ready for the next input.
+            if (Mouse.Captured == recordingInput) Mouse.Capture(null);
+            recordingMouseButton = null;
             CaptureShortcut(pendingMouseShortcut);
         }
 

@@ -1173,6 +1173,7 @@ internal sealed class SupportPanel : Grid, IDisposable
         // thumbnails.
         uploadCancellation?.Cancel();
         thumbnailCancellation.Cancel();
+        thumbnailCancellation.Dispose();
         account.Dispose();
     }
 
