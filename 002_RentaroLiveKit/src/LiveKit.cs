@@ -279,9 +279,12 @@ public sealed class AudioRoom : IAsyncDisposable
             {
                 SubscribeMicrophone(publication.Publication);
             }
-            if (ev.TrackUnpublished is { } unpublished)
+            if (ev.TrackUnpublished is { } unpublished &&
+                microphonePublications.TryRemove(unpublished.PublicationSid, out var gone))
             {
-                microphonePublications.TryRemove(unpublished.PublicationSid, out _);
+                // The publication is gone, so its handle is dropped now rather than at dispose.
+                Ffi.Drop(gone);
+                lock (handles) handles.Remove(gone);
             }
             // The tracks dictionary is only touched on this loop, which is the single reader.
             if (ev.TrackSubscribed is { Track: { } track } &&
@@ -307,9 +310,10 @@ public sealed class AudioRoom : IAsyncDisposable
             if (ev.TrackUnsubscribed is { } unsubscribed &&
                 tracks.Remove(unsubscribed.TrackSid, out var removed))
             {
-                // The stream is dropped and removed from handles so DisposeAsync does not drop it
-                // twice.
+                // The stream and its track are dropped and removed from handles so DisposeAsync does
+                // not drop them twice.
                 Ffi.Drop(removed.Stream);
+                Ffi.Drop(removed.Track);
                 lock (audioGate)
                 {
                     streams.TryRemove(removed.Stream, out var identity);
@@ -320,7 +324,7 @@ public sealed class AudioRoom : IAsyncDisposable
                         AudioEnded?.Invoke(identity);
                     }
                 }
-                lock (handles) handles.Remove(removed.Stream);
+                lock (handles) { handles.Remove(removed.Stream); handles.Remove(removed.Track); }
             }
             if (ev.ConnectionQualityChanged is { } quality &&
                 quality.ParticipantIdentity == localIdentity)

@@ -178,6 +178,7 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
             return (room, (await api.Get<StateView>("api/state?version=-1")).Me.Id.ToString(), grant);
         }
         var (aliceRoom, aliceId, grant) = await Join(alice);
+        var alone = LiveKitStandIn.Handles;
         var (bobRoom, bobId, _) = await Join(bob);
         var ended = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
         aliceRoom.AudioEnded += identity => ended.TrySetResult(identity);
@@ -187,6 +188,8 @@ public sealed class ServiceTests(StandIn standIn) : IClassFixture<StandIn>
         Assert.Equal(speech, await Hear(bobRoom, aliceRoom, bobId));
         await bobRoom.DisposeAsync();
         Assert.Equal(bobId, await ended.Task.WaitAsync(TimeSpan.FromSeconds(5)));
+        // Bob's publication, track and stream go with him; alice keeps his participant until she leaves.
+        Assert.True(SpinWait.SpinUntil(() => LiveKitStandIn.Handles == alone + 1, 5000));
         await aliceRoom.DisposeAsync();
         Assert.Equal(0, LiveKitStandIn.Handles);
 
