@@ -18,7 +18,6 @@ internal static class DranodexSetup {
     public static int Main(string[] args) {
         bool silent = args.Contains("--silent");
         string temp = null;
-        int status = 0;
         try {
             string local = Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
             string destination = Path.Combine(local, "Dranodex");
