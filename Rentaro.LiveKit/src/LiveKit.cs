@@ -359,9 +359,9 @@ public sealed class AudioRoom : IAsyncDisposable
     }
     void SubscribeMicrophone(OwnedTrackPublication publication)
     {
-        var should = publication.Info.Kind == TrackKind.KindAudio &&
+        var isMicrophone = publication.Info.Kind == TrackKind.KindAudio &&
             publication.Info.Source == TrackSource.SourceMicrophone;
-        if (should)
+        if (isMicrophone)
         {
             microphonePublications[publication.Info.Sid] = publication.Handle.Id;
         }
@@ -374,7 +374,7 @@ public sealed class AudioRoom : IAsyncDisposable
             SetSubscribed = new()
             {
                 PublicationHandle = publication.Handle.Id,
-                Subscribe = should
+                Subscribe = isMicrophone
             }
         });
     }
