@@ -19,7 +19,7 @@ public static class VoiceProtocol
 
     public static byte[] Seal(Guid session, byte kind, ulong counter, ReadOnlySpan<byte> payload, byte[] key)
     {
-        if (kind > 1 || payload.Length + Overhead > MaxDatagram) throw new ArgumentException("Invalid packet");
+        if (kind > Heartbeat || payload.Length + Overhead > MaxDatagram) throw new ArgumentException("Invalid packet");
         var packet = new byte[Overhead + payload.Length];
         "MRX1"u8.CopyTo(packet);
         packet[4] = kind;
@@ -57,7 +57,7 @@ public static class VoiceProtocol
     public static bool Header(ReadOnlySpan<byte> data, out Guid session, out ulong counter)
     {
         session = default; counter = 0;
-        if (data.Length < Overhead || data.Length > MaxDatagram || !data[..4].SequenceEqual("MRX1"u8) || data[4] > 1) return false;
+        if (data.Length < Overhead || data.Length > MaxDatagram || !data[..4].SequenceEqual("MRX1"u8) || data[4] > Heartbeat) return false;
         session = new Guid(data.Slice(5, 16)); counter = BinaryPrimitives.ReadUInt64BigEndian(data.Slice(HeaderSize - 8, 8)); return counter > 0;
     }
 }

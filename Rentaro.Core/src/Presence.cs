@@ -26,12 +26,12 @@ public static class PresencePolicy
 		{
 			var tz = PresenceTimeZones.Find(p.TimeZone);
 			var local = TimeZoneInfo.ConvertTime(now, tz);
-			var now2 = TimeOnly.FromDateTime(local.DateTime);
+			var timeOfDay = TimeOnly.FromDateTime(local.DateTime);
 			var start = TimeOnly.ParseExact(p.QuietStart, "HH:mm", CultureInfo.InvariantCulture);
 			var end = TimeOnly.ParseExact(p.QuietEnd, "HH:mm", CultureInfo.InvariantCulture);
 			// Equal start and end mean quiet all day. The end is exclusive. For 22:00–07:00, 23:30
 			// and 06:59 are quiet but 07:00 is not.
-			if (start == end || (start < end ? now2 >= start && now2 < end : now2 >= start || now2 < end))
+			if (start == end || (start < end ? timeOfDay >= start && timeOfDay < end : timeOfDay >= start || timeOfDay < end))
 			{
 				return new("dnd", "schedule", 0);
 			}

@@ -5,21 +5,21 @@ public static class RunningGames
     public sealed class Matcher
     {
         private readonly ILookup<string, (PlayGame Game, GameExecutable Rule)> rules;
-        private readonly HashSet<string> titles;
+        private readonly HashSet<string> namesNeedingTitle;
         public Matcher(IReadOnlyList<PlayGame> games)
         {
             // Disabled games and null executable lists add no rules.
-            rules = games.Where(g => g.Enabled).SelectMany(g => (g.Executables ?? Array.Empty<GameExecutable>()).Select(r => (Game: g, Rule: r))).ToLookup(x => Name(x.Rule.Name), StringComparer.OrdinalIgnoreCase);
-            titles = rules.Where(g => g.Any(x => x.Rule.WindowTitle != null || x.Rule.WindowTitlePrefix != null)).Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
+            rules = games.Where(g => g.Enabled).SelectMany(g => (g.Executables ?? Array.Empty<GameExecutable>()).Select(r => (Game: g, Rule: r))).ToLookup(x => ExecutableKey(x.Rule.Name), StringComparer.OrdinalIgnoreCase);
+            namesNeedingTitle = rules.Where(g => g.Any(x => x.Rule.WindowTitle != null || x.Rule.WindowTitlePrefix != null)).Select(g => g.Key).ToHashSet(StringComparer.OrdinalIgnoreCase);
         }
-        public bool IsCandidate(string name) => rules.Contains(Name(name));
-        public bool NeedsWindowTitle(string name) => titles.Contains(Name(name));
+        public bool IsCandidate(string name) => rules.Contains(ExecutableKey(name));
+        public bool NeedsWindowTitle(string name) => namesNeedingTitle.Contains(ExecutableKey(name));
         public RunningGame[] Match(IEnumerable<GameProcess> processes)
         {
             var found = new List<RunningGame>();
             foreach (var process in processes)
             {
-                var candidates = rules[Name(process.Name)].Where(x => (x.Rule.WindowTitle == null || process.WindowTitle == x.Rule.WindowTitle) && (x.Rule.WindowTitlePrefix == null || process.WindowTitle.StartsWith(x.Rule.WindowTitlePrefix, StringComparison.Ordinal))).ToArray();
+                var candidates = rules[ExecutableKey(process.Name)].Where(x => (x.Rule.WindowTitle == null || process.WindowTitle == x.Rule.WindowTitle) && (x.Rule.WindowTitlePrefix == null || process.WindowTitle.StartsWith(x.Rule.WindowTitlePrefix, StringComparison.Ordinal))).ToArray();
                 // A process whose matching rules point at more than one game is ambiguous and
                 // skipped rather than guessed.
                 if (candidates.Select(x => x.Game.Id).Distinct().Count() > 1) continue;
@@ -48,5 +48,5 @@ public static class RunningGames
     /// <summary>
     /// Strips a trailing .exe in any case, so "Game.EXE" and "game" share a key.
     /// </summary>
-    private static string Name(string value) => value.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? value[..^4] : value;
+    private static string ExecutableKey(string value) => value.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? value[..^4] : value;
 }
