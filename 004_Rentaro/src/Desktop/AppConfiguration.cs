@@ -94,11 +94,11 @@ internal static class AppDiagnostics
         // Recording here means callers must not record the same exception again. If the localizer
         // returns null, the built-in text is used.
         Record(exception);
-        var client = exception is ServiceException serviceError ? serviceError.Message :
+        var message = exception is ServiceException serviceError ? serviceError.Message :
             exception is UnauthorizedAccessException ? "Войдите в аккаунт ещё раз." :
             exception is HttpRequestException ? "Нет соединения. Проверьте интернет и попробуйте ещё раз." :
             exception is OperationCanceledException ? "Не удалось дождаться ответа. Попробуйте ещё раз." :
             "Не удалось выполнить действие. Попробуйте ещё раз.";
-        return MessageLocalizer?.Invoke(client) ?? client;
+        return MessageLocalizer?.Invoke(message) ?? message;
     }
 }

@@ -38,7 +38,7 @@ public sealed class ClientApi : IDisposable
         http.Timeout = TimeSpan.FromSeconds(30);
         // Checked before Origin is set, so a non-loopback test origin never receives the token.
         if (testOrigin != null && !new Uri(testOrigin).IsLoopback) throw new ArgumentException("Test origin must be loopback");
-        Origin = (testOrigin ?? "https://api.service.example").TrimEnd('/');
+        Origin = (testOrigin ?? AppConfiguration.ApiOrigin).TrimEnd('/');
         http.BaseAddress = new Uri(Origin + "/");
         SetToken(token);
         http.DefaultRequestHeaders.TryAddWithoutValidation("X-Rentaro-Device", "Windows");
@@ -303,8 +303,8 @@ public sealed class ClientApi : IDisposable
                 messageChat = chat;
                 // Single throws when "after=" is missing or repeated. The catch below then sends
                 // this call over HTTP.
-                var value = long.Parse(path.Split('?')[1].Split('&').Single(p => p.StartsWith("after=", StringComparison.Ordinal))[6..]);
-                var result = await InvokeWithDeadline<T>(hub, "Messages", new object?[] { chat, value }, ct);
+                var after = long.Parse(path.Split('?')[1].Split('&').Single(p => p.StartsWith("after=", StringComparison.Ordinal))[6..]);
+                var result = await InvokeWithDeadline<T>(hub, "Messages", new object?[] { chat, after }, ct);
                 moreMessages = result is ChatPage page && page.Messages.Length == 100;
                 return result;
             }

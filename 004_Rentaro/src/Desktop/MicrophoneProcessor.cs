@@ -272,16 +272,16 @@ internal sealed class DeepFilterNative : Microsoft.Win32.SafeHandles.SafeHandleZ
     private DeepFilterNative() : base(true) { }
     public static DeepFilterNative Create()
     {
-        var value = new DeepFilterNative();
-        value.SetHandle(dranodex_df_create());
-        if (value.IsInvalid) { value.Dispose(); throw new InvalidOperationException("Не удалось включить усиленное шумоподавление."); }
-        return value;
+        var filter = new DeepFilterNative();
+        filter.SetHandle(dranodex_df_create());
+        if (filter.IsInvalid) { filter.Dispose(); throw new InvalidOperationException("Не удалось включить усиленное шумоподавление."); }
+        return filter;
     }
     public int LatencySamples => checked((int)dranodex_df_latency_samples(this));
     /// <summary>
     /// Always processes exactly 480 samples; a return of 1 means success.
     /// </summary>
-    public bool Process(float[] input, float[] output) => dranodex_df_process(this, input, output, (nuint)480) == 1;
+    public bool Process(float[] input, float[] output) => dranodex_df_process(this, input, output, 480) == 1;
     protected override bool ReleaseHandle() { dranodex_df_destroy(handle); return true; }
 
     [System.Runtime.InteropServices.DefaultDllImportSearchPaths(System.Runtime.InteropServices.DllImportSearchPath.AssemblyDirectory | System.Runtime.InteropServices.DllImportSearchPath.SafeDirectories)]

@@ -13,7 +13,7 @@ public static class MicrophoneShortcut
 {
     private const int HotkeyId = 0x5244, WM_HOTKEY = 0x0312, ButtonMessage = 0x8000 + WM_HOTKEY, WH_MOUSE_LL = 14;
     private delegate IntPtr HookProc(int code, IntPtr message, IntPtr data);
-    private static readonly HookProc Hook = MouseHook;
+    private static readonly HookProc HookCallback = MouseHook;
     private static IntPtr hook, target;
     private static Keys button;
 
@@ -65,7 +65,7 @@ public static class MicrophoneShortcut
         if (hook != IntPtr.Zero) return false;
         target = window;
         button = combination;
-        hook = SetWindowsHookEx(WH_MOUSE_LL, Hook, GetModuleHandle(null), 0);
+        hook = SetWindowsHookEx(WH_MOUSE_LL, HookCallback, GetModuleHandle(null), 0);
         return hook != IntPtr.Zero;
     }
 

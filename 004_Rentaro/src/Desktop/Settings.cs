@@ -15,7 +15,7 @@ namespace Rentaro.Desktop;
 public sealed class Settings
 {
     private static readonly string Folder = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Rentaro");
-    private static readonly string FileName = Path.Combine(Folder, "settings.json");
+    private static readonly string FilePath = Path.Combine(Folder, "settings.json");
     private const string RunKey = @"Software\Microsoft\Windows\CurrentVersion\Run";
 
     public static string MediaCacheDirectory { get; } = Path.Combine(Folder, "media");
@@ -105,7 +105,7 @@ public sealed class Settings
 
     public static Settings Load()
     {
-        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllBytes(FileName)) ?? new(); }
+        try { return JsonSerializer.Deserialize<Settings>(File.ReadAllBytes(FilePath)) ?? new(); }
         catch (Exception exception) when (exception is IOException or UnauthorizedAccessException or JsonException)
         {
             if (exception is not FileNotFoundException and not DirectoryNotFoundException) AppDiagnostics.Record(exception);
@@ -117,9 +117,9 @@ public sealed class Settings
     public void Save()
     {
         Directory.CreateDirectory(Folder);
-        var temp = FileName + ".tmp";
+        var temp = FilePath + ".tmp";
         File.WriteAllBytes(temp, JsonSerializer.SerializeToUtf8Bytes(this));
-        File.Move(temp, FileName, true);
+        File.Move(temp, FilePath, true);
     }
 }
 

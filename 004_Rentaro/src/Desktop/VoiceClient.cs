@@ -43,7 +43,7 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
     readonly MixingSampleProvider mixer = new(WaveFormat.CreateIeeeFloatWaveFormat(48000, 1)) { ReadFully = true };
     readonly VolumeSampleProvider volume;
     UdpClient? udp; Task? receiver, playout, heartbeat; WasapiCapture? capture; WasapiOut? output; MMDevice? inputDevice, outputDevice; IOpusEncoder? encoder;
-    byte[] up = [], down = []; ulong counter; uint frame; readonly ReplayWindow replay = new(); long lastPacketTick = Environment.TickCount64; int transportFailed;
+    byte[] upKey = [], downKey = []; ulong counter; uint frame; readonly ReplayWindow replay = new(); long lastPacketTick = Environment.TickCount64; int transportFailed;
     /// <summary>
     /// Holds at most 5 frames (100 ms at 20 ms per frame). When sending falls behind, the oldest
     /// frames are dropped rather than delaying new speech.
@@ -88,7 +88,7 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
         udp = new UdpClient(address.AddressFamily);
         udp.Connect(address, grant.Port);
         var master = Convert.FromBase64String(grant.Key);
-        up = VoiceProtocol.DirectionKey(master, true); down = VoiceProtocol.DirectionKey(master, false);
+        upKey = VoiceProtocol.DirectionKey(master, true); downKey = VoiceProtocol.DirectionKey(master, false);
 
         using var devices = new MMDeviceEnumerator();
         inputDevice = Find(devices, settings.Microphone, DataFlow.Capture);
@@ -155,8 +155,8 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
         capture.StartRecording();
     }
 
-    internal static MMDevice Find(MMDeviceEnumerator e, string? id, DataFlow flow)
-    { if (id is not null) try { return e.GetDevice(id); } catch (Exception) { } return e.GetDefaultAudioEndpoint(flow, Role.Communications); }
+    internal static MMDevice Find(MMDeviceEnumerator devices, string? id, DataFlow flow)
+    { if (id is not null) try { return devices.GetDevice(id); } catch (Exception) { } return devices.GetDefaultAudioEndpoint(flow, Role.Communications); }
 
     async Task SendAudio()
     {
@@ -185,7 +185,7 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
                 return;
             // The counter is only advanced inside the gate, so audio and heartbeat packets never
             // share a counter value and are sealed in increasing order.
-            var packet = VoiceProtocol.Seal(grant.Id, kind, ++counter, payload, up);
+            var packet = VoiceProtocol.Seal(grant.Id, kind, ++counter, payload, upKey);
             await udp!.SendAsync(packet, cancel.Token);
         }
         finally { sendGate.Release(); }
@@ -223,7 +223,7 @@ public sealed class VoiceClient : IVoiceTransport, IAsyncDisposable
                 if (!VoiceProtocol.Header(packet, out var id, out var packetCounter) || id != grant.Id) continue;
                 // The replay window is consulted only after the packet opens with the down key, so
                 // packets that fail to open never move it.
-                var plain = VoiceProtocol.Open(packet, down); if (plain is null || !replay.Accept(packetCounter)) continue;
+                var plain = VoiceProtocol.Open(packet, downKey); if (plain is null || !replay.Accept(packetCounter)) continue;
                 Interlocked.Exchange(ref lastPacketTick, Environment.TickCount64);
                 ready.TrySetResult();
                 if (packet[4] == VoiceProtocol.Heartbeat && plain.Length == sizeof(long))
