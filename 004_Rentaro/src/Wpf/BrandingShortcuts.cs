@@ -36,7 +36,7 @@ internal static class BrandingShortcuts
             if (!File.Exists(icon)) return;
             // This is the older install folder that legacy shortcuts and autostart values may
             // point to.
-            string current = Path.Combine(
+            string legacy = Path.Combine(
                 Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                 "Rentaro.Voice", "current");
             // Shortcuts under both names are checked on the desktop and in the start menu.
@@ -46,7 +46,7 @@ internal static class BrandingShortcuts
             foreach (string name in new[] { "Dranodex", "Rentaro" })
             {
                 string file = Path.Combine(folder, name + ".lnk");
-                if (File.Exists(file)) RepairLink(file, executable, icon, current);
+                if (File.Exists(file)) RepairLink(file, executable, icon, legacy);
             }
             using RegistryKey? run = Registry.CurrentUser.OpenSubKey(
                 @"Software\Microsoft\Windows\CurrentVersion\Run", true);
@@ -57,8 +57,8 @@ internal static class BrandingShortcuts
                 // Only values that exactly match a known command line are rewritten, so
                 // user-edited entries are left alone.
                 if (raw is not string value || !new[] {
-                        Path.Combine(active!, "Rentaro.exe"), Path.Combine(current, "Rentaro.exe"),
-                        Path.Combine(current, "Dranodex.exe"), executable
+                        Path.Combine(active!, "Rentaro.exe"), Path.Combine(legacy, "Rentaro.exe"),
+                        Path.Combine(legacy, "Dranodex.exe"), executable
                     }.Any(path => value.Equals("\"" + path + "\" --background",
                         StringComparison.OrdinalIgnoreCase))) continue;
                 run.SetValue("Dranodex", "\"" + executable + "\" --background");
@@ -69,7 +69,7 @@ internal static class BrandingShortcuts
         }
         catch (Exception exception)
         {
-            AppDiagnostics.Record(exception, @"C:\Users\devuser\AppData\Local\Temp\dranodex-client-0705-source-5778104219d34b07b2959eb9fe589530\src\Rentaro.Wpf\BrandingShortcuts.cs");
+            AppDiagnostics.Record(exception);
         }
     }
 

@@ -70,7 +70,7 @@ internal sealed class CallSounds : IDisposable
         }
         catch (Exception exception)
         {
-            Stop(); AppDiagnostics.Record(exception, @"C:\Users\devuser\AppData\Local\Temp\dranodex-client-0705-source-5778104219d34b07b2959eb9fe589530\src\Rentaro.Wpf\CallSounds.cs");
+            Stop(); AppDiagnostics.Record(exception);
         }
     }
     /// <summary>Stops looping or one-shot playback; callers own the preference policy so preview can be audible while the bell is disabled.</summary>

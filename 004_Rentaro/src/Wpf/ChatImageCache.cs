@@ -267,8 +267,8 @@ internal sealed class ChatImageCache : IDisposable
             EnsureCurrent(account, ct);
             // A network fetch follows, which checks access anyway, so a pending background check
             // is redundant.
-            if (accessPending.Remove(chat + "/" + image.Id, out Work? pending))
-                pending.Stop.Cancel();
+            if (accessPending.Remove(chat + "/" + image.Id, out Work? check))
+                check.Stop.Cancel();
         }
         return await Fetch(chat, image, false, false, account, file, generation, ct).ConfigureAwait(false);
     }
@@ -458,7 +458,7 @@ internal sealed class ChatImageCache : IDisposable
         // passes. The path must be a 36-character id and the variant name, and the query must be
         // exactly exp (1–12 digits) then sig (64 lowercase hex). \A and \z reject a trailing
         // newline, which $ would allow.
-        if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? result) || result.Scheme != "https"
+        if (!Uri.TryCreate(value, UriKind.Absolute, out Uri? result) || result.Scheme != Uri.UriSchemeHttps
             || result.Host != "imagedelivery.net" || result.Port != 443
             || result.UserInfo.Length != 0 || result.Fragment.Length != 0
             || !Regex.IsMatch(result.AbsolutePath, @"\A/CLOUDFLARE_ACCOUNT_HASH/[a-fA-F0-9-]{36}/"

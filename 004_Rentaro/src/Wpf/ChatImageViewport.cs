@@ -29,7 +29,7 @@ internal sealed class ChatImageViewport
         var oldCenter = Center(ViewportSize);
         // Captures the image pixel under the old viewport center before the sizes are overwritten,
         // so the same pixel can be recentered after the change.
-        var natural_point = new Point(
+        var centerPixel = new Point(
             (oldCenter.X - Offset.X) / Scale,
             (oldCenter.Y - Offset.Y) / Scale);
 
@@ -48,15 +48,15 @@ internal sealed class ChatImageViewport
         {
             // Maps that pixel proportionally onto the new natural size. For example, x = 50 in a
             // 100-wide image becomes x = 200 in a 400-wide one.
-            natural_point = new Point(
-                natural_point.X / oldNatural.Width * natural.Width,
-                natural_point.Y / oldNatural.Height * natural.Height);
+            centerPixel = new Point(
+                centerPixel.X / oldNatural.Width * natural.Width,
+                centerPixel.Y / oldNatural.Height * natural.Height);
         }
 
         var newCenter = Center(viewport);
         Offset = new Vector(
-            newCenter.X - natural_point.X * Scale,
-            newCenter.Y - natural_point.Y * Scale);
+            newCenter.X - centerPixel.X * Scale,
+            newCenter.Y - centerPixel.Y * Scale);
         ClampOffset();
     }
 

@@ -40,18 +40,18 @@ public sealed class ConversationOrganisationStore
 	public OrganisationPreferences Load(Guid user)
 	{
 		if (user == Guid.Empty) return OrganisationPreferences.Empty;
-		byte[]? protectedBytes = null;
+		byte[]? plainBytes = null;
 		try
 		{
 			using var input = new FileStream(FileName(user), FileMode.Open,
 				FileAccess.Read, FileShare.Read | FileShare.Delete);
 			// Empty files and files over 128 KiB are treated as absent without being read.
 			if (input.Length is <= 0 or > MaximumFileBytes) return OrganisationPreferences.Empty;
-			var readProtected = new byte[(int)input.Length];
-			input.ReadExactly(readProtected);
-			protectedBytes = Settings.Protect(readProtected, false);
-			if (protectedBytes.Length > MaximumFileBytes) return OrganisationPreferences.Empty;
-			var stored = JsonSerializer.Deserialize<StoredPreferences>(protectedBytes);
+			var protectedBytes = new byte[(int)input.Length];
+			input.ReadExactly(protectedBytes);
+			plainBytes = Settings.Protect(protectedBytes, false);
+			if (plainBytes.Length > MaximumFileBytes) return OrganisationPreferences.Empty;
+			var stored = JsonSerializer.Deserialize<StoredPreferences>(plainBytes);
 			// A file with another user id, another version or no preferences is ignored, so a file
 			// renamed to another user's name is not applied.
 			if (stored is null || stored.Version != CurrentVersion ||
@@ -68,7 +68,7 @@ public sealed class ConversationOrganisationStore
 		finally
 		{
 			// The bytes passed to the JSON parser are wiped whether parsing succeeded or not.
-			if (protectedBytes is not null) CryptographicOperations.ZeroMemory(protectedBytes);
+			if (plainBytes is not null) CryptographicOperations.ZeroMemory(plainBytes);
 		}
 	}
 

@@ -6,7 +6,7 @@ namespace Rentaro.Wpf;
 
 internal sealed class FriendOnlineTracker
 {
-    private Dictionary<Guid, (bool Online, long? ObservedAt)> friends = new();
+    private Dictionary<Guid, (bool Online, long? AlertedAt)> friends = new();
     private Guid? owner;
     private long version = -1, lastSample = -1;
 
@@ -17,14 +17,14 @@ internal sealed class FriendOnlineTracker
         bool sameSession = owner == next.Me.Id && next.Version >= version && now - lastSample < 60_000;
         lastSample = now;
         if (sameSession && next.Version == version) return null;
-        Dictionary<Guid, (bool Online, long? ObservedAt)> updated = new(next.Friends.Length);
+        Dictionary<Guid, (bool Online, long? AlertedAt)> updated = new(next.Friends.Length);
         List<Person>? recovered = null;
         foreach (Person p in next.Friends)
         {
             if (p.Id == next.Me.Id) continue;
             bool online = p.Online && p.Presence is not ("invisible" or "offline");
             bool had = friends.TryGetValue(p.Id, out var previous);
-            long? at = sameSession ? previous.ObservedAt : null;
+            long? at = sameSession ? previous.AlertedAt : null;
             // Only an offline-to-online change of a friend already seen alerts, at most once per
             // 120 s each; alerted at 0 ms means not again before 120,000.
             if (enabled && sameSession && had && online && !previous.Online

@@ -307,7 +307,7 @@ public sealed class ConversationItem(ChatSummary chat, bool online = false) : Bi
 public sealed class MessageItem : Bindable
 {
     /// <summary>The most pinned messages one chat can hold.</summary>
-    public const int OrganisationLimit = 50;
+    public const int PinnedMessageLimit = 50;
 
     private ChatMessage message;
     private bool sameSender;
@@ -378,16 +378,16 @@ public sealed class MessageItem : Bindable
     /// </summary>
     public void GroupAfter(MessageItem? previous)
     {
-        var party = previous?.At.ToLocalTime().Date;
+        var previousDate = previous?.At.ToLocalTime().Date;
         var date = At.ToLocalTime().Date;
-        bool sequence = party == date && previous?.SenderId == SenderId && At >= previous.At
+        bool grouped = previousDate == date && previous?.SenderId == SenderId && At >= previous.At
             && At - previous.At < TimeSpan.FromMinutes(5);
         // Only today gets a word; every other day is formatted in full with the current culture.
-        var separator = party == date ? "" : date == DateTime.Today ? UiText.Translate("Сегодня")
+        var separator = previousDate == date ? "" : date == DateTime.Today ? UiText.Translate("Сегодня")
             : date.ToString("d MMMM yyyy", System.Globalization.CultureInfo.CurrentCulture);
-        if (sameSender != sequence)
+        if (sameSender != grouped)
         {
-            sameSender = sequence;
+            sameSender = grouped;
             Changed(nameof(ShowHeader), nameof(GroupMargin));
         }
         if (day != separator)

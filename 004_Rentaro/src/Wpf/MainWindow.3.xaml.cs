@@ -385,7 +385,7 @@ public partial class MainWindow
     /// stored muted chats.
     /// </summary>
     private ChatNotificationPreference ChatPreference(Guid id) =>
-        state?.Preferences?.Notifications.FirstOrDefault(new fg { id = id }.bmi) ??
+        state?.Preferences?.Notifications.FirstOrDefault(new ChatPreferenceMatch { id = id }.IsForChat) ??
         new ChatNotificationPreference(id, true, true, false, settings.MutedChats.Contains(id), 0);
 
     private async void ChatNotify_Click(object sender, RoutedEventArgs e)
@@ -527,9 +527,9 @@ public partial class MainWindow
                 incomingGroup ? call.Invited.Select(person => person.Username) : [], tokenSource.Token, cancelIcon: "IPhoneEnd")
             {
                 AllowResponsesDuringAnimation = true,
-                FirstSecondaryText = UiText.Translate("Игра")
+                SecondaryText = UiText.Translate("Игра")
             };
-            window.SetAlert(alarmState: settings.Alarm == Rentaro.Desktop.AlarmAction.DisplayFinalAnimationFrame);
+            window.SetAlert(finalFrame: settings.Alarm == Rentaro.Desktop.AlarmAction.DisplayFinalAnimationFrame);
             incomingWindow = session.Window = window;
             if (manual)
             {
@@ -552,7 +552,7 @@ public partial class MainWindow
                 // The invitation is marked answered before the post, so it stops ringing even if
                 // the post fails.
                 answeredInvitation = call.Id;
-                var scrubbedState = await api.Post<StateView>($"api/calls/{response}?invitationAttempt={window.ReviewAttemptId}&callId={call.Id}", null, tokenSource.Token);
+                var scrubbedState = await api.Post<StateView>($"api/calls/{response}?invitationAttempt={window.InvitationAttemptId}&callId={call.Id}", null, tokenSource.Token);
                 // On a manual late join with microphone-mute mode, the new state is held back and
                 // the window stays open for `PresentAcceptanceReview`. Otherwise the state is
                 // applied and the window dismissed.
@@ -565,7 +565,7 @@ public partial class MainWindow
             {
                 try
                 {
-                    await api.Send($"api/calls/{response}?invitationAttempt={window.ReviewAttemptId}&callId={call.Id}", null, false, tokenSource.Token);
+                    await api.Send($"api/calls/{response}?invitationAttempt={window.InvitationAttemptId}&callId={call.Id}", null, false, tokenSource.Token);
                 }
                 catch (OperationCanceledException) when (!tokenSource.IsCancellationRequested) { }
                 // 408, 410 and 404 mean the invitation expired. This is recorded, not reported

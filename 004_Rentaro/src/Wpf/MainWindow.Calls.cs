@@ -32,7 +32,7 @@ public partial class MainWindow
 
     /// <summary>
     /// A late join in the microphone-off mode: the call starts muted, and the accepted state is
-    /// applied only while the invitation it answers is still the one this window shows (fk.bmq);
+    /// applied only while the invitation it answers is still the one this window shows (AcceptanceReview.StillCurrent);
     /// the call's chat then opens. The prompt closes either way.
     /// </summary>
     private async Task PresentAcceptanceReview(StateView accepted, bool manual, CancellationToken ct)
@@ -40,12 +40,12 @@ public partial class MainWindow
         vm.Muted = true;
         if (voice is not null) voice.Muted = true;
         RefreshMuteIcons();
-        var review = new fk { ct = ct, bmp = this, operation = incomingSession!, token = api.Token!, actor = accepted.Me.Id, call = accepted.Call };
-        if (review.bmq())
+        var review = new AcceptanceReview { ct = ct, window = this, operation = incomingSession!, token = api.Token!, actor = accepted.Me.Id, call = accepted.Call };
+        if (review.StillCurrent())
         {
             state = accepted;
             RefreshState(accepted);
-            if (manual && accepted.Chats?.FirstOrDefault(review.bmr) is { } callChat) await OpenChat(callChat);
+            if (manual && accepted.Chats?.FirstOrDefault(review.IsCallChat) is { } callChat) await OpenChat(callChat);
         }
         ShowNotice(Text("Вы в разговоре", "Ви в розмові", "You are in the call"), Text("Микрофон выключен. Включите его, когда будете готовы.", "Мікрофон вимкнено. Увімкніть його, коли будете готові.", "Your microphone is off. Turn it on when you are ready."));
         if (incomingWindow is { } window) await window.Dismiss(ct);

@@ -188,7 +188,7 @@ public partial class MainWindow
             searchBefore = 0;
         }
         var generation = searchGeneration;
-        var filter = new ga { query = query };
+        var filter = new MessageSearchFilter { query = query };
         findingMessages = true;
         MessageSearchHint.Text = UiText.Translate("Загрузка") + "…";
         try
@@ -207,7 +207,7 @@ public partial class MainWindow
                 searchResultsMore = page.Messages.Length == 100;
             }
             if (scanned.Length > 0) searchBefore = scanned.Min(item => item.Id);
-            searchResults.AddRange(scanned.Where(filter.bog).OrderByDescending(item => item.Id).Select(item => item.Value));
+            searchResults.AddRange(scanned.Where(filter.Matches).OrderByDescending(item => item.Id).Select(item => item.Value));
             MessageSearchResults.ItemsSource = searchResults.ToArray();
             MoreSearchResults.Visibility = searchResultsMore && searchBefore > 0 ? Visibility.Visible : Visibility.Collapsed;
             MessageSearchHint.Text = searchResults.Count == 0 ? UiText.Translate("Ничего не найдено") : "";

@@ -2,20 +2,20 @@ namespace Rentaro.Wpf
 {
 	public partial class MainWindow
 	{
-		private sealed class fg
+		private sealed class ChatPreferenceMatch
 		{
 			public System.Guid id;
 
-			internal bool bmi(Rentaro.Core.ChatNotificationPreference p)
+			internal bool IsForChat(Rentaro.Core.ChatNotificationPreference p)
 			{
 				return p.ChatId == this.id;
 			}
 		}
 
-		private sealed class fk
+		private sealed class AcceptanceReview
 		{
 			public System.Threading.CancellationToken ct;
-			public MainWindow bmp;
+			public MainWindow window;
 			public CallSession operation;
 			public string token;
 			public System.Guid actor;
@@ -27,27 +27,27 @@ namespace Rentaro.Wpf
 			/// ones captured; the same user is signed in; and the call has the same id and is not
 			/// yet joined. Any change returns false, so a stale call is dropped.
 			/// </summary>
-			internal bool bmq()
+			internal bool StillCurrent()
 			{
-				if (this.ct.IsCancellationRequested || this.bmp.disposed || this.bmp.exiting || this.bmp.updating || this.bmp.incomingSession != this.operation || !(this.bmp.api.Token == this.token))
+				if (this.ct.IsCancellationRequested || this.window.disposed || this.window.exiting || this.window.updating || this.window.incomingSession != this.operation || !(this.window.api.Token == this.token))
 				{
 					return false;
 				}
-				Rentaro.Core.StateView result = this.bmp.state;
-				bool result2;
-				if (result == null)
+				Rentaro.Core.StateView current = this.window.state;
+				bool sameActor;
+				if (current == null)
 				{
-					result2 = false;
+					sameActor = false;
 				}
 				else
 				{
-					result2 = (result.Me.Id == this.actor);
+					sameActor = (current.Me.Id == this.actor);
 				}
-				if (!result2)
+				if (!sameActor)
 				{
 					return false;
 				}
-				Rentaro.Core.CallView call = this.bmp.state.Call;
+				Rentaro.Core.CallView call = this.window.state.Call;
 				if (call == null || call.Joined)
 				{
 					return false;
@@ -58,17 +58,17 @@ namespace Rentaro.Wpf
 			/// <summary>
 			/// Finds the chat whose id equals the call's id.
 			/// </summary>
-			internal bool bmr(Rentaro.Core.ChatSummary c)
+			internal bool IsCallChat(Rentaro.Core.ChatSummary c)
 			{
 				return c.Id == this.call.Id;
 			}
 		}
 
-		private sealed class fr
+		private sealed class DialogCapture
 		{
 			public string directory;
 
-			internal void bne()
+			internal void CaptureInvite()
 			{
 				// Single throws unless exactly one open window has the dialog's title in the
 				// interface language, so the match breaks if the dialog title text changes.
@@ -79,7 +79,7 @@ namespace Rentaro.Wpf
 				window.DialogResult = new bool?(false);
 			}
 
-			internal void bnf()
+			internal void CaptureNotifications()
 			{
 				System.Windows.Window window = System.Linq.Enumerable.Single<System.Windows.Window>(System.Linq.Enumerable.Cast<System.Windows.Window>(System.Windows.Application.Current.Windows), (System.Windows.Window w) => w.Title == Text("Уведомления чата", "Сповіщення чату", "Chat notifications"));
 				MainWindow.Capture(window, System.IO.Path.Combine(this.directory, "Rentaro-WPF-chat-notifications.png"));
@@ -92,13 +92,13 @@ namespace Rentaro.Wpf
 				window.Dispatcher.Invoke(delegate
 				{
 				}, System.Windows.Threading.DispatcherPriority.ApplicationIdle);
-				System.Windows.Controls.Primitives.Popup child = (System.Windows.Controls.Primitives.Popup)comboBox.Template.FindName("PART_Popup", comboBox);
-				System.Windows.FrameworkElement child2 = (System.Windows.FrameworkElement)child.Child;
-				child2.UpdateLayout();
+				System.Windows.Controls.Primitives.Popup popup = (System.Windows.Controls.Primitives.Popup)comboBox.Template.FindName("PART_Popup", comboBox);
+				System.Windows.FrameworkElement popupContent = (System.Windows.FrameworkElement)popup.Child;
+				popupContent.UpdateLayout();
 				// The popup is rendered on its own, separate from the dialog capture. Its size is
 				// truncated to whole pixels at 96 DPI, so a width of 120.7 gives 120.
-				System.Windows.Media.Imaging.RenderTargetBitmap renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)child2.ActualWidth, (int)child2.ActualHeight, 96.0, 96.0, System.Windows.Media.PixelFormats.Pbgra32);
-				renderTargetBitmap.Render(child2);
+				System.Windows.Media.Imaging.RenderTargetBitmap renderTargetBitmap = new System.Windows.Media.Imaging.RenderTargetBitmap((int)popupContent.ActualWidth, (int)popupContent.ActualHeight, 96.0, 96.0, System.Windows.Media.PixelFormats.Pbgra32);
+				renderTargetBitmap.Render(popupContent);
 				System.Windows.Media.Imaging.PngBitmapEncoder pngBitmapEncoder = new System.Windows.Media.Imaging.PngBitmapEncoder();
 				pngBitmapEncoder.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(renderTargetBitmap));
 				using (System.IO.FileStream fileStream = System.IO.File.Create(System.IO.Path.Combine(this.directory, "Rentaro-WPF-notification-options.png")))

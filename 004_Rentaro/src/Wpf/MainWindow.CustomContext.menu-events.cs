@@ -6,9 +6,9 @@ namespace Rentaro.Wpf
 		/// Watches one open message context menu and closes it when the window, chat, user, row or
 		/// list it was opened for changes.
 		/// </summary>
-		private sealed class fs
+		private sealed class MessageMenuWatch
 		{
-			public MainWindow bng;
+			public MainWindow window;
 			public System.Nullable<System.Guid> chatId;
 			public System.Nullable<System.Guid> owner;
 			public System.Windows.Controls.ListBoxItem row;
@@ -21,20 +21,20 @@ namespace Rentaro.Wpf
 			/// the chat is shown, the chat and user are the same, and the row is still bound to the
 			/// message and attached to a presentation source.
 			/// </summary>
-			internal bool bnh()
+			internal bool StillValid()
 			{
-				if (!this.bng.IsVisible || this.bng.WindowState == System.Windows.WindowState.Minimized || !this.bng.MessageList.IsVisible || !this.bng.vm.ShowChat)
+				if (!this.window.IsVisible || this.window.WindowState == System.Windows.WindowState.Minimized || !this.window.MessageList.IsVisible || !this.window.vm.ShowChat)
 				{
 					return false;
 				}
-				System.Nullable<System.Guid> nullable = this.bng.currentChat;
-				System.Nullable<System.Guid> nullable2 = this.chatId;
+				System.Nullable<System.Guid> shownChat = this.window.currentChat;
+				System.Nullable<System.Guid> captured = this.chatId;
 				// Two null chat ids count as equal. A null never equals a value.
-				if (!((nullable.HasValue == nullable2.HasValue) ? (!nullable.HasValue || nullable.GetValueOrDefault() == nullable2.GetValueOrDefault()) : false))
+				if (!((shownChat.HasValue == captured.HasValue) ? (!shownChat.HasValue || shownChat.GetValueOrDefault() == captured.GetValueOrDefault()) : false))
 				{
 					return false;
 				}
-				Rentaro.Core.StateView state = this.bng.state;
+				Rentaro.Core.StateView state = this.window.state;
 				bool result;
 				if (state == null)
 				{
@@ -44,76 +44,76 @@ namespace Rentaro.Wpf
 				else
 				{
 					System.Guid id = state.Me.Id;
-					nullable2 = this.owner;
-					result = (nullable2.HasValue && id == nullable2.GetValueOrDefault());
+					captured = this.owner;
+					result = (captured.HasValue && id == captured.GetValueOrDefault());
 				}
 				return result && this.row.DataContext == this.message && this.row.IsVisible && System.Windows.PresentationSource.FromVisual(this.row) != null;
 			}
 
-			internal void bni()
+			internal void CloseMenu()
 			{
 				this.menu.IsOpen = false;
 			}
 
-			internal void bnj(object s, System.EventArgs e)
+			internal void OnWindowMoved(object s, System.EventArgs e)
 			{
-				this.bni();
+				this.CloseMenu();
 			}
 
-			internal void bnk(object s, System.Windows.SizeChangedEventArgs e)
+			internal void OnWindowSizeChanged(object s, System.Windows.SizeChangedEventArgs e)
 			{
-				this.bni();
+				this.CloseMenu();
 			}
 
-			internal void bnl(object s, System.Windows.DependencyPropertyChangedEventArgs e)
+			internal void OnVisibilityChanged(object s, System.Windows.DependencyPropertyChangedEventArgs e)
 			{
-				if (!this.bnh())
+				if (!this.StillValid())
 				{
-					this.bni();
+					this.CloseMenu();
 				}
 			}
 
-			internal void bnm(object s, System.Windows.DependencyPropertyChangedEventArgs e)
+			internal void OnRowDataContextChanged(object s, System.Windows.DependencyPropertyChangedEventArgs e)
 			{
-				this.bni();
+				this.CloseMenu();
 			}
 
-			internal void bnn(object s, System.Windows.RoutedEventArgs e)
+			internal void OnRowUnloaded(object s, System.Windows.RoutedEventArgs e)
 			{
-				this.bni();
+				this.CloseMenu();
 			}
 
-			internal void bno(object s, System.EventArgs e)
+			internal void OnListLayoutUpdated(object s, System.EventArgs e)
 			{
-				if (!this.bnh())
+				if (!this.StillValid())
 				{
-					this.bni();
+					this.CloseMenu();
 					return;
 				}
-				System.Windows.Rect rect = this.row.TransformToAncestor(this.bng).TransformBounds(new System.Windows.Rect(this.row.RenderSize));
+				System.Windows.Rect rect = this.row.TransformToAncestor(this.window).TransformBounds(new System.Windows.Rect(this.row.RenderSize));
 				// Shifts of half a pixel or less are ignored so layout rounding does not close the
 				// menu. A move from Y 100.0 to 100.4 keeps it open.
 				if (System.Math.Abs(rect.X - this.rowBounds.X) > 0.5 || System.Math.Abs(rect.Y - this.rowBounds.Y) > 0.5 || System.Math.Abs(rect.Width - this.rowBounds.Width) > 0.5 || System.Math.Abs(rect.Height - this.rowBounds.Height) > 0.5)
 				{
-					this.bni();
+					this.CloseMenu();
 				}
 			}
 
-			internal void bnp(object s, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
+			internal void OnMessagesChanged(object s, System.Collections.Specialized.NotifyCollectionChangedEventArgs e)
 			{
-				if (!this.bnh() || !this.bng.vm.Messages.Contains(this.message))
+				if (!this.StillValid() || !this.window.vm.Messages.Contains(this.message))
 				{
-					this.bni();
+					this.CloseMenu();
 				}
 			}
 
-			internal void bnq(object s, System.Windows.Controls.ScrollChangedEventArgs e)
+			internal void OnListScrolled(object s, System.Windows.Controls.ScrollChangedEventArgs e)
 			{
 				// ScrollChanged also fires for extent or viewport changes with no offset change.
 				// Those leave the menu open.
 				if (e.HorizontalChange != 0.0 || e.VerticalChange != 0.0)
 				{
-					this.bni();
+					this.CloseMenu();
 				}
 			}
 
@@ -121,50 +121,50 @@ namespace Rentaro.Wpf
 			/// Detaches every handler hooked for this menu, so the window, list and collection stop
 			/// calling into it, then clears the menu's links to the row.
 			/// </summary>
-			internal void bnr(object a, System.Windows.RoutedEventArgs b)
+			internal void OnMenuClosed(object a, System.Windows.RoutedEventArgs b)
 			{
-				this.bng.LocationChanged -= this.bnj;
-				this.bng.StateChanged -= this.bnj;
-				this.bng.SizeChanged -= this.bnk;
-				this.bng.IsVisibleChanged -= this.bnl;
-				this.bng.MessageList.IsVisibleChanged -= this.bnl;
-				this.row.Unloaded -= this.bnn;
-				this.row.DataContextChanged -= this.bnm;
-				this.bng.MessageList.LayoutUpdated -= this.bno;
-				this.bng.vm.Messages.CollectionChanged -= this.bnp;
-				this.bng.MessageList.RemoveHandler(System.Windows.Controls.ScrollViewer.ScrollChangedEvent, new System.Windows.Controls.ScrollChangedEventHandler(this.bnq));
+				this.window.LocationChanged -= this.OnWindowMoved;
+				this.window.StateChanged -= this.OnWindowMoved;
+				this.window.SizeChanged -= this.OnWindowSizeChanged;
+				this.window.IsVisibleChanged -= this.OnVisibilityChanged;
+				this.window.MessageList.IsVisibleChanged -= this.OnVisibilityChanged;
+				this.row.Unloaded -= this.OnRowUnloaded;
+				this.row.DataContextChanged -= this.OnRowDataContextChanged;
+				this.window.MessageList.LayoutUpdated -= this.OnListLayoutUpdated;
+				this.window.vm.Messages.CollectionChanged -= this.OnMessagesChanged;
+				this.window.MessageList.RemoveHandler(System.Windows.Controls.ScrollViewer.ScrollChangedEvent, new System.Windows.Controls.ScrollChangedEventHandler(this.OnListScrolled));
 				// evaluatedMenu is cleared only if it still points at this menu, so a newer menu's
 				// entry survives.
-				if (this.bng.evaluatedMenu == this.menu)
+				if (this.window.evaluatedMenu == this.menu)
 				{
-					this.bng.evaluatedMenu = null;
+					this.window.evaluatedMenu = null;
 				}
 				this.menu.DataContext = null;
 				this.menu.PlacementTarget = null;
 			}
 		}
 
-		private sealed class ga
+		private sealed class MessageSearchFilter
 		{
 			public string query;
 
-			internal bool bog(MessageItem m)
+			internal bool Matches(MessageItem m)
 			{
 				return m.CanReact && m.Text.Contains(this.query, System.StringComparison.OrdinalIgnoreCase);
 			}
 		}
 
-		private sealed class gf
+		private sealed class VoiceOfferCheck
 		{
 			public System.Nullable<System.Guid> owner;
 
-			internal bool bou(Rentaro.Core.PlayMember m)
+			internal bool IsOwnSeatWithoutVoice(Rentaro.Core.PlayMember m)
 			{
 				System.Guid id = m.Id;
-				System.Nullable<System.Guid> nullable = this.owner;
+				System.Nullable<System.Guid> ownerId = this.owner;
 				// A null owner matches no member. Otherwise the member must have the owner id, be
 				// confirmed, and not be on voice.
-				return (nullable.HasValue && id == nullable.GetValueOrDefault()) && m.Confirmed && !m.Voice;
+				return (ownerId.HasValue && id == ownerId.GetValueOrDefault()) && m.Confirmed && !m.Voice;
 			}
 		}
 	}

@@ -2,28 +2,28 @@ namespace Rentaro.Wpf
 {
 	public partial class MainWindow
 	{
-		private sealed partial class gi
+		private sealed partial class FriendNoteRequest
 		{
-			public MainWindow bpi;
+			public MainWindow window;
 			public PersonItem person;
-			public System.Func<Rentaro.Core.FriendNote, bool> bpj;
+			public System.Func<Rentaro.Core.FriendNote, bool> noteFilter;
 
 			/// <summary>
 			/// Starts the note-editing flow. The task completes after the save and state reload, or
 			/// at once if the dialog is cancelled or in preview.
 			/// </summary>
-			[System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.gi.wy))]
-			internal System.Threading.Tasks.Task bpk()
+			[System.Runtime.CompilerServices.AsyncStateMachine(typeof(MainWindow.FriendNoteRequest.StateMachine))]
+			internal System.Threading.Tasks.Task RunAsync()
 			{
-				MainWindow.gi.wy stateMachine = default;
-				stateMachine.eon = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
-				stateMachine.eoo = this;
-				stateMachine.eom = -1;
-				stateMachine.eon.Start<MainWindow.gi.wy>(ref stateMachine);
-				return stateMachine.eon.Task;
+				MainWindow.FriendNoteRequest.StateMachine stateMachine = default;
+				stateMachine.builder = System.Runtime.CompilerServices.AsyncTaskMethodBuilder.Create();
+				stateMachine.request = this;
+				stateMachine.resumePoint = -1;
+				stateMachine.builder.Start<MainWindow.FriendNoteRequest.StateMachine>(ref stateMachine);
+				return stateMachine.builder.Task;
 			}
 
-			internal bool bpl(Rentaro.Core.FriendNote n)
+			internal bool IsPersonsNote(Rentaro.Core.FriendNote n)
 			{
 				return n.FriendId == this.person.Id;
 			}

@@ -2,9 +2,9 @@ namespace Rentaro.Wpf
 {
 	public partial class MainWindow
 	{
-		private sealed class gg
+		private sealed class UserProfileRequest
 		{
-			public MainWindow bov;
+			public MainWindow mainWindow;
 			public System.Guid userId;
 			public string username;
 			public System.Func<Rentaro.Core.Person, bool> userFilter;
@@ -13,25 +13,25 @@ namespace Rentaro.Wpf
 			/// Shows the profile card for userId. In preview the profile is built locally from
 			/// state and never fetched.
 			/// </summary>
-			internal async System.Threading.Tasks.Task boy()
+			internal async System.Threading.Tasks.Task ShowAsync()
 			{
 				MainWindow.ProfileCardContext context = new MainWindow.ProfileCardContext();
 				context.request = this;
 				// Card actions run only in preview or while the account reports IsCurrent, so
 				// clicks on a card left open after that do nothing.
-				context.account = new AccountSessionApi(this.bov.api, this.bov.lifetime.Token);
+				context.account = new AccountSessionApi(this.mainWindow.api, this.mainWindow.lifetime.Token);
 				// A cancellation is swallowed only when the account is no longer current. Every
 				// other failure reaches the caller.
 				try
 				{
 					Rentaro.Core.UserProfile result;
-					if (this.bov.preview)
+					if (this.mainWindow.preview)
 					{
 						System.Guid id = this.userId;
 						string name = this.username;
-						bool newbie = false;
+						bool needsOnboarding = false;
 						Rentaro.Core.ProfileInput input = new Rentaro.Core.ProfileInput("", "Всегда рад хорошей компании.", "unspecified", "#5865F2", "friends", "friends", true, true, true, null, null, false);
-						Rentaro.Core.StateView state = this.bov.state;
+						Rentaro.Core.StateView state = this.mainWindow.state;
 						bool me;
 						if (state == null)
 						{
@@ -41,15 +41,15 @@ namespace Rentaro.Wpf
 						{
 							me = (state.Me.Id == this.userId);
 						}
-						Rentaro.Core.StateView state2 = this.bov.state;
+						Rentaro.Core.StateView friendsState = this.mainWindow.state;
 						bool friend;
-						if (state2 == null)
+						if (friendsState == null)
 						{
 							friend = false;
 						}
 						else
 						{
-							Rentaro.Core.Person[] friends = state2.Friends;
+							Rentaro.Core.Person[] friends = friendsState.Friends;
 							System.Func<Rentaro.Core.Person, bool> predicate;
 							if ((predicate = this.userFilter) == null)
 							{
@@ -58,7 +58,7 @@ namespace Rentaro.Wpf
 							friend = System.Linq.Enumerable.Any<Rentaro.Core.Person>(friends, predicate);
 						}
 						// me and friend come from local state. With no state, both are false.
-						result = new Rentaro.Core.UserProfile(id, name, newbie, input, null, null, me, friend, null, true, null);
+						result = new Rentaro.Core.UserProfile(id, name, needsOnboarding, input, null, null, me, friend, null, true, null);
 					}
 					else
 					{
@@ -67,9 +67,9 @@ namespace Rentaro.Wpf
 					context.profile = result;
 					System.Guid profileId = context.profile.Id;
 					string profileName = context.profile.Username;
-					Rentaro.Core.StateView state3 = this.bov.state;
+					Rentaro.Core.StateView onlineState = this.mainWindow.state;
 					bool online;
-					if (state3 == null)
+					if (onlineState == null)
 					{
 						online = false;
 					}
@@ -77,7 +77,7 @@ namespace Rentaro.Wpf
 					{
 						// Online is true only for a friend marked online. Non-friends always show
 						// offline.
-						online = System.Linq.Enumerable.Any<Rentaro.Core.Person>(state3.Friends, new System.Func<Rentaro.Core.Person, bool>(context.IsOnlineFriend));
+						online = System.Linq.Enumerable.Any<Rentaro.Core.Person>(onlineState.Friends, new System.Func<Rentaro.Core.Person, bool>(context.IsOnlineFriend));
 					}
 					context.person = new PersonItem(new Rentaro.Core.Person(profileId, profileName, online, context.profile.AvatarUrl, "online", null, null), "");
 					// A detached Button carries the person as DataContext for the FriendChat_Click
@@ -85,17 +85,17 @@ namespace Rentaro.Wpf
 					System.Windows.Controls.Button button = new System.Windows.Controls.Button();
 					button.DataContext = context.person;
 					context.button = button;
-					System.Windows.Window window = ProfileCard.Create(this.bov, context.profile, new System.Action(context.OpenChat), new System.Action(context.StartCall), new System.Action(context.EditNote), new System.Action(context.Block));
+					System.Windows.Window window = ProfileCard.Create(this.mainWindow, context.profile, new System.Action(context.OpenChat), new System.Action(context.StartCall), new System.Action(context.EditNote), new System.Action(context.Block));
 					// The shade covers only the modal card and is lifted in finally even if
 					// ShowDialog throws.
-					this.bov.SetShade(true);
+					this.mainWindow.SetShade(true);
 					try
 					{
 						window.ShowDialog();
 					}
 					finally
 					{
-						this.bov.SetShade(false);
+						this.mainWindow.SetShade(false);
 					}
 				}
 				catch (System.OperationCanceledException) when (!context.account.IsCurrent)
@@ -123,7 +123,7 @@ namespace Rentaro.Wpf
 			public Rentaro.Core.UserProfile profile;
 			public System.Windows.Controls.Button button;
 			public PersonItem person;
-			public MainWindow.gg request;
+			public MainWindow.UserProfileRequest request;
 			public System.Func<System.Threading.Tasks.Task> blockAction;
 
 			internal bool IsOnlineFriend(Rentaro.Core.Person f)
@@ -133,17 +133,17 @@ namespace Rentaro.Wpf
 
 			internal void OpenChat()
 			{
-				if (this.request.bov.preview || this.account.IsCurrent)
+				if (this.request.mainWindow.preview || this.account.IsCurrent)
 				{
-					this.request.bov.FriendChat_Click(this.button, new System.Windows.RoutedEventArgs());
+					this.request.mainWindow.FriendChat_Click(this.button, new System.Windows.RoutedEventArgs());
 				}
 			}
 
 			internal void StartCall()
 			{
-				if (this.request.bov.preview || this.account.IsCurrent)
+				if (this.request.mainWindow.preview || this.account.IsCurrent)
 				{
-					this.request.bov.FriendCall_Click(this.button, new System.Windows.RoutedEventArgs());
+					this.request.mainWindow.FriendCall_Click(this.button, new System.Windows.RoutedEventArgs());
 				}
 			}
 
@@ -152,15 +152,15 @@ namespace Rentaro.Wpf
 			/// </summary>
 			internal async void EditNote()
 			{
-				if (this.request.bov.preview || this.account.IsCurrent)
+				if (this.request.mainWindow.preview || this.account.IsCurrent)
 				{
-					await this.request.bov.EditFriendNote(this.person);
+					await this.request.mainWindow.EditFriendNote(this.person);
 				}
 			}
 
 			internal async void Block()
 			{
-				MainWindow mainWindow = this.request.bov;
+				MainWindow mainWindow = this.request.mainWindow;
 				System.Func<System.Threading.Tasks.Task> func;
 				if ((func = this.blockAction) == null)
 				{
@@ -172,11 +172,11 @@ namespace Rentaro.Wpf
 
 			internal async System.Threading.Tasks.Task BlockAsync()
 			{
-				if (!ThemedDialog.Confirm(this.request.bov, UiText.Translate("Заблокировать @") + this.person.Name + "?", UiText.Translate("Он не сможет отправлять вам заявки и звонить."), UiText.Translate("Заблокировать"), UiText.Translate("Отмена")))
+				if (!ThemedDialog.Confirm(this.request.mainWindow, UiText.Translate("Заблокировать @") + this.person.Name + "?", UiText.Translate("Он не сможет отправлять вам заявки и звонить."), UiText.Translate("Заблокировать"), UiText.Translate("Отмена")))
 				{
 					return;
 				}
-				if (!this.request.bov.preview)
+				if (!this.request.mainWindow.preview)
 				{
 					// Sent only after the user confirms, and never in preview.
 					await this.account.Send("api/profiles/blocks/" + this.person.Id.ToString(), null, false);

@@ -40,7 +40,7 @@ public partial class MainWindow
     }
 
     /// <summary>The profile card of any user.</summary>
-    private Task OpenUserProfile(Guid id, string name) => new gg { bov = this, userId = id, username = name }.boy();
+    private Task OpenUserProfile(Guid id, string name) => new UserProfileRequest { mainWindow = this, userId = id, username = name }.ShowAsync();
 
     /// <summary>The own profile window: onboarding, rename, the profile and the account sections.</summary>
     private async Task OpenProfile()
@@ -128,44 +128,44 @@ public partial class MainWindow
         FriendsSearchHost.Margin = new Thickness(0, narrow ? 8 : 0, 0, 0);
     }
 
-    /// <summary>Edits the private note on a friend: the dialog, the save and the state reload of ff.</summary>
-    private Task EditFriendNote(PersonItem person) => new gi { bpi = this, person = person }.bpk();
+    /// <summary>Edits the private note on a friend: the dialog, the save and the state reload of FriendNoteEditor.</summary>
+    private Task EditFriendNote(PersonItem person) => new FriendNoteRequest { window = this, person = person }.RunAsync();
 
-    private sealed partial class ff
+    private sealed partial class FriendNoteEditor
     {
-        public MainWindow blv = null!;
+        public MainWindow window = null!;
         public PersonItem person = null!;
-        public Func<FriendNote, bool>? blx;
+        public Func<FriendNote, bool>? noteFilter;
 
-        internal Task blw()
+        internal Task RunAsync()
         {
-            var stateMachine = new wn { emq = AsyncTaskMethodBuilder.Create(), emr = this, emp = -1 };
-            stateMachine.emq.Start(ref stateMachine);
-            return stateMachine.emq.Task;
+            var stateMachine = new StateMachine { builder = AsyncTaskMethodBuilder.Create(), editor = this, resumePoint = -1 };
+            stateMachine.builder.Start(ref stateMachine);
+            return stateMachine.builder.Task;
         }
     }
 
-    private sealed partial class gi
+    private sealed partial class FriendNoteRequest
     {
-        /// <summary>gi's note flow runs through ff's, the one note editor.</summary>
-        internal struct wy : IAsyncStateMachine
+        /// <summary>FriendNoteRequest's note flow runs through FriendNoteEditor's, the one note editor.</summary>
+        internal struct StateMachine : IAsyncStateMachine
         {
-            public int eom;
-            public AsyncTaskMethodBuilder eon;
-            public gi eoo;
+            public int resumePoint;
+            public AsyncTaskMethodBuilder builder;
+            public FriendNoteRequest request;
             private TaskAwaiter pending;
 
             void IAsyncStateMachine.MoveNext()
             {
                 try
                 {
-                    if (eom != 0)
+                    if (resumePoint != 0)
                     {
-                        pending = new ff { blv = eoo.bpi, person = eoo.person, blx = eoo.bpj }.blw().GetAwaiter();
+                        pending = new FriendNoteEditor { window = request.window, person = request.person, noteFilter = request.noteFilter }.RunAsync().GetAwaiter();
                         if (!pending.IsCompleted)
                         {
-                            eom = 0;
-                            eon.AwaitUnsafeOnCompleted(ref pending, ref this);
+                            resumePoint = 0;
+                            builder.AwaitUnsafeOnCompleted(ref pending, ref this);
                             return;
                         }
                     }
@@ -173,15 +173,15 @@ public partial class MainWindow
                 }
                 catch (Exception exception)
                 {
-                    eom = -2;
-                    eon.SetException(exception);
+                    resumePoint = -2;
+                    builder.SetException(exception);
                     return;
                 }
-                eom = -2;
-                eon.SetResult();
+                resumePoint = -2;
+                builder.SetResult();
             }
 
-            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) => eon.SetStateMachine(stateMachine);
+            void IAsyncStateMachine.SetStateMachine(IAsyncStateMachine stateMachine) => builder.SetStateMachine(stateMachine);
         }
     }
 }

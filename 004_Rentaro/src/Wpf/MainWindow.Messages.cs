@@ -131,16 +131,16 @@ public partial class MainWindow
             // The relative menu would remain positioned against the old hidden layout.
             if (change.NewValue is false || menu.IsOpen) await Run(() => close(null, EventArgs.Empty));
         }
-        // fs watches the menu: any change of the window, chat, account, row or list closes it.
-        var watch = new fs { bng = this, chatId = startedChat, owner = owner, row = row, message = message, menu = menu, rowBounds = rowBoundsSnapshot };
-        LocationChanged += watch.bnj; StateChanged += watch.bnj;
-        MessageList.LayoutUpdated += watch.bno;
-        IsVisibleChanged += watch.bnl;
-        MessageList.IsVisibleChanged += watch.bnl;
-        row.Unloaded += watch.bnn;
-        row.DataContextChanged += watch.bnm;
-        SizeChanged += watch.bnk;
-        vm.Messages.CollectionChanged += watch.bnp;
+        // MessageMenuWatch watches the menu: any change of the window, chat, account, row or list closes it.
+        var watch = new MessageMenuWatch { window = this, chatId = startedChat, owner = owner, row = row, message = message, menu = menu, rowBounds = rowBoundsSnapshot };
+        LocationChanged += watch.OnWindowMoved; StateChanged += watch.OnWindowMoved;
+        MessageList.LayoutUpdated += watch.OnListLayoutUpdated;
+        IsVisibleChanged += watch.OnVisibilityChanged;
+        MessageList.IsVisibleChanged += watch.OnVisibilityChanged;
+        row.Unloaded += watch.OnRowUnloaded;
+        row.DataContextChanged += watch.OnRowDataContextChanged;
+        SizeChanged += watch.OnWindowSizeChanged;
+        vm.Messages.CollectionChanged += watch.OnMessagesChanged;
         void itemsChanged(object? _, NotifyCollectionChangedEventArgs change)
         {
             var changed = change.Action switch
@@ -166,9 +166,9 @@ public partial class MainWindow
             if (shouldClose) await Run(() => close(null, EventArgs.Empty));
         }
         // handledEventsToo is true so scroll events already handled inside the list still arrive.
-        MessageList.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(watch.bnq), true);
+        MessageList.AddHandler(ScrollViewer.ScrollChangedEvent, new ScrollChangedEventHandler(watch.OnListScrolled), true);
         // Every handler added above is removed here, whichever way the menu closed.
-        menu.Closed += watch.bnr;
+        menu.Closed += watch.OnMenuClosed;
         // Recorded before opening so the next menu can close this one.
         evaluatedMenu = menu; menu.IsOpen = true;
     }

@@ -82,7 +82,7 @@ public partial class MainWindow
     {
         var me = state!.Me.Id;
         playSnapshot = shown;
-        PlayScreen.Show(shown, me, shown.Lobby?.Members.Any(new gf { owner = me }.bou) == true);
+        PlayScreen.Show(shown, me, shown.Lobby?.Members.Any(new VoiceOfferCheck { owner = me }.IsOwnSeatWithoutVoice) == true);
         RefreshFriendGameActions();
         if (!notify || preview) return;
         // Outside the play screen, each invitation or join request addressed to the user is announced once.

@@ -289,9 +289,9 @@ public partial class MainWindow
             // The server reports the pin limit with this code. The notice gives the client-side
             // limit.
             ThemedDialog.Notice(this, OrganisationText.T("Закрепление", "Закріплення", "Pinning"),
-                OrganisationText.T($"В чате может быть до {MessageItem.OrganisationLimit} закреплённых сообщений.",
-                    $"У чаті може бути до {MessageItem.OrganisationLimit} закріплених повідомлень.",
-                    $"A chat can have up to {MessageItem.OrganisationLimit} pinned messages."));
+                OrganisationText.T($"В чате может быть до {MessageItem.PinnedMessageLimit} закреплённых сообщений.",
+                    $"У чаті може бути до {MessageItem.PinnedMessageLimit} закріплених повідомлень.",
+                    $"A chat can have up to {MessageItem.PinnedMessageLimit} pinned messages."));
         }
         catch (ServiceException exception)
         {

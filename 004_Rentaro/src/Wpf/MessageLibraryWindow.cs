@@ -225,9 +225,9 @@ internal sealed class MessageLibraryWindow : Window
         // Only the fields the row shows cause a rebuild, and a sticker counts only by presence,
         // since the row just says "Sticker". Otherwise only the Tag is swapped; the buttons read
         // the Tag when clicked, so they still act on the newest message.
-        var preview = previous.Sender != updated.Sender || previous.At != updated.At ||
+        var shownChanged = previous.Sender != updated.Sender || previous.At != updated.At ||
             previous.Text != updated.Text || (previous.Sticker is null) != (updated.Sticker is null);
-        if (preview)
+        if (shownChanged)
             list.Items[list.Items.IndexOf(row)] = rows[key] = CreateRow(entry);
         else
             row.Tag = entry;
@@ -361,7 +361,7 @@ internal sealed class MessageLibraryWindow : Window
         };
         open.SetResourceReference(FrameworkElement.StyleProperty, "Rentaro.Ghost");
         // True closes the window once the jump has finished.
-        open.Click += async (_, _) => await Action(() => this.open(((MessageLibraryEntry)item.Tag!).Message), true);
+        open.Click += async (_, _) => await RunRowAction(() => this.open(((MessageLibraryEntry)item.Tag!).Message), true);
         grid.Children.Add(open);
 
         var label = pinned
@@ -379,7 +379,7 @@ internal sealed class MessageLibraryWindow : Window
             remove.SetResourceReference(FrameworkElement.StyleProperty, "Rentaro.Icon");
             System.Windows.Automation.AutomationProperties.SetName(remove, label);
             remove.Click += async (_, _) =>
-                await Action(async () =>
+                await RunRowAction(async () =>
                 {
                     await this.remove(((MessageLibraryEntry)item.Tag!).Message);
                     // The key comes from the message the row was built with; Observe only replaces
@@ -405,7 +405,7 @@ internal sealed class MessageLibraryWindow : Window
     /// Row action under the same busy flag as page loads, so clicks during a load or another action
     /// are ignored. With close set, the window closes after success; errors go to the status text.
     /// </summary>
-    private async Task Action(Func<Task> action, bool close)
+    private async Task RunRowAction(Func<Task> action, bool close)
     {
         if (busy || closed)
             return;

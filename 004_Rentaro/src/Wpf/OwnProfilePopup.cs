@@ -16,7 +16,7 @@ internal sealed class OwnProfilePopup : Popup
   name = ProfileVisuals.Text("", RentaroDesign.Number("Font.Section"), "Text.Primary"); username = ProfileVisuals.Text("", 12, "Text.Secondary");
   PlacementTarget = anchor; Placement = PlacementMode.Top; VerticalOffset = -8; StaysOpen = false; AllowsTransparency = true;
   var stack = new StackPanel(); stack.Children.Add(ProfileVisuals.Cover(cover)); stack.Children.Add(body);
-   var ava = ProfileVisuals.Avatar(avatar, string.IsNullOrEmpty(handle) ? "M" : handle[..1].ToUpperInvariant(), 72); ava.Margin = new(0,-28,0,6); body.Children.Add(ava);
+   var badge = ProfileVisuals.Avatar(avatar, string.IsNullOrEmpty(handle) ? "M" : handle[..1].ToUpperInvariant(), 72); badge.Margin = new(0,-28,0,6); body.Children.Add(badge);
   EmojiText.SetText(name,handle);
   username.Text = "@" + handle; body.Children.Add(name); body.Children.Add(username);
   // The popup closes before the action is awaited, so the action runs with the popup already gone.
@@ -27,10 +27,10 @@ internal sealed class OwnProfilePopup : Popup
   var presenceButton = Item(presence + "  ›", "clock", () => choices.Visibility = choices.Visibility == Visibility.Visible ? Visibility.Collapsed : Visibility.Visible);
   // The row's first child, the clock icon, is replaced at index 0 by a dot coloured for the
   // current presence.
-  var talk = (StackPanel)presenceButton.Content; talk.Children.RemoveAt(0);
+  var presenceRow = (StackPanel)presenceButton.Content; presenceRow.Children.RemoveAt(0);
    // The colour is picked by the translated label's prefix. Any label matching none of the three
    // falls back to the online colour.
-   var color = presence.StartsWith(UiText.Translate("Не беспокоить")) ? "Status.Danger" : presence.StartsWith(UiText.Translate("Нет на месте")) ? "Status.Warning" : presence.StartsWith(UiText.Translate("Невидимый")) ? "Text.Muted" : "Status.Success"; talk.Children.Insert(0,new Ellipse { Width = 9, Height = 9, Fill = ProfileVisuals.Brush(color), Margin = new(4,0,14,0), VerticalAlignment = VerticalAlignment.Center });
+   var color = presence.StartsWith(UiText.Translate("Не беспокоить")) ? "Status.Danger" : presence.StartsWith(UiText.Translate("Нет на месте")) ? "Status.Warning" : presence.StartsWith(UiText.Translate("Невидимый")) ? "Text.Muted" : "Status.Success"; presenceRow.Children.Insert(0,new Ellipse { Width = 9, Height = 9, Fill = ProfileVisuals.Brush(color), Margin = new(4,0,14,0), VerticalAlignment = VerticalAlignment.Center });
   actions.Children.Add(choices);
   // Each entry is a label, a status code and an hour count. A count of 0 is used for the non-dnd
   // statuses and for do-not-disturb until switched off.
@@ -75,7 +75,7 @@ internal sealed class OwnProfilePopup : Popup
  Closed += (_, _) => { images.Cancel(); if (owner != null) owner.Deactivated -= CloseOnDeactivate; anchor.Focus(); }; LoadAvatar(avatarUrl);
  Button Item(string text, string icon, Action run)
  {
-  var row = new StackPanel { Orientation = Orientation.Horizontal }; var dot = ProfileVisuals.Icon(icon, 17); dot.Margin = new(0, 0, 10, 0); row.Children.Add(dot);
+  var row = new StackPanel { Orientation = Orientation.Horizontal }; var glyph = ProfileVisuals.Icon(icon, 17); glyph.Margin = new(0, 0, 10, 0); row.Children.Add(glyph);
   var label = ProfileVisuals.Text(text, 13, "Text.Primary"); label.Margin = new(0); row.Children.Add(label);
   var button = new Button { Content = row, HorizontalContentAlignment = HorizontalAlignment.Left, MinHeight = RentaroDesign.Number("Control.Height"), Margin = new(0, 2, 0, 2) }; button.SetResourceReference(StyleProperty,"Rentaro.Ghost");
   AutomationProperties.SetName(button,text);

@@ -20,7 +20,7 @@ public sealed class PlaySessionFeed
     /// </summary>
     public int Offset => LegacyMode ? legacy.Offset : Limit - PageSize;
     public int RefreshOffset => LegacyMode ? legacy.RefreshOffset : 0;
-    public void Reset() { current = null; owner = null; preferences = null; LegacyMode = false; Limit = 5; legacy.Reset(); }
+    public void Reset() { current = null; owner = null; preferences = null; LegacyMode = false; Limit = PageSize; legacy.Reset(); }
     public PlaySnapshot ApplyMetadata(PlaySnapshot value, Guid user)
     {
         // Preference, owner or enabled changes need a full Apply. Otherwise the cached sessions
@@ -29,7 +29,6 @@ public sealed class PlaySessionFeed
         if (current is null || owner != user || preferences != JsonSerializer.Serialize(value.Preferences) || !value.Enabled || value.Games.Length == 0)
             return Apply(value, user);
         HashSet<string> games = [.. value.Games.Where(g => g.Enabled).Select(g => g.Id)];
-        PlaySessionFeed prior = this;
         PlaySnapshot refreshed = value with
         {
             Sessions = [.. current.Sessions.Where(s => s.Preferences.SelectedGames is [_]
@@ -37,7 +36,7 @@ public sealed class PlaySessionFeed
                 && s.PublishedUntil > value.ServerTime && games.Contains(s.Preferences.Game))],
             HasMore = current.HasMore
         };
-        prior.current = refreshed;
+        current = refreshed;
         return refreshed;
     }
     public PlaySnapshot Apply(PlaySnapshot value, Guid user, int requestedLimit = PageSize, bool reset = false, int? legacyOffset = null)
@@ -65,9 +64,8 @@ public sealed class PlaySessionFeed
         LegacyMode = false; legacy.Reset();
         if (!value.Enabled || value.Games.Length == 0)
         {
-            PlaySessionFeed prior = this;
             PlaySnapshot disabled = value with { Sessions = [], HasMore = false };
-            prior.current = disabled;
+            current = disabled;
             return disabled;
         }
         // New preferences or a new owner restart at one page. Otherwise the limit is held to
@@ -79,13 +77,11 @@ public sealed class PlaySessionFeed
             .Where(s => s.Preferences.SelectedGames is [_]
                 && s.Id != value.Lobby?.Id && s.Leader != user && s.Recruiting
                 && s.PublishedUntil > value.ServerTime && s.Confirmed + s.Reserved < s.Capacity && games.Contains(s.Preferences.Game))];
-        PlaySessionFeed sender = this;
         PlaySnapshot result = value with { Sessions = sessions };
         // No more pages at 1005, even if the server has more rows.
         result.HasMore = Limit < MaximumLimit && (value.HasMore || value.Sessions.Length > Limit);
-        PlaySnapshot output = result;
-        sender.current = result;
-        return output;
+        current = result;
+        return result;
     }
 }
 internal sealed class LegacyPlaySessionFeed

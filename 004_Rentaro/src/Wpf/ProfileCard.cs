@@ -47,7 +47,7 @@ internal static class ProfileCard
         var name = p.Details.RealName.Length > 0 ? p.Details.RealName : p.Username;
         if (name.Length > 0)
         {
-            var heading = ProfileVisuals.Text("", (double)RentaroDesign.Number("Font.Section"), "Text.Primary");
+            var heading = ProfileVisuals.Text("", RentaroDesign.Number("Font.Section"), "Text.Primary");
             EmojiText.SetText(heading, name);
             panel.Children.Add(heading);
         }

@@ -1,6 +1,5 @@
+#nullable disable
 using System;
-using System.Collections.Generic;
-using System.CodeDom.Compiler;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows;
@@ -789,7 +788,7 @@ namespace Rentaro.Wpf {
             RefreshDraftState();
             try {
                 bool holdMouseBinding = MicrophoneShortcut.IsMouseButton(pushShortcut) &&
-                    ((int)pushShortcut & 0xFFFF) == ((int)shortcut & 0xFFFF) && (shortcut & pushShortcut) == pushShortcut;
+                    (pushShortcut & Keys.KeyCode) == (shortcut & Keys.KeyCode) && (shortcut & pushShortcut) == pushShortcut;
                 if (!PushToTalk.Valid(pushShortcut) || pushShortcut == shortcut || holdMouseBinding) {
                     ValidationError(PushShortcutInput, "hotkeys", UiText.Translate("Для передачи голоса выберите другое сочетание."));
                     return;
@@ -812,7 +811,7 @@ namespace Rentaro.Wpf {
                     UiText.Translate("Для смены языка приложение перезапустится, и текущий звонок завершится."),
                     UiText.Translate("Перезапустить"), UiText.Translate("Отмена"))) return;
                 var nextPresence = DraftPresence();
-                if (nextPresence != (PresenceInput)null && SavePresenceRequested != null) {
+                if (nextPresence != null && SavePresenceRequested != null) {
                     presenceSaving = true;
                     SettingsRoot.IsEnabled = false;
                     try {

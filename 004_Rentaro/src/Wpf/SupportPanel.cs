@@ -584,8 +584,7 @@ internal sealed class SupportPanel : Grid, IDisposable
         ];
         foreach (string value in values)
         {
-            TextBlock row = new() { Text = value, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 12) };
-            facts.Children.Add(row);
+            facts.Children.Add(new TextBlock { Text = value, TextWrapping = TextWrapping.Wrap, Margin = new(0, 0, 0, 12) });
         }
         facts.Children.Add(Text("Пароли и личные переписки не отправляются.", 12));
         // Taken once when the form opens, so the code sent is the one displayed even if a newer
@@ -601,8 +600,7 @@ internal sealed class SupportPanel : Grid, IDisposable
         string diagnosticText = diagnosticSnapshot is { } d
             ? $"{T("Код ошибки")}: {d.Code} · {T("Раздел")}: {d.Feature}"
             : T("Нет недавней ошибки для диагностики.");
-        TextBlock diagnosticBlock = Text(diagnosticText, 12);
-        facts.Children.Add(diagnosticBlock);
+        facts.Children.Add(Text(diagnosticText, 12));
         Grid columns = new();
         columns.ColumnDefinitions.Add(new() { Width = new(1, GridUnitType.Star) });
         columns.ColumnDefinitions.Add(new() { Width = new(220) });
@@ -1007,9 +1005,7 @@ internal sealed class SupportPanel : Grid, IDisposable
                     image.State = p >= 1 ? "Обработка…" : $"{p:P0}";
                     RenderDraftImages();
                 });
-                DraftImage draft = image;
-                ChatImageView uploaded = await account.UploadSupportImage(id, image.Bytes, progress, cancellation.Token);
-                draft.Uploaded = uploaded;
+                image.Uploaded = await account.UploadSupportImage(id, image.Bytes, progress, cancellation.Token);
                 image.State = "Загружено";
                 RenderDraftImages();
             }
@@ -1159,11 +1155,11 @@ internal sealed class SupportPanel : Grid, IDisposable
             encoder.Frames.Add(BitmapFrame.Create(image));
             encoder.Save(stream);
             byte[] bytes = stream.ToArray();
-            return (bytes, Preview(bytes));
+            return (bytes, preview: Preview(bytes));
         });
         // The PNG size is known only after encoding, so the byte limit is checked here.
         if (encoded.bytes.Length > 10_485_760) throw new InvalidOperationException(T("Размер изображения должен быть не более 10 МБ."));
-        images.Add(new(encoded.bytes, T("Изображение из буфера.png"), encoded.Item2));
+        images.Add(new(encoded.bytes, T("Изображение из буфера.png"), encoded.preview));
         RenderDraftImages();
     }
 

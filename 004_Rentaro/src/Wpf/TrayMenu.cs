@@ -170,10 +170,10 @@ internal static class TrayMenu
             context.DrawGeometry(null, pen, LucideIcons.Get(key));
             context.Pop();
         }
-        var RenderBitmap = new RenderTargetBitmap(16, 16, 96, 96, PixelFormats.Pbgra32);
-        RenderBitmap.Render(visual);
+        var bitmap = new RenderTargetBitmap(16, 16, 96, 96, PixelFormats.Pbgra32);
+        bitmap.Render(visual);
         var encoder = new PngBitmapEncoder();
-        encoder.Frames.Add(BitmapFrame.Create(RenderBitmap));
+        encoder.Frames.Add(BitmapFrame.Create(bitmap));
         using var stream = new MemoryStream();
         encoder.Save(stream);
         stream.Position = 0;

@@ -77,16 +77,16 @@ public static class UiMotion
         // The keys are copied first because Finish removes entries from active.
         foreach (var element in active.Keys.ToArray())
         {
-            Finish(element, restoreValue: true);
+            Finish(element, runCompleted: true);
         }
     }
 
     /// <summary>
     /// When expected is given, nothing happens unless it is still the element's current transition.
     /// This stops a superseded animation's late Completed event from ending a newer fade. The
-    /// callback runs only when restoreValue is true.
+    /// callback runs only when runCompleted is true.
     /// </summary>
-    private static void Finish(UIElement element, bool restoreValue, Transition? expected = null)
+    private static void Finish(UIElement element, bool runCompleted, Transition? expected = null)
     {
         if (!active.TryGetValue(element, out var transition) ||
             (expected is not null && expected != transition))
@@ -103,7 +103,7 @@ public static class UiMotion
         // hiding the local value.
         element.BeginAnimation(UIElement.OpacityProperty, null);
         element.SetCurrentValue(UIElement.OpacityProperty, transition.Target);
-        if (restoreValue)
+        if (runCompleted)
         {
             transition.Completed?.Invoke();
         }
@@ -115,7 +115,7 @@ public static class UiMotion
         // element.
         if (ReferenceEquals(sender, e.OriginalSource))
         {
-            Finish((UIElement)sender, restoreValue: false);
+            Finish((UIElement)sender, runCompleted: false);
         }
     }
 
@@ -126,7 +126,7 @@ public static class UiMotion
     /// </summary>
     private static void Fade(UIElement element, double from, double to, int milliseconds, Action? completed = null)
     {
-        Finish(element, restoreValue: false);
+        Finish(element, runCompleted: false);
         element.SetCurrentValue(UIElement.OpacityProperty, to);
         if (!Enabled || !element.IsVisible)
         {
@@ -146,7 +146,7 @@ public static class UiMotion
             FillBehavior = FillBehavior.Stop,
             EasingFunction = new System.Windows.Media.Animation.QuadraticEase { EasingMode = System.Windows.Media.Animation.EasingMode.EaseOut }
         };
-        animation.Completed += (_, _) => Finish(element, restoreValue: true, transition);
+        animation.Completed += (_, _) => Finish(element, runCompleted: true, transition);
         element.BeginAnimation(UIElement.OpacityProperty, animation, HandoffBehavior.SnapshotAndReplace);
     }
 
@@ -197,7 +197,7 @@ public static class UiMotion
         }
         else if (Layer(control) is { } layerValue)
         {
-            Finish(layerValue, restoreValue: false);
+            Finish(layerValue, runCompleted: false);
             layerValue.SetCurrentValue(UIElement.OpacityProperty, 0d);
         }
     }
@@ -221,7 +221,7 @@ public static class UiMotion
     private static void HoverUnloaded(object sender, RoutedEventArgs e)
     {
         if (Layer(sender) is not { } layerValue) return;
-        Finish(layerValue, restoreValue: false);
+        Finish(layerValue, runCompleted: false);
         layerValue.SetCurrentValue(UIElement.OpacityProperty, 0d);
     }
 
@@ -240,7 +240,7 @@ public static class UiMotion
         }
         else
         {
-            Finish(Surface(element), restoreValue: false);
+            Finish(Surface(element), runCompleted: false);
         }
     }
 
@@ -260,7 +260,7 @@ public static class UiMotion
         }
     }
     private static void ElementUnloaded(object sender, RoutedEventArgs e) =>
-        Finish(Surface((FrameworkElement)sender), restoreValue: false);
+        Finish(Surface((FrameworkElement)sender), runCompleted: false);
 
     private sealed record Transition(Action? Completed, double Target);
 }
