@@ -306,11 +306,11 @@ public partial class MainWindow
 			throw new InvalidOperationException(UiText.Translate("Друг уже в комнате или приглашение уже отправлено."));
 		// A game that is gone or disabled yields 0 seats, so the capacity check below always
 		// rejects it.
-		var latestGame = playSnapshot.Games.FirstOrDefault(g => g.Id == latest.Preferences.Game && g.Enabled)?.MaxPartySize ?? 0;
+		var latestMaxPartySize = playSnapshot.Games.FirstOrDefault(g => g.Id == latest.Preferences.Game && g.Enabled)?.MaxPartySize ?? 0;
 		// Capacity never shrinks below what the dialog showed; the seat check repeats with the
 		// latest counts because invitations may have changed meanwhile.
 		var latestCapacity = Math.Max(latest.Capacity, capacity);
-		if (latestCapacity > latestGame || latest.Confirmed + latest.Reserved +
+		if (latestCapacity > latestMaxPartySize || latest.Confirmed + latest.Reserved +
 			latestCurrentInvitations.Length + 1 > latestCapacity)
 			throw new InvalidOperationException(UiText.Translate("Число свободных мест изменилось. Откройте приглашения заново."));
 		await PlayScreen.SendRoomInvitation(new PlayCommand(Guid.NewGuid(), "invite",

@@ -482,12 +482,12 @@ public partial class MainWindow
         }
         // The grid is built once, on first open.
         if (EmojiGrid.Children.Count == 0)
-            foreach (var codes in new[]{"1f600","1f603","1f604","1f601","1f606","1f605","1f602","1f923","1f642","1f609","1f60a","1f607","1f60d","1f618","1f60e","1f914","1f62e","1f62d","1f621","1f634","1f44b","1f44d","1f44e","1f44f","1f64c","1f64f","1f91d","1f4aa","2764","1f494","1f525","2728","1f389","1f38a","1f3ae","1f3a7","1f4ac","1f680","2705","1f4af"})
+            foreach (var code in new[]{"1f600","1f603","1f604","1f601","1f606","1f605","1f602","1f923","1f642","1f609","1f60a","1f607","1f60d","1f618","1f60e","1f914","1f62e","1f62d","1f621","1f634","1f44b","1f44d","1f44e","1f44f","1f64c","1f64f","1f91d","1f4aa","2764","1f494","1f525","2728","1f389","1f38a","1f3ae","1f3a7","1f4ac","1f680","2705","1f4af"})
             {
-                var emoji = char.ConvertFromUtf32(Convert.ToInt32(codes, 16)) +
-                            (codes == "2764" ? "\uFE0F" : "");
+                var emoji = char.ConvertFromUtf32(Convert.ToInt32(code, 16)) +
+                            (code == "2764" ? "\uFE0F" : "");
                 var source = EmojiText.ImageFor(emoji) ??
-                             throw new InvalidOperationException("Emoji asset missing: " + codes);
+                             throw new InvalidOperationException("Emoji asset missing: " + code);
                 var button = new Button
                 {
                     Width = 36,

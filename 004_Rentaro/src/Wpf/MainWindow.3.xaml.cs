@@ -203,9 +203,9 @@ public partial class MainWindow
         if ((sender as FrameworkElement)?.DataContext is not PersonItem person) return;
         var menu = new ContextMenu();
         AddOrganisationFriendActions(menu, person);
-        var chat = new MenuItem { Header = UiText.Translate("Открыть профиль") };
-        chat.Click += async (_, _) => await Run(() => OpenUserProfile(person.Id, person.Name));
-        menu.Items.Add(chat);
+        var profile = new MenuItem { Header = UiText.Translate("Открыть профиль") };
+        profile.Click += async (_, _) => await Run(() => OpenUserProfile(person.Id, person.Name));
+        menu.Items.Add(profile);
         if (vm.PlayEnabled)
         {
             var play = new MenuItem { Header = UiText.Translate("Позвать играть") };
@@ -287,8 +287,7 @@ public partial class MainWindow
         // call exists. The friend is found by username matching the chat title, and no match hides
         // the button.
         if (active is null || active.Group || !active.CanSend || state?.Call is not null) return null;
-        var current = state;
-        return current?.Friends.FirstOrDefault(p => p.Username == chat!.Title);
+        return state?.Friends.FirstOrDefault(p => p.Username == chat!.Title);
     }
 
     private void RefreshHeaderCall()
@@ -444,11 +443,11 @@ public partial class MainWindow
             var ids = state?.Call is null
                 ? []
                 : state.Call.Members.Concat(state.Call.Invited).Select(p => p.Id).ToArray();
-            Guid selected; bool commentMedia;
+            Guid selected; bool shareChatHistory;
             SetShade(true);
-            try { var invite = ThemedDialog.InviteFriend(this, friends, ids); if (invite is null || preview) return; selected = invite.Value.Item1; commentMedia = invite.Value.Item2; }
+            try { var invite = ThemedDialog.InviteFriend(this, friends, ids); if (invite is null || preview) return; selected = invite.Value.Item1; shareChatHistory = invite.Value.Item2; }
             finally { SetShade(false); quietSince = DateTimeOffset.UtcNow; }
-            await api.Send("api/calls/invite", new CallInput(selected, commentMedia), false);
+            await api.Send("api/calls/invite", new CallInput(selected, shareChatHistory), false);
         });
     }
 
@@ -552,12 +551,12 @@ public partial class MainWindow
                 // The invitation is marked answered before the post, so it stops ringing even if
                 // the post fails.
                 answeredInvitation = call.Id;
-                var scrubbedState = await api.Post<StateView>($"api/calls/{response}?invitationAttempt={window.InvitationAttemptId}&callId={call.Id}", null, tokenSource.Token);
+                var acceptState = await api.Post<StateView>($"api/calls/{response}?invitationAttempt={window.InvitationAttemptId}&callId={call.Id}", null, tokenSource.Token);
                 // On a manual late join with microphone-mute mode, the new state is held back and
                 // the window stays open for `PresentAcceptanceReview`. Otherwise the state is
                 // applied and the window dismissed.
-                if (manual && settings.LateCallMode == LateCallJoinMode.MuteMicrophone) accepted = scrubbedState;
-                else { state = scrubbedState; await window.Dismiss(tokenSource.Token); }
+                if (manual && settings.LateCallMode == LateCallJoinMode.MuteMicrophone) accepted = acceptState;
+                else { state = acceptState; await window.Dismiss(tokenSource.Token); }
                 voice?.Unmute();
                 if (activateOnAccept) Activate();
             }

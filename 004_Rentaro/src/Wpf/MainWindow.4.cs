@@ -15,21 +15,21 @@ public partial class MainWindow
     private async Task StartCallAsync(Guid user)
     {
         if (preview) { LoadPreview(true); return; }
-        var moveChoice = false;
-        var relation = state?.Call?.Joined == true;
-        if (relation)
+        var shareChatHistory = false;
+        var inCall = state?.Call?.Joined == true;
+        if (inCall)
         {
-            SetShade(true); try { var choice = ThemedDialog.Invite(this, state.Friends.FirstOrDefault(f => f.Id == user)?.Username ?? UiText.Translate("Друг")); if (choice is null) { return; } moveChoice = choice.Value; }
+            SetShade(true); try { var choice = ThemedDialog.Invite(this, state.Friends.FirstOrDefault(f => f.Id == user)?.Username ?? UiText.Translate("Друг")); if (choice is null) { return; } shareChatHistory = choice.Value; }
             finally { SetShade(false); }
         }
         // Read again after the modal dialog, since the call may have ended while it was open.
         bool move = state?.Call?.Joined == true;
-        var connected = state?.Friends.FirstOrDefault(f => f.Id == user)?.Username ?? chat?.Title ?? UiText.Translate("Собеседник");
-        try { await api.Send(move ? "api/calls/invite" : "api/calls", new CallInput(user, moveChoice), false, default); }
+        var calleeName = state?.Friends.FirstOrDefault(f => f.Id == user)?.Username ?? chat?.Title ?? UiText.Translate("Собеседник");
+        try { await api.Send(move ? "api/calls/invite" : "api/calls", new CallInput(user, shareChatHistory), false, default); }
         catch (Exception exc) when (exc is not OperationCanceledException || !lifetime.IsCancellationRequested) {
             var message = AppDiagnostics.UserMessage(exc);
             // This server message is replaced with one naming the friend.
-            if (exc is ServiceException && exc.Message == "Друг сейчас не в сети.") { message = connected + UiText.Translate(" сейчас не в сети. Попробуйте позвонить позже."); }
+            if (exc is ServiceException && exc.Message == "Друг сейчас не в сети.") { message = calleeName + UiText.Translate(" сейчас не в сети. Попробуйте позвонить позже."); }
             ShowNotice(move ? UiText.Translate("Не удалось пригласить в разговор") : UiText.Translate("Не удалось позвонить"), message);
         }
     }
@@ -80,14 +80,14 @@ public partial class MainWindow
             if (!(client == playClient && owner == state?.Me.Id && token == api.Token && state is null or { PlayEnabled: true })) return;
             var snapshot = await api.Post<PlaySnapshot>("api/play/action?directJoinOnly=true", command, lifetime.Token);
             if (!(client == playClient && owner == state?.Me.Id && token == api.Token && state is null or { PlayEnabled: true })) return;
-            ApplyPlay(snapshot, 5, keepMedia: true);
+            ApplyPlay(snapshot, 5, metadataOnly: true);
             // Accepting while a reservation is held and the Play section is open enters the lobby
             // at once.
             if (snapshot.Lobby?.ReserveUntil is not null && vm.Section == "play" && command.Kind == "accept")
             {
                 snapshot = await api.Post<PlaySnapshot>("api/play/action?directJoinOnly=true", new PlayCommand(Guid.NewGuid(), "enter", snapshot.Lobby.Version, snapshot.Lobby.Id, null, null, null, 2, false, "", null), lifetime.Token);
                 if (!(client == playClient && owner == state?.Me.Id && token == api.Token && state is null or { PlayEnabled: true })) return;
-                ApplyPlay(snapshot, 5, keepMedia: true);
+                ApplyPlay(snapshot, 5, metadataOnly: true);
             }
             // Voice is offered only when the user is a member of a lobby that is new to them:
             // entered or joined, accepted into a different lobby, or published with no prior
@@ -110,20 +110,20 @@ public partial class MainWindow
                     {
                         snapshot = await api.Post<PlaySnapshot>("api/play/action?directJoinOnly=true", new PlayCommand(Guid.NewGuid(), "voice", joined.Version, joined.Id, null, null, null, 2, move, "", null), lifetime.Token);
                         if (!(client == playClient && owner == state?.Me.Id && token == api.Token && state is null or { PlayEnabled: true })) return;
-                        ApplyPlay(snapshot, 5, keepMedia: true);
+                        ApplyPlay(snapshot, 5, metadataOnly: true);
                     }
                     catch (Exception exc) when (exc is not OperationCanceledException) { AppDiagnostics.Record(exc); ShowNotice(UiText.Translate("Не удалось подключить голос"), UiText.Translate("Комната создана или открыта. Попробуйте подключиться к голосу ещё раз.")); }
                 }
             }
-            int afterRelease = PlayScreen.FeedLimit;
+            int feedLimit = PlayScreen.FeedLimit;
             // Filters or a page over 5 entries need a fresh fetch, because the action snapshot
             // only covers the first 5 unfiltered entries.
-            if (PlayScreen.LanguageFilter is not null || PlayScreen.GameFilter is not null || afterRelease > 5 && !PlayScreen.LegacyPagination)
+            if (PlayScreen.LanguageFilter is not null || PlayScreen.GameFilter is not null || feedLimit > 5 && !PlayScreen.LegacyPagination)
             {
                 try
                 {
-                    var released = await api.GetPlay(0, afterRelease, lifetime.Token, PlayScreen.LanguageFilter, PlayScreen.GameFilter, true);
-                    if (client == playClient && owner == state?.Me.Id && token == api.Token && state is null or { PlayEnabled: true }) ApplyFetchedPlay(released, afterRelease);
+                    var fetched = await api.GetPlay(0, feedLimit, lifetime.Token, PlayScreen.LanguageFilter, PlayScreen.GameFilter, true);
+                    if (client == playClient && owner == state?.Me.Id && token == api.Token && state is null or { PlayEnabled: true }) ApplyFetchedPlay(fetched, feedLimit);
                 }
                 catch (Exception exc) { AppDiagnostics.Record(exc); }
             }

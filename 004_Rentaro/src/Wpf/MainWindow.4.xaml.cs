@@ -214,7 +214,7 @@ public partial class MainWindow
                 this.reconnectSchedule.Reset();
                 PendingCallButton.Visibility = Visibility.Collapsed;
                 PendingCallButton.Content = null;
-                this.evaluatedMenu?.SetCurrentValue(System.Windows.Controls.ContextMenu.IsOpenProperty,
+                this.openMessageMenu?.SetCurrentValue(System.Windows.Controls.ContextMenu.IsOpenProperty,
                         false);
                 CloseMessageSearch();
                 MessageSearchHint.Text = "";

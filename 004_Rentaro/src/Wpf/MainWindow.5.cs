@@ -73,10 +73,10 @@ public partial class MainWindow
             previous.Cancel();
             previous.Dispose();
         }
-        CancellationToken disposed = this.lifetime.Token;
+        CancellationToken lifetimeToken = this.lifetime.Token;
         CancellationTokenSource session = this.session;
         // Cancelling either the window lifetime or the session aborts this join.
-        CancellationTokenSource rejoinLifetime = CancellationTokenSource.CreateLinkedTokenSource(disposed, session?.Token ?? CancellationToken.None);
+        CancellationTokenSource rejoinLifetime = CancellationTokenSource.CreateLinkedTokenSource(lifetimeToken, session?.Token ?? CancellationToken.None);
         this.groupRejoinLifetime = rejoinLifetime;
         CancellationToken ct = rejoinLifetime.Token;
         // Each attempt gets a new epoch, and only the newest attempt may clear the joining flags
@@ -94,11 +94,11 @@ public partial class MainWindow
             && this.api.Token == token
             && this.state?.Me.Id == actor;
 
-        using AccountSessionApi api = new(this.api, ct);
+        using AccountSessionApi account = new(this.api, ct);
         try
         {
-            await api.Send($"api/calls/{callId}/join-late", null, false);
-            StateView loaded = await api.Get<StateView>("api/state");
+            await account.Send($"api/calls/{callId}/join-late", null, false);
+            StateView loaded = await account.Get<StateView>("api/state");
             if (!IsCurrent() || loaded.Me.Id != actor)
             {
                 return;
@@ -109,7 +109,7 @@ public partial class MainWindow
             this.state = updated;
             this.RefreshState(updated);
             CallView callView = updated.Call;
-            if ((object)callView == null || !callView.Joined || callView.Id != callId)
+            if (callView == null || !callView.Joined || callView.Id != callId)
             {
                 return;
             }
@@ -123,8 +123,8 @@ public partial class MainWindow
             {
                 return;
             }
-            CallView call2 = this.state?.Call;
-            if (call2 == null || !call2.Joined || call2.Id != callId)
+            CallView current = this.state?.Call;
+            if (current == null || !current.Joined || current.Id != callId)
             {
                 return;
             }
@@ -156,7 +156,7 @@ public partial class MainWindow
             {
                 // Refresh so the UI matches the server after a failure. A refresh error is ignored
                 // and the original message is still shown.
-                StateView refreshed = await api.Get<StateView>("api/state");
+                StateView refreshed = await account.Get<StateView>("api/state");
                 if (IsCurrent() && refreshed.Me.Id == actor && refreshed.Version >= this.state.Version)
                 {
                     this.state = refreshed;
@@ -219,7 +219,7 @@ public partial class MainWindow
         {
             // The dialog is modal, so the chosen destination opens only if the same account is
             // still signed in.
-            string actor = this.api.Token;
+            string token = this.api.Token;
             Guid? me = this.state?.Me.Id;
             QuickSwitcherWindow switcher = this.quickSwitcher = new(this, this.QuickDestinations);
             this.SetShade(true);
@@ -229,7 +229,7 @@ public partial class MainWindow
                 this.quickSwitcher = null;
                 this.SetShade(false);
             }
-            if (switcher.Chosen is { } very && (this.preview || this.api.Token == actor && this.state?.Me.Id == me)) await this.Run(very.Open);
+            if (switcher.Chosen is { } destination && (this.preview || this.api.Token == token && this.state?.Me.Id == me)) await this.Run(destination.Open);
         }
     }
 

@@ -34,7 +34,7 @@ public partial class MainWindow
     private bool sending, selectingImages;
     private readonly Dictionary<Guid, ImageDraftSet> imageDrafts = [];
     private MessageItem? flashedMessage;
-    private ContextMenu? evaluatedMenu;
+    private ContextMenu? openMessageMenu;
 
     // Organisation: pinned chats, favourite friends and the unread filter, kept per account.
     private readonly ConversationOrganisationStore organisationStore = new();

@@ -133,11 +133,11 @@ namespace Rentaro.Wpf
 				this.window.MessageList.LayoutUpdated -= this.OnListLayoutUpdated;
 				this.window.vm.Messages.CollectionChanged -= this.OnMessagesChanged;
 				this.window.MessageList.RemoveHandler(System.Windows.Controls.ScrollViewer.ScrollChangedEvent, new System.Windows.Controls.ScrollChangedEventHandler(this.OnListScrolled));
-				// evaluatedMenu is cleared only if it still points at this menu, so a newer menu's
+				// openMessageMenu is cleared only if it still points at this menu, so a newer menu's
 				// entry survives.
-				if (this.window.evaluatedMenu == this.menu)
+				if (this.window.openMessageMenu == this.menu)
 				{
-					this.window.evaluatedMenu = null;
+					this.window.openMessageMenu = null;
 				}
 				this.menu.DataContext = null;
 				this.menu.PlacementTarget = null;

@@ -106,7 +106,7 @@ namespace Rentaro.Wpf
 					// The account is disposed on every exit, including a swallowed cancellation.
 					if (context.account != null)
 					{
-						((System.IDisposable)context.account).Dispose();
+						context.account.Dispose();
 					}
 				}
 			}

@@ -77,7 +77,7 @@ public partial class MainWindow
         if (pointer is { } point && rowBounds.Contains(point))
             rowBounds = new Rect(point, new Size(1, 1));
         // WPF can reuse the ControlTemplate popup instance for a later open ContextMenu.
-        evaluatedMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
+        openMessageMenu?.SetCurrentValue(ContextMenu.IsOpenProperty, false);
         var menu = (ContextMenu)FindResource("MessageMenu");
         // Placement is relative to the window, matching the window coordinates of rowBounds.
         menu.DataContext = message; menu.PlacementTarget = this;
@@ -170,6 +170,6 @@ public partial class MainWindow
         // Every handler added above is removed here, whichever way the menu closed.
         menu.Closed += watch.OnMenuClosed;
         // Recorded before opening so the next menu can close this one.
-        evaluatedMenu = menu; menu.IsOpen = true;
+        openMessageMenu = menu; menu.IsOpen = true;
     }
 }

@@ -68,14 +68,14 @@ public partial class MainWindow
     }
 
     /// <summary>
-    /// Applies a snapshot. keepMedia: an action's answer, whose rows are only the first unfiltered
+    /// Applies a snapshot. metadataOnly: an action's answer, whose rows are only the first unfiltered
     /// page; trackOwnRoom: a snapshot read without the feed while the screen is hidden. Neither
     /// replaces the rows already loaded: they are filtered again against the new room and games.
     /// </summary>
-    private void ApplyPlay(PlaySnapshot snapshot, int limit, bool reset = false, bool trackOwnRoom = false, bool keepMedia = false)
+    private void ApplyPlay(PlaySnapshot snapshot, int limit, bool reset = false, bool trackOwnRoom = false, bool metadataOnly = false)
     {
         if (state is null) return;
-        ShowPlay(keepMedia || trackOwnRoom ? PlayScreen.Feed.ApplyMetadata(snapshot, state.Me.Id) : PlayScreen.Feed.Apply(snapshot, state.Me.Id, limit, reset), trackOwnRoom);
+        ShowPlay(metadataOnly || trackOwnRoom ? PlayScreen.Feed.ApplyMetadata(snapshot, state.Me.Id) : PlayScreen.Feed.Apply(snapshot, state.Me.Id, limit, reset), trackOwnRoom);
     }
 
     private void ShowPlay(PlaySnapshot shown, bool notify)

@@ -62,17 +62,17 @@ public partial class MainWindow
         var chatId = currentChat ?? Guid.NewGuid();
         var friend = Guid.NewGuid();
         var me = Guid.NewGuid();
-        var base0 = DateTimeOffset.Now;
+        var now = DateTimeOffset.Now;
         var raw = new[]
         {
-            new ChatMessage(1, chatId, friend, name, "Привет! Как прошёл день?", base0.AddMinutes(-17)),
-            new ChatMessage(2, chatId, me, vm.Username, "Привет 👋 Неплохо, наконец закончил дела.", base0.AddMinutes(-16)),
-            new ChatMessage(3, chatId, me, vm.Username, "Сегодня собираемся поболтать?", base0.AddMinutes(-16)),
-            new ChatMessage(4, chatId, friend, name, "Конечно. Мира тоже будет, уже написала мне.", base0.AddMinutes(-14)),
-            new ChatMessage(5, chatId, friend, name, "Можем сразу созвониться здесь — так удобнее.", base0.AddMinutes(-14)),
-            new ChatMessage(6, chatId, me, vm.Username, "Отлично! Я как раз дома, сейчас подключу наушники.", base0.AddMinutes(-12)),
-            new ChatMessage(7, chatId, friend, name, "Хорошо, я пока позову остальных 🎮", base0.AddMinutes(-10)),
-            new ChatMessage(8, chatId, me, vm.Username, "Давай в 21:00, как обычно", base0.AddMinutes(-8))
+            new ChatMessage(1, chatId, friend, name, "Привет! Как прошёл день?", now.AddMinutes(-17)),
+            new ChatMessage(2, chatId, me, vm.Username, "Привет 👋 Неплохо, наконец закончил дела.", now.AddMinutes(-16)),
+            new ChatMessage(3, chatId, me, vm.Username, "Сегодня собираемся поболтать?", now.AddMinutes(-16)),
+            new ChatMessage(4, chatId, friend, name, "Конечно. Мира тоже будет, уже написала мне.", now.AddMinutes(-14)),
+            new ChatMessage(5, chatId, friend, name, "Можем сразу созвониться здесь — так удобнее.", now.AddMinutes(-14)),
+            new ChatMessage(6, chatId, me, vm.Username, "Отлично! Я как раз дома, сейчас подключу наушники.", now.AddMinutes(-12)),
+            new ChatMessage(7, chatId, friend, name, "Хорошо, я пока позову остальных 🎮", now.AddMinutes(-10)),
+            new ChatMessage(8, chatId, me, vm.Username, "Давай в 21:00, как обычно", now.AddMinutes(-8))
         };
         vm.Messages.Clear();
         MessageItem? previous = null;

@@ -93,11 +93,11 @@ public partial class MainWindow
         Navigate("friends");
         await Dispatcher.InvokeAsync(() => { }, DispatcherPriority.ApplicationIdle);
         Capture(this, Path.Combine(directory, "Rentaro-WPF-friends.png"));
-        // AddQuery is queued at idle priority before the dialog call, so it runs on the dispatcher
+        // CaptureInviteDialog is queued at idle priority before the dialog call, so it runs on the dispatcher
         // once pending work drains, while the dialog is up.
-        _ = Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, AddQuery);
+        _ = Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, CaptureInviteDialog);
         ThemedDialog.InviteFriend(this, vm.Friends.Select(p => new Person(p.Id, p.Name, p.Online)), []);
-        _ = Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, AddAction);
+        _ = Dispatcher.BeginInvoke(DispatcherPriority.ApplicationIdle, CaptureNotificationDialog);
         ThemedDialog.Notifications(this, "nikita", new(Guid.Empty, true, true, false, false, 0));
         var profile = new ProfileWindow(this, api, new(Guid.Empty, "alex", false, new("Александр", "Люблю командные игры и хорошую компанию. Играю вечером, всегда за позитивную атмосферу.", "unspecified", "#5865F2", "friends", "friends", true, true, true, ["ru", "en"], ["team", "friends"], false), null, null, true, false, null, true), true);
         profile.Show();

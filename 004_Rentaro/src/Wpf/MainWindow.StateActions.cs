@@ -28,8 +28,7 @@ public partial class MainWindow
 			// Null means the dialog was cancelled; preview mode never saves.
 			if (value is null || preview) return;
 			await session.Send($"api/friends/{person.Id}/note", new NoteInput(value));
-			var next = await session.Get<StateView>("api/state");
-			state = next;
+			state = await session.Get<StateView>("api/state");
 			RefreshState(state);
 		}
     async Task SetPresence(string mode, int hours)

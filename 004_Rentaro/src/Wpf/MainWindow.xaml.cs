@@ -55,7 +55,7 @@ public partial class MainWindow
             : favorites.Append(friend).ToArray();
         // Removing an item always shrinks the list, so this cap only blocks adding a 501st
         // favourite. A blocked toggle leaves the preferences unchanged and shows nothing.
-        if (updated.Length > 500) return;
+        if (updated.Length > ConversationOrganisationStore.MaximumIdsPerList) return;
         SaveOrganisation(organisationPreferences with { FavoriteFriends = updated });
     }
 
@@ -94,7 +94,7 @@ public partial class MainWindow
             var pins = organisationPreferences!.PinnedChats;
             var updated = pins.Contains(item.Id) ? pins.Where(id => id != item.Id).ToArray()
                 : pins.Append(item.Id).ToArray();
-            if (updated.Length <= 500)
+            if (updated.Length <= ConversationOrganisationStore.MaximumIdsPerList)
                 SaveOrganisation(organisationPreferences with { PinnedChats = updated });
         };
         menu.Items.Add(pin);
