@@ -9,9 +9,9 @@ public partial class MainWindow {
     async Task OpenChat(ChatSummary value) {
         Navigate("chat");
         // The list marks the chat that opens, so the one marked before can be picked again.
-        var listing = loadingChat; loadingChat = true;
+        var wasLoading = loadingChat; loadingChat = true;
         ConversationList.SelectedItem = vm.Conversations.FirstOrDefault(c => c.Id == value.Id);
-        loadingChat = listing;
+        loadingChat = wasLoading;
         // Selecting the already-loaded chat from the conversation list should focus the composer,
         // but must not cancel and recreate polling/typing tasks and reload the timeline.
         if (currentChat == value.Id && (chatLoaded || chatLoading)) { Composer.Focus(); return; }
